@@ -39,7 +39,7 @@ public partial class AboutDialog : Window
         // Any other status, including Tampered, shows "Unknown".
         TbLicense.Text = Licensing.LicenseService.Status switch
         {
-            Licensing.LicenseStatus.Full    => "Full — Perpetual License",
+            Licensing.LicenseStatus.Licensed => "Full — Perpetual License",
             Licensing.LicenseStatus.Trial   => $"Trial Mode — {Licensing.LicenseService.DaysRemainingInTrial} days remaining",
             Licensing.LicenseStatus.Expired => "Trial Expired",
             _                               => "Unknown",

@@ -115,7 +115,7 @@ namespace SolviLia.Licensing
                 }
                 else
                 {
-                    Status = LicenseStatus.TrialExpired;
+                    Status = LicenseStatus.Expired;
                     DaysRemainingInTrial = 0;
                     LicenseTypeDisplay = StringTable.GetString03();
                 }
