@@ -356,10 +356,26 @@ public partial class AnalogViewModel : ObservableObject
             Channels.Add(state);
         }
 
+        // Restored channels were enabled before the handler above was attached, so their pins are
+        // claimed here, as DIO does for its pins.
+        _suppressConflictCheck = true;
+        foreach (var st in Channels.Where(c => c.IsEnabled))
+        {
+            int pin = conn.Board.GetAnalogChannelPin(st.ChannelNumber);
+            if (pin >= 0 && !_conflicts.TryClaim(pin, TabName))
+            {
+                st.IsEnabled = false;
+                st.HasConflict = true;
+                st.ConflictMessage = $"⚠ {st.ChannelLabel} is in use by {_conflicts.GetOwner(pin) ?? "another tab"}";
+            }
+        }
+        _suppressConflictCheck = false;
+
         // Apply saved panel state
         if (saved != null)
         {
             ShowEnabledOnly = saved.ShowEnabledOnly;
+            IsGraphCollapsed = saved.GraphCollapsed;
             // A saved interval that isn't in the list falls back to the first entry, 1 s.
             SelectedAutoReadInterval = AutoReadIntervals.FirstOrDefault(i => i.Milliseconds == saved.AutoReadIntervalMs)
                                        ?? AutoReadIntervals[0];

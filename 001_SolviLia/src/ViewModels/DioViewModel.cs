@@ -340,6 +340,7 @@ namespace SolviLia.ViewModels
             if (saved != null)
             {
                 ShowEnabledOnly = saved.ShowEnabledOnly;
+                IsGraphCollapsed = saved.GraphCollapsed;
 
                 // Re-resolve selected objects from the option collections
                 SelectedAutoReadInterval = AutoReadIntervals

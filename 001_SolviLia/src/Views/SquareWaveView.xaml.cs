@@ -30,6 +30,8 @@ public partial class SquareWaveView : UserControl
         _currentVm = e.NewValue as SquareWaveViewModel;
         if (_currentVm == null) return;
 
+        // Initialize is the only call that subscribes the helper to theme changes.
+        _currentVm.GraphHelper.Initialize(GraphPlot);
         _currentVm.GraphHelper.Attach(GraphPlot);
         _currentVm.PropertyChanged += OnVmPropertyChanged;
         UpdateGraphRowHeight(_currentVm.IsGraphCollapsed);

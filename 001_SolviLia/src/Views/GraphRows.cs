@@ -1,0 +1,30 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace SolviLia.Views;
+
+/// <summary>
+/// Collapses or restores the splitter and graph rows of a panel view, as SquareWaveView does for
+/// its own rows.
+/// </summary>
+internal static class GraphRows
+{
+    public static void Update(RowDefinition splitterRow, RowDefinition graphRow, bool collapsed)
+    {
+        if (collapsed)
+        {
+            splitterRow.Height = GridLength.Auto;
+            splitterRow.MinHeight = 0;
+            graphRow.Height = GridLength.Auto;
+            graphRow.MinHeight = 0;
+        }
+        else
+        {
+            splitterRow.Height = new GridLength(6);
+            graphRow.MinHeight = 160;
+            // Keeps a height the user dragged.
+            if (graphRow.Height == GridLength.Auto || graphRow.Height.Value < 50)
+                graphRow.Height = new GridLength(220);
+        }
+    }
+}
