@@ -5,6 +5,8 @@ using System.Windows.Input;
 
 namespace SolviLia.Helpers;
 
+public enum NumericInputMode { None, Int, Float, HexBytes }
+
 /// <summary>
 /// Attached behaviour restricting a TextBox to numeric-only input: rejects non-matching
 /// keystrokes at PreviewTextInput, rejects a paste whose whole prospective content (selection

@@ -50,9 +50,9 @@ public class BoardConnection : ObservableObject
     public ObservableCollection<string> LogEntries { get; } = new();
 
     /// <summary>
-    /// Created per connection, not shared between boards.
+    /// The one pin-claim table that every panel claims in.
     /// </summary>
-    public PinConflictService Conflicts { get; } = new();
+    public PinConflictService Conflicts => PinConflictService.Instance;
 
     /// <summary>
     /// Only stores the arguments; view models and panel states are filled in later.

@@ -1036,11 +1036,11 @@ public partial class AnalogViewModel : ObservableObject
             return;
         }
         StatusText = $"Auto-read: every {SelectedAutoReadInterval.Label}";
-        // The job key is shared with PauseJob and UpdateInterval. Only the ALL command is flagged
-        // as expecting a long response.
+        // The job key is shared with PauseJob and UpdateInterval. Only the ALL command waits for
+        // the reply's terminator.
         _scheduler?.RegisterJob("analog-autoread",
             cmd, SelectedAutoReadInterval.Milliseconds, 1000,
-            OnAnalogAutoReadResponse, expectsLongResponse: !cmd.Contains("MULTIPLE"));
+            OnAnalogAutoReadResponse, waitForTerminator: !cmd.Contains("MULTIPLE"));
     }
 
     private void StopAutoRead()

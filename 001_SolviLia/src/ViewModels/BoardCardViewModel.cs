@@ -375,7 +375,7 @@ namespace SolviLia.ViewModels
                 // Sends one decimal, e.g. Vref 3.3 becomes "CONF:ANALOG:VREF 3.3". An "[ERR]"
                 // reply or any exception leaves IsVrefPendingSet true, so Set stays enabled for a
                 // retry.
-                var resp = await Task.Run(() => conn.Serial.SendCommand($"CONF:ANALOG:VREF {Vref:F1}"));
+                var resp = await Task.Run(() => conn.Serial.SendCommand(FormattableString.Invariant($"CONF:ANALOG:VREF {Vref:F1}")));
                 if (resp.StartsWith("[ERR]")) return;
                 IsVrefPendingSet = false;
 

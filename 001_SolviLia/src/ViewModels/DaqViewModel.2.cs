@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -316,7 +317,7 @@ public partial class DaqViewModel : ObservableObject
                 // started below.
                 await Task.Run(() =>
                 {
-                    conn.Serial.SendCommand($"DAQ:TIMEOUT {timeoutSec}", 1000, log: true);
+                    conn.Serial.SendCommand($"DAQ:TIMEOUT {timeoutSec}", 1000, logTxRx: true);
                     conn.Serial.AppendLog("TX: " + startCmd);
                     conn.Serial.WriteRaw(startCmd);
                 });

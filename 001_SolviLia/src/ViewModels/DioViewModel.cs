@@ -231,8 +231,8 @@ namespace SolviLia.ViewModels
             foreach (var pinNum in conn.Board.DigitalPins)
             {
                 var ps = new PinState(pinNum,
-                    reserved: conn.Board.IsReservedPin(pinNum),
-                    pwm: conn.Board.IsPwmPin(pinNum));
+                    isReserved: conn.Board.IsReservedPin(pinNum),
+                    isPwm: conn.Board.IsPwmPin(pinNum));
 
                 if (saved != null)
                 {
@@ -626,7 +626,7 @@ namespace SolviLia.ViewModels
                     try
                     {
                         // A failure on one pin does not stop the remaining pins.
-                        conn.Serial.SendCommand($"CONF:DIG:OUTPUT#{p.PinNumber}", 1000, waitForOk: true);
+                        conn.Serial.SendCommand($"CONF:DIG:OUTPUT#{p.PinNumber}", 1000);
                     }
                     catch { }
                 }
@@ -651,7 +651,7 @@ namespace SolviLia.ViewModels
             {
                 bool newOut = !pin.IsOutput;
                 var cmd = newOut ? $"CONF:DIG:OUTPUT#{pin.PinNumber}" : $"CONF:DIG:INPUT#{pin.PinNumber}";
-                var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 1000, waitForOk: true));
+                var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 1000));
                 // Any reply not starting with "[ERR]" counts as success. The level is then shown
                 // as LOW for the new direction.
                 if (!resp.StartsWith("[ERR]"))
@@ -677,7 +677,7 @@ namespace SolviLia.ViewModels
             {
                 bool newVal = !pin.Value;
                 var resp = await Task.Run(() =>
-                    conn.Serial.SendCommand($"SET:DIG#{pin.PinNumber} {(newVal ? 1 : 0)}", 1000, waitForOk: true));
+                    conn.Serial.SendCommand($"SET:DIG#{pin.PinNumber} {(newVal ? 1 : 0)}", 1000));
                 if (!resp.StartsWith("[ERR]"))
                 {
                     pin.Value = newVal;
@@ -704,7 +704,7 @@ namespace SolviLia.ViewModels
             try
             {
                 var response = await Task.Run(() =>
-                    conn.Serial.SendCommand($"GET:DIG#{pin.PinNumber}?", 1000, waitForOk: true));
+                    conn.Serial.SendCommand($"GET:DIG#{pin.PinNumber}?", 1000));
                 // Only an exact "0" or "1" is accepted as a level.
                 if (response == "0" || response == "1")
                 {
@@ -738,7 +738,7 @@ namespace SolviLia.ViewModels
                 await Task.Run(() =>
                 {
                     foreach (var p in targets)
-                        conn.Serial.SendCommand($"CONF:DIG:INPUT#{p.PinNumber}", 1000, waitForOk: true);
+                        conn.Serial.SendCommand($"CONF:DIG:INPUT#{p.PinNumber}", 1000);
                 });
                 StatusText = $"{targets.Count} pins → INPUT";
             }
@@ -763,7 +763,7 @@ namespace SolviLia.ViewModels
                 await Task.Run(() =>
                 {
                     foreach (var p in targets)
-                        conn.Serial.SendCommand($"CONF:DIG:OUTPUT#{p.PinNumber}", 1000, waitForOk: true);
+                        conn.Serial.SendCommand($"CONF:DIG:OUTPUT#{p.PinNumber}", 1000);
                 });
                 StatusText = $"{targets.Count} pins → OUTPUT";
             }
@@ -788,7 +788,7 @@ namespace SolviLia.ViewModels
                 await Task.Run(() =>
                 {
                     foreach (var p in targets)
-                        conn.Serial.SendCommand($"SET:DIG#{p.PinNumber} 1", 1000, waitForOk: true);
+                        conn.Serial.SendCommand($"SET:DIG#{p.PinNumber} 1", 1000);
                 });
                 StatusText = $"{targets.Count} outputs → HIGH";
                 // Graph: push data point for each graphed pin set to HIGH
@@ -820,7 +820,7 @@ namespace SolviLia.ViewModels
                 await Task.Run(() =>
                 {
                     foreach (var p in targets)
-                        conn.Serial.SendCommand($"SET:DIG#{p.PinNumber} 0", 1000, waitForOk: true);
+                        conn.Serial.SendCommand($"SET:DIG#{p.PinNumber} 0", 1000);
                 });
                 StatusText = $"{targets.Count} outputs → LOW";
                 if (IsGraphRunning && _graphHelper is not null)
@@ -850,7 +850,7 @@ namespace SolviLia.ViewModels
             { p.IsOutput = false; p.Value = false; }
             try
             {
-                await Task.Run(() => conn.Serial.SendCommand("*RST", 1000, waitForOk: true));
+                await Task.Run(() => conn.Serial.SendCommand("*RST", 1000));
                 StatusText = "Reset — all pins INPUT LOW";
             }
             catch (Exception ex) { StatusText = $"Error: {ex.Message}"; }
@@ -910,8 +910,7 @@ namespace SolviLia.ViewModels
                 SelectedAutoReadInterval.Milliseconds,
                 1000,
                 OnDioAutoReadResponse,
-                waitForOk: !command.Contains("MULTIPLE"),
-                forceDataResponse: true);
+                waitForTerminator: !command.Contains("MULTIPLE"));
         }
 
         private void StopAutoRead() => _scheduler?.PauseJob("dio-autoread");

@@ -245,7 +245,7 @@ namespace SolviLia.ViewModels
 
                 if (result == System.Windows.MessageBoxResult.Cancel) return;
                 if (result == System.Windows.MessageBoxResult.Yes)
-                    vm?.SaveSessionCommand.Execute(null);
+                    vm?.BoardsPanel.SavePanelConfigCommand.Execute(null);
             }
             else
             {
@@ -295,8 +295,8 @@ namespace SolviLia.ViewModels
                         if (LogLines.Count > 500) { LogLines.RemoveAt(0); LogText = string.Join("\n", LogLines); }
                         else LogText = LogText.Length == 0 ? line : LogText + "\n" + line;
                     }),
-                    onStatus: status => System.Windows.Application.Current.Dispatcher.Invoke(() => StatusText = status),
-                    onConfirmationTimeout: async () => await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                    onStatusUpdate: status => System.Windows.Application.Current.Dispatcher.Invoke(() => StatusText = status),
+                    onPhase2Timeout: async () => await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                         System.Windows.MessageBox.Show(
                             "EEPROM wipe confirmation not received from the board.\n" +
                             "The LED on pin 13 should be blinking rapidly if the wipe completed.\n" +
@@ -304,7 +304,7 @@ namespace SolviLia.ViewModels
                             "Confirmation Timeout",
                             System.Windows.MessageBoxButton.YesNo,
                             System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes),
-                    onDeviceDisconnected: async () => await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                    onPhase2Disconnected: async () => await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                         System.Windows.MessageBox.Show(
                             "The board was disconnected during the EEPROM wipe.\n" +
                             "Reconnect the board and try again.",

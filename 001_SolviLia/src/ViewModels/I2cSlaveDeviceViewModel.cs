@@ -10,6 +10,8 @@ using SolviLia.Services;
 
 namespace SolviLia.ViewModels;
 
+public enum I2cLogType { Tx, Rx, Error }
+
 /// <summary>
 /// Represents a single I2C log line.
 /// </summary>
@@ -283,7 +285,7 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
                 IsBusy = false;
             }
         }
-        catch (Exception ex) { CrashLogger.Handle(ex, writeToFile: false); }
+        catch (Exception ex) { CrashLogger.Handle(ex, false); }
     }
 
     [RelayCommand(CanExecute = nameof(CanOperate))]
@@ -324,7 +326,7 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
                 IsBusy = false;
             }
         }
-        catch (Exception ex) { CrashLogger.Handle(ex, writeToFile: false); }
+        catch (Exception ex) { CrashLogger.Handle(ex, false); }
     }
 
     [RelayCommand(CanExecute = nameof(CanOperate))]
@@ -391,7 +393,7 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
                 IsBusy = false;
             }
         }
-        catch (Exception ex) { CrashLogger.Handle(ex, writeToFile: false); }
+        catch (Exception ex) { CrashLogger.Handle(ex, false); }
     }
 
     [RelayCommand]

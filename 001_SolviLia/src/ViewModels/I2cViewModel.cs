@@ -11,6 +11,9 @@ using SolviLia.Services;
 
 namespace SolviLia.ViewModels;
 
+/// <summary>Saved in I2cConfig.Mode by name.</summary>
+public enum I2cMode { Disabled = 0, Master, Slave }
+
 public partial class I2cViewModel : ObservableObject
 {
     private const string TabName = "I2C";
@@ -320,7 +323,7 @@ public partial class I2cViewModel : ObservableObject
         _currentConnection = conn;
 
         if (wasRunning && oldConn is not null)
-            Task.Run(() => { try { oldConn.Serial.SendCommand("CONF:I2C:DISABLE", 2000, forceSend: true); } catch { } });
+            Task.Run(() => { try { oldConn.Serial.SendCommand("CONF:I2C:DISABLE", 2000); } catch { } });
 
         // Reset common state
         ScanResults.Clear();
@@ -355,7 +358,7 @@ public partial class I2cViewModel : ObservableObject
         try
         {
             AddSystemLog(I2cLogType.Tx, "CONF:I2C:DISABLE");
-            var resp = await Task.Run(() => conn.Serial.SendCommand("CONF:I2C:DISABLE", 2000, forceSend: true));
+            var resp = await Task.Run(() => conn.Serial.SendCommand("CONF:I2C:DISABLE", 2000));
             AddSystemLog(I2cLogType.Rx, resp);
             Application.Current?.Dispatcher.Invoke(() =>
                 StatusText = conn.Board.DisplayName + " — I2C disabled");
@@ -404,13 +407,13 @@ public partial class I2cViewModel : ObservableObject
         StatusText = "Configuring I2C…";
         AddSystemLog(I2cLogType.Tx, cmd);
 
-        string resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000, forceSend: true));
+        string resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000));
         AddSystemLog(I2cLogType.Rx, resp);
 
         // Allow firmware one event-loop cycle to apply the config before verifying.
         await Task.Delay(200);
 
-        string verify = await Task.Run(() => conn.Serial.SendCommand("CONF:I2C:GET?", 2000, forceSend: true));
+        string verify = await Task.Run(() => conn.Serial.SendCommand("CONF:I2C:GET?", 2000));
         AddSystemLog(I2cLogType.Rx, $"Verify: {verify}");
 
         // Verification is a case-insensitive substring match on the CONF:I2C:GET? reply.
@@ -466,7 +469,7 @@ public partial class I2cViewModel : ObservableObject
             AddSystemLog(I2cLogType.Tx, "CONF:I2C:DISABLE");
             try
             {
-                var resp = await Task.Run(() => conn.Serial.SendCommand("CONF:I2C:DISABLE", 2000, forceSend: true));
+                var resp = await Task.Run(() => conn.Serial.SendCommand("CONF:I2C:DISABLE", 2000));
                 AddSystemLog(I2cLogType.Rx, resp);
             }
             catch (Exception ex) { AddSystemLog(I2cLogType.Error, ex.Message); }
@@ -494,7 +497,7 @@ public partial class I2cViewModel : ObservableObject
         {
             var cmd = $"CONF:I2C:MASTER {speed}";
             AddSystemLog(I2cLogType.Tx, cmd);
-            var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000, forceSend: true));
+            var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000));
             AddSystemLog(I2cLogType.Rx, resp);
             StatusText = $"I2C Master — {(speed == 1 ? "400 kHz" : "100 kHz")}";
         }
@@ -521,7 +524,7 @@ public partial class I2cViewModel : ObservableObject
         try
         {
         // The scan gets a much longer timeout than other commands (10 000 against 2000).
-        string resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 10_000, forceSend: true));
+        string resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 10_000));
 
         var found = new System.Collections.Generic.List<string>();
         // A bare "[OK]" means nothing answered, and tokens without 0x are skipped. For example,
@@ -624,7 +627,7 @@ public partial class I2cViewModel : ObservableObject
             try
             {
                 AddSystemLog(I2cLogType.Tx, "I2C:CLEAR");
-                var resp = await Task.Run(() => conn.Serial.SendCommand("I2C:CLEAR", 500, forceSend: true));
+                var resp = await Task.Run(() => conn.Serial.SendCommand("I2C:CLEAR", 500));
                 AddSystemLog(I2cLogType.Rx, resp);
             }
             catch { }
@@ -655,7 +658,7 @@ public partial class I2cViewModel : ObservableObject
             AddSystemLog(I2cLogType.Tx, cmd);
             try
             {
-                var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000, forceSend: true));
+                var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000));
                 AddSystemLog(I2cLogType.Rx, resp);
                 StatusText = $"I2C Slave — 0x{addr:X2}";
             }
@@ -691,7 +694,7 @@ public partial class I2cViewModel : ObservableObject
         AddSystemLog(I2cLogType.Tx, cmd);
         try
         {
-            var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 500, forceSend: true));
+            var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 500));
             AddSystemLog(I2cLogType.Rx, resp);
             StatusText = "TX buffer loaded";
             // The status reverts after 2 s only if nothing else has changed it in the meantime.
@@ -712,8 +715,8 @@ public partial class I2cViewModel : ObservableObject
         // exactly "0", and true for anything else.
         _scheduler?.RegisterJob(
             "i2c-slave-poll", "I2C:AVAILABLE?",
-            intervalMs: 50, responseTimeoutMs: 50, OnI2cSlavePollResponse, useMutex: true, highPriority: false,
-            shouldRun: r => {
+            intervalMs: 50, timeoutMs: 50, OnI2cSlavePollResponse, waitForTerminator: true,
+            hasData: r => {
                 var t = r?.Trim();
                 if (string.IsNullOrEmpty(t)) return false;
                 if (t.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) return false;
@@ -739,7 +742,7 @@ public partial class I2cViewModel : ObservableObject
         if (int.TryParse(response.Trim(), out int available) && available > 0)
         {
             // Data received from master — read it
-            string received = conn.Serial.SendCommand("I2C:RECEIVED?", 500, forceSend: true);
+            string received = conn.Serial.SendCommand("I2C:RECEIVED?", 500);
             AddSystemLog(I2cLogType.Rx, $"Slave received: {received}");
             var bytes = ParseHexBytesFromFirmware(received);
             AddSlaveLog(I2cLogType.Rx, FormatBytesHex(bytes));
@@ -755,16 +758,16 @@ public partial class I2cViewModel : ObservableObject
         {
             // Sent without echo because it runs on every poll; it is written to the serial log by
             // hand below only when the reply is a positive count.
-            var sentResp = conn.Serial.SendCommandNoTerminator("I2C:SENT?", 500, echoToConsole: false);
+            var sentResp = conn.Serial.SendCommandNoTerminator("I2C:SENT?", 500, logTxRx: false);
             if (int.TryParse(sentResp.Trim(), out int sent) && sent > 0)
             {
                 conn.Serial.AppendLog("TX: I2C:SENT?");
                 conn.Serial.AppendLog($"RX: {sentResp}");
-                string lastTx = conn.Serial.SendCommandNoTerminator("I2C:LASTTX?", 500, forceSend: true);
+                string lastTx = conn.Serial.SendCommandNoTerminator("I2C:LASTTX?", 500);
                 AddSystemLog(I2cLogType.Tx, $"Slave sent: {lastTx}");
                 var bytes = ParseHexBytesFromFirmware(lastTx);
                 string formatted = bytes.Count == 0 ? "(empty)"
-                    : string.Join(" ", bytes.Select(b => $"{b:X2}")) + "  (n Bytes from TX Buffer requested by master)";
+                    : string.Join(" ", bytes.Select(b => $"{b:X2}")) + $"  ({sent} Bytes from TX Buffer requested by master)";
                 AddSlaveLog(I2cLogType.Tx, formatted);
             }
         }

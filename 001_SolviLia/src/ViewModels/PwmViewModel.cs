@@ -318,7 +318,7 @@ namespace SolviLia.ViewModels
             }
             catch (Exception ex)
             {
-                CrashLogger.Handle(ex, showToast: false);
+                CrashLogger.Handle(ex, false);
             }
         }
 
@@ -363,7 +363,7 @@ namespace SolviLia.ViewModels
             }
             catch (Exception ex)
             {
-                CrashLogger.Handle(ex, showToast: false);
+                CrashLogger.Handle(ex, false);
             }
         }
 
@@ -447,7 +447,7 @@ namespace SolviLia.ViewModels
             }
             catch (Exception ex)
             {
-                CrashLogger.Handle(ex, showToast: false);
+                CrashLogger.Handle(ex, false);
             }
         }
 

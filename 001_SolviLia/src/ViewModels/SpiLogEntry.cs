@@ -2,6 +2,8 @@ using System;
 
 namespace SolviLia.ViewModels
 {
+    public enum SpiLogType { Tx, Rx, Info, Error }
+
     public class SpiLogEntry
     {
         public string Timestamp { get; }

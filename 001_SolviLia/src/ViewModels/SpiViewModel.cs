@@ -12,6 +12,8 @@ using SolviLia.Services;
 
 namespace SolviLia.ViewModels;
 
+public enum SpiMode { Disabled = 0, Master, Slave }
+
 public partial class SpiViewModel : ObservableObject
 {
     // ── State ────────────────────────────────────────────────────────────────
@@ -502,6 +504,7 @@ public partial class SpiViewModel : ObservableObject
             {
                 try
                 {
+                    StopSchedulerJobIfAny();
                     AddSystemLog(SpiLogType.Tx, "CONF:SPI:DISABLE");
                     string dResp = await Task.Run(() => conn.Serial.SendCommand("CONF:SPI:DISABLE", 2000, true));
                     AddSystemLog(SpiLogType.Rx, dResp);

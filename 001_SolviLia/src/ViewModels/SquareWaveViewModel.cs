@@ -377,7 +377,7 @@ namespace SolviLia.ViewModels
                 StatusText = $"Running: {Pins.Count(p => p.IsRunning)} pin(s)";
                 NotifyAllStates();
             }
-            catch (Exception ex) { CrashLogger.Handle(ex, silent: false); }
+            catch (Exception ex) { CrashLogger.Handle(ex, false); }
         }
 
         [RelayCommand]
@@ -415,7 +415,7 @@ namespace SolviLia.ViewModels
                 StatusText = "All square waves stopped";
                 NotifyAllStates();
             }
-            catch (Exception ex) { CrashLogger.Handle(ex, silent: false); }
+            catch (Exception ex) { CrashLogger.Handle(ex, false); }
         }
 
         [RelayCommand]
@@ -429,7 +429,7 @@ namespace SolviLia.ViewModels
                 else               await StartPinAsync(pin);
                 NotifyAllStates();
             }
-            catch (Exception ex) { CrashLogger.Handle(ex, silent: false); }
+            catch (Exception ex) { CrashLogger.Handle(ex, false); }
         }
 
         private async Task StartPinAsync(SquareWavePinState pin)
@@ -529,7 +529,7 @@ namespace SolviLia.ViewModels
                 NotifyAllStates();
                 RefreshGraph();
             }
-            catch (Exception ex) { CrashLogger.Handle(ex, silent: false); }
+            catch (Exception ex) { CrashLogger.Handle(ex, false); }
         }
 
         /// <summary>Releases all claims and resets pin state and labels without sending commands.</summary>

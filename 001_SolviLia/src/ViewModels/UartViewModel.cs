@@ -21,10 +21,10 @@ public partial class UartViewModel : ObservableObject
     internal BoardConnection? CurrentConnection { get; private set; }
 
     /// <summary>
-    /// Starts as a standalone service so that unsubscribing and ReleaseAll work before any board is
-    /// bound. Initialize and Detach replace it.
+    /// The shared pin-claim table, so that unsubscribing and ReleaseAll work before any board is
+    /// bound. Initialize and Detach set it again.
     /// </summary>
-    private PinConflictService _conflicts = new();
+    private PinConflictService _conflicts = PinConflictService.Instance;
 
     [ObservableProperty] private bool _isSupported;
     [ObservableProperty] private string _unsupportedMessage =
@@ -93,8 +93,7 @@ public partial class UartViewModel : ObservableObject
         foreach (var ch in Channels) ch.CloseForDisconnect();
         _conflicts.ReleaseAll(ScpiTabName);
         _conflicts.PinClaimChanged -= _pinClaimChangedHandler;
-        // A fresh service keeps later claims away from the detached board's service.
-        _conflicts = new PinConflictService();
+        _conflicts = PinConflictService.Instance;
         CurrentConnection = null;
         IsSupported = false;
         EnsureDefaultChannel();

@@ -3,6 +3,12 @@ using System.Text.Json.Serialization;
 
 namespace SolviLia.Models.Sequencer;
 
+/// <summary>None = no limit; Compare = operator, range, bool or string match; Formula = expression.</summary>
+public enum LimitMode { None, Compare, Formula }
+
+/// <summary>What a step publishes for its limit to judge.</summary>
+public enum LimitOutputKind { None, Bool, Numeric, String }
+
 public partial class StepLimit : ObservableObject
 {
     [ObservableProperty] private LimitMode _mode;

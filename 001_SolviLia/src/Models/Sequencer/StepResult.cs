@@ -3,8 +3,15 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace SolviLia.Models.Sequencer;
 
+public enum StepResultStatus { None, Pass, Fail, Skip }
+
 public partial class StepResult : ObservableObject
 {
+    /// <summary>
+    /// A fresh not-yet-run result on every read: the engine updates a step's result in place.
+    /// </summary>
+    public static StepResult Idle => new();
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Display))]
     private StepResultStatus _status;

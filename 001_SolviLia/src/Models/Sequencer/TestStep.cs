@@ -368,7 +368,7 @@ public partial class TestStep : ObservableObject
         };
 
     /// <summary>
-    /// Depends only on Action, so a limit is offered even while its Mode is Disabled. LimitSummary
+    /// Depends only on Action, so a limit is offered even while its Mode is None. LimitSummary
     /// handles that case separately.
     /// </summary>
     [JsonIgnore] public bool HasLimit => OutputKind != LimitOutputKind.None;
@@ -384,7 +384,7 @@ public partial class TestStep : ObservableObject
         {
             // Numeric examples: a range with no minimum shows "?..3.3", and an operator limit
             // shows "value >= 2". String limits lowercase the match mode, e.g. contains "OK".
-            if (!HasLimit || Limit.Mode == LimitMode.Disabled) return "—";
+            if (!HasLimit || Limit.Mode == LimitMode.None) return "—";
             if (Limit.Mode == LimitMode.Formula)
                 return string.IsNullOrWhiteSpace(Limit.Formula) ? "formula …" : Limit.Formula;
             return OutputKind switch

@@ -10,6 +10,8 @@ using SolviLia.Models.Sequencer;
 
 namespace SolviLia.Services.Sequencer;
 
+public enum SequencerRunState { Running, Paused, Stepping }
+
 /// <summary>
 /// Phase-1 executor (Sequencer) — PLAN §16. Walks the step list, resolves expressions, drives the controller and instruments (DMMs
 /// arrive in Phase 3), and produces an outcome. It never touches WPF directly: the single <see cref="LogLine"/> event is marshalled by the
@@ -1131,10 +1133,4 @@ public sealed class SequencerEngine
     /// 41 characters.
     /// </summary>
     private static string Trim(string s) => s.Length > 40 ? s[..40] + "…" : s;
-}
-
-/// <summary>A Sequencer-level runtime failure (an instrument OperationCanceledException propagates unchanged so a user Stop aborts the whole run).</summary>
-public sealed class SequencerRuntimeException : Exception
-{
-    public SequencerRuntimeException(string message) : base(message) { }
 }

@@ -15,6 +15,12 @@ public sealed class SequencerRuntimeException : Exception
     public SequencerRuntimeException(string message) : base(message) { }
 }
 
+/// <summary>Variable lookup for expression evaluation.</summary>
+public interface IVariableContext
+{
+    bool TryGet(string name, out object? value);
+}
+
 /// <summary>
 /// Holds the live value of every variable in a run: user-declared variables plus the built-ins. Fed
 /// into SequencerExpressionService.Evaluate as its context, and mutated by Assign steps between

@@ -221,7 +221,7 @@ public partial class BoardOverviewViewModel : ObservableObject
         AddSubsystem("Square Wave", swDetail, list);
 
         // SPI
-        if (conn.Spi != null && conn.Spi.SelectedMode != Models.SpiClockMode.Disabled)
+        if (conn.Spi != null && conn.Spi.SelectedMode != SpiMode.Disabled)
         {
             var spiDetail = conn.Spi.SelectedMode.ToString();
             var cs = conn.Spi.Devices.Select(d =>
@@ -231,7 +231,7 @@ public partial class BoardOverviewViewModel : ObservableObject
         }
 
         // I2C
-        if (conn.I2c != null && conn.I2c.SelectedMode != Models.I2cClockMode.Disabled)
+        if (conn.I2c != null && conn.I2c.SelectedMode != I2cMode.Disabled)
         {
             var i2cDetail = conn.I2c.SelectedMode.ToString();
             var addrs = conn.I2c.Devices.Select(d => d.AddressHex).ToList();

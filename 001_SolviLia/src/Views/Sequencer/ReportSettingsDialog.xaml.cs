@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using SolviLia.Models;
+using SolviLia.Models.Sequencer;
 using SolviLia.Services.Sequencer;
 
 namespace SolviLia.Views.Sequencer;

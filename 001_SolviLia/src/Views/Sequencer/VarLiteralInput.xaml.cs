@@ -15,6 +15,8 @@ using SolviLia.ViewModels.Sequencer;
 
 namespace SolviLia.Views.Sequencer;
 
+public enum SeqParamType { String, Int, Float, HexBytes }
+
 public partial class VarLiteralInput : UserControl
 {
     /// <summary>
