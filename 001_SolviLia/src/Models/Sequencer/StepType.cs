@@ -1,9 +1,6 @@
-using System.Text.Json.Serialization;
-
 namespace SolviLia.Models.Sequencer;
 
 /// <summary>The action a test step performs; None is "no action".</summary>
-[JsonConverter(typeof(StepTypeJsonConverter))]
 public enum StepType
 {
     None,
