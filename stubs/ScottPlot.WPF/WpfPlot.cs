@@ -20,6 +20,16 @@ public class WpfPlot : UserControl
         SizeChanged += (_, _) => Refresh();
     }
 
+    /// <summary>
+    /// Asks for no size of its own, as the real control does, so an Auto row holding it (a
+    /// collapsed graph row) shrinks to nothing instead of to the last image's height.
+    /// </summary>
+    protected override System.Windows.Size MeasureOverride(System.Windows.Size constraint)
+    {
+        base.MeasureOverride(constraint);
+        return new System.Windows.Size(0, 0);
+    }
+
     /// <summary>Redraws Plot at the control's current size.</summary>
     public void Refresh()
     {
