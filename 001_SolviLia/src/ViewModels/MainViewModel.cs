@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using SolviLia.Licensing;
 using SolviLia.Services;
+using SolviLia.ViewModels.Sequencer;
 
 namespace SolviLia.ViewModels
 {
@@ -17,6 +18,7 @@ namespace SolviLia.ViewModels
         private readonly BoardManager _boardManager = BoardManager.Instance;
 
         public BoardsPanelViewModel BoardsPanel { get; }
+        public SequencerViewModel Sequencer { get; }
         public ObservableCollection<string> LogEntries { get; } = new();
 
         [ObservableProperty]
@@ -106,6 +108,7 @@ namespace SolviLia.ViewModels
         public MainViewModel()
         {
             BoardsPanel = new BoardsPanelViewModel();
+            Sequencer = new SequencerViewModel(BoardsPanel);
 
             RefreshLicenseState();
 

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Text.Json;
 using SolviLia.Models.Sequencer;
 using SolviLia.ViewModels.Sequencer;
 
@@ -18,4 +20,11 @@ public static class SequencerPlanService
     /// Hands the plan directly to the view model.
     /// </summary>
     public static void Apply(SequencerViewModel vm, TestPlan plan) => vm.ImportPlan(plan);
+
+    /// <summary>Plan files are JSON; step actions are written by name.</summary>
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Converters = { new StepTypeJsonConverter() } };
+
+    public static void Save(TestPlan plan, string path) => File.WriteAllText(path, JsonSerializer.Serialize(plan, Json));
+
+    public static TestPlan Load(string path) => JsonSerializer.Deserialize<TestPlan>(File.ReadAllText(path), Json) ?? new TestPlan();
 }

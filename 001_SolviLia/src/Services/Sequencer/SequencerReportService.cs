@@ -75,6 +75,29 @@ namespace SolviLia.Services.Sequencer
             return s;
         }
 
+        /// <summary>Builds the report of a run from its outcome: one row per traced step, the log
+        /// lines flagged for the report, and the DAQ captures of the run's steps.</summary>
+        public static SequencerRunReport BuildReport(RunOutcome outcome, string sessionName, IReadOnlyList<ReportBoard> boards) => new()
+        {
+            StartedAt = outcome.StartedAt,
+            Duration = outcome.Duration,
+            Completed = outcome.Completed,
+            Stopped = outcome.Stopped,
+            Passed = outcome.Passed,
+            Checks = outcome.Contributing,
+            Failed = outcome.Failures,
+            SessionFileName = string.IsNullOrWhiteSpace(sessionName) ? "session" : sessionName,
+            Boards = boards,
+            Narrative = outcome.ReportLog,
+            Steps = outcome.Trace.Select(t => new ReportStepRow(
+                t.Number, t.Iteration, t.Step.NameDisplay, t.Step.BoardLabel, t.Step.ActionDisplay, t.Step.Summary,
+                t.Step.LimitSummary,
+                t.Status switch { StepResultStatus.Pass => "PASS", StepResultStatus.Fail => "FAIL", StepResultStatus.Skip => "SKIP", _ => "" },
+                t.Measured, t.ElapsedMs, t.Timestamp)).ToList(),
+            DaqGraphs = outcome.Trace.Select(t => t.Step).Distinct().Where(s => s.DaqCapture != null)
+                .Select(s => new ReportDaqGraph(s.NameDisplay, s.DaqCapture!)).ToList(),
+        };
+
         // ------------------------------ CSV ------------------------------
 
         /// <summary>Writes the report's step table as a semicolon-separated CSV file.</summary>
