@@ -50,26 +50,26 @@ public class SequencerExpressionTests
     {
         bool Judge(StepLimit limit, object value) => _expr.EvaluateLimit(limit, value, _vars);
 
-        var atLeast = new StepLimit { Operator = ">=", Value = "3.3" };
+        var atLeast = new StepLimit { Mode = LimitMode.Compare, Operator = ">=", Value = "3.3" };
         Assert.True(Judge(atLeast, 3.3));
         Assert.False(Judge(atLeast, 3.2999));
-        Assert.True(Judge(new StepLimit { Operator = "==", Value = "0.1 + 0.2" }, 0.3));
-        Assert.False(Judge(new StepLimit { Operator = "!=", Value = "1" }, 1L));
+        Assert.True(Judge(new StepLimit { Mode = LimitMode.Compare, Operator = "==", Value = "0.1 + 0.2" }, 0.3));
+        Assert.False(Judge(new StepLimit { Mode = LimitMode.Compare, Operator = "!=", Value = "1" }, 1L));
 
-        var range = new StepLimit { UseRange = true, RangeMin = "3.0", RangeMax = "lim" };
+        var range = new StepLimit { Mode = LimitMode.Compare, UseRange = true, RangeMin = "3.0", RangeMax = "lim" };
         Assert.True(Judge(range, 3.0));
         Assert.True(Judge(range, 3.6));
         Assert.False(Judge(range, 3.61));
-        Assert.False(Judge(new StepLimit { UseRange = true, RangeMin = "5", RangeMax = "2" }, 3.0));
+        Assert.False(Judge(new StepLimit { Mode = LimitMode.Compare, UseRange = true, RangeMin = "5", RangeMax = "2" }, 3.0));
 
         var formula = new StepLimit { Mode = LimitMode.Formula, Formula = "value > 1 and value < lim", UseRange = true, RangeMax = "0" };
         Assert.True(Judge(formula, 2.0));
         Assert.False(Judge(formula, 3.6));
 
-        Assert.False(Judge(new StepLimit { StringText = "OK" }, "ok"));
-        Assert.True(Judge(new StepLimit { StringMatch = "Contains", StringText = "4F" }, "0x4F,0x4B"));
-        Assert.True(Judge(new StepLimit { StringText = "expected" }, "ABC"));
+        Assert.False(Judge(new StepLimit { Mode = LimitMode.Compare, StringText = "OK" }, "ok"));
+        Assert.True(Judge(new StepLimit { Mode = LimitMode.Compare, StringMatch = "Contains", StringText = "4F" }, "0x4F,0x4B"));
+        Assert.True(Judge(new StepLimit { Mode = LimitMode.Compare, StringText = "expected" }, "ABC"));
 
-        Assert.False(Judge(new StepLimit { BoolExpected = false }, true));
+        Assert.False(Judge(new StepLimit { Mode = LimitMode.Compare, BoolExpected = false }, true));
     }
 }
