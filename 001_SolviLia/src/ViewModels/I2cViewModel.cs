@@ -761,6 +761,7 @@ public partial class I2cViewModel : ObservableObject
             var sentResp = conn.Serial.SendCommandNoTerminator("I2C:SENT?", 500, logTxRx: false);
             if (int.TryParse(sentResp.Trim(), out int sent) && sent > 0)
             {
+                Application.Current?.Dispatcher.BeginInvoke(() => TxSentCount = sent.ToString());
                 conn.Serial.AppendLog("TX: I2C:SENT?");
                 conn.Serial.AppendLog($"RX: {sentResp}");
                 string lastTx = conn.Serial.SendCommandNoTerminator("I2C:LASTTX?", 500);
