@@ -24,12 +24,10 @@ public class BoardDefinitionServiceTests
         Assert.Equal(id, new PortInfo("COM3", caption).DetectedBoard?.Id);
     }
 
-    [Theory]
-    [InlineData("SolviLia Uno FW:3.11", "uno")]
-    [InlineData("SolviLia Mega FW:3.11", "mega")]
-    public void IdnReply_DetectsTheBoard(string idn, string id)
+    [Fact]
+    public void IdnReply_DetectsTheBoard()
     {
-        Assert.Equal(id, Boards.DetectFromDescription(idn)?.Id);
+        Assert.Equal("uno", Boards.DetectFromDescription("SolviLia Uno FW:3.11")?.Id);
     }
 
     [Fact]

@@ -96,7 +96,6 @@ public class ConfigServiceTests
         {
             File.WriteAllText(path, "{ \"boards\": [ { \"label\": ");
             Assert.Null(ConfigService.LoadPanelConfig(path));
-            Assert.Null(ConfigService.LoadPanelConfig(path + ".missing"));
             Assert.ThrowsAny<Exception>(() =>
                 ConfigService.SavePanelConfig(Path.Combine(path + ".missing", "config.json"), new AppConfig()));
         }

@@ -428,6 +428,9 @@ namespace SolviLia.ViewModels
                 var portName = SelectedPort.PortName;
                 var boardDef = SelectedPort.DetectedBoard
                                ?? BoardDefinitionService.Instance.GetByIdOrDefault(_storedBoardId);
+                // On a reconnect (also after an SPI restart) the last connection's panel states
+                // are what ToConfig reports, so they are what the panels come back with.
+                if (_lastKnownConnection != null) ApplyPanelConfig(ToConfig());
                 // Hydrate the manager-owned panel states from the saved config.
                 Models.DioPanelState? initialDioState = ConfigService.RestoreDioPanelState(_dioConfig, boardDef);
                 Models.AnalogPanelState? initialAnalogState = ConfigService.RestoreAnalogPanelState(_analogConfig, boardDef);
@@ -856,8 +859,9 @@ namespace SolviLia.ViewModels
             var i2cConfig = conn?.I2c != null
                 ? conn.I2c.CaptureConfig()
                 : _i2cConfig;
-            var uartConfig = conn?.Uart != null
-                ? conn.Uart.CaptureConfig()
+            // Disconnect detaches the UART panel back to its default channel, so only a live one counts.
+            var uartConfig = Connection?.Uart != null
+                ? Connection.Uart.CaptureConfig()
                 : _uartConfig;
             return new BoardConfig
             {
@@ -912,6 +916,8 @@ namespace SolviLia.ViewModels
         {
             // A Vref of zero or below, including an absent value, falls back to 5.0.
             _storedVref = config.Vref > 0 ? config.Vref : 5.0;
+            // ToConfig would otherwise still read the states of the connection before this config.
+            _lastKnownConnection = null;
             _dioConfig = config.Dio ?? new DioConfig();
             _analogConfig = config.Analog ?? new AnalogConfig();
             _pwmConfig = config.Pwm ?? new PwmConfig();
