@@ -81,6 +81,7 @@ namespace SolviLia.ViewModels
         [NotifyPropertyChangedFor(nameof(CanChangePort))]
         [NotifyPropertyChangedFor(nameof(ShowConnectButton))]
         [NotifyPropertyChangedFor(nameof(ShowDisconnectButton))]
+        [NotifyPropertyChangedFor(nameof(StatusText))]
         private bool _isRestarting;
 
         [ObservableProperty]

@@ -154,14 +154,15 @@ namespace SolviLia.ViewModels
         [RelayCommand]
         private void RefreshPorts()
         {
+            // Read before Clear, which makes the port list's binding write null into SelectedPort.
+            var selectedName = SelectedPort?.PortName;
             var found = SerialService.ScanPorts();
             AvailablePorts.Clear();
             foreach (var p in found) AvailablePorts.Add(p);
 
             // Ports are matched by name. The selection is dropped only when that port is no longer
             // in the fresh scan.
-            if (SelectedPort != null && !found.Exists(p => p.PortName == SelectedPort.PortName))
-                SelectedPort = null;
+            SelectedPort = found.Find(p => p.PortName == selectedName);
         }
 
         [RelayCommand(CanExecute = nameof(CanCheckVersion))]
