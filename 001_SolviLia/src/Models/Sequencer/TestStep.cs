@@ -265,6 +265,8 @@ public partial class TestStep : ObservableObject
         Sync(DigitalValue, v => DigitalValue = v);
         Sync(Address, v => Address = v);
         Sync(AssignValue, v => AssignValue = v);
+        // The target of Assign / Math / String steps.
+        Sync(Variable, v => Variable = v);
         // Limit fields are checked too, so a renamed variable used as a threshold or expected text
         // follows the rename.
         if (Limit != null)
