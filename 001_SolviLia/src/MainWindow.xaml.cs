@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Documents;
+using SolviLia.Helpers;
 using SolviLia.ViewModels;
 using SolviLia.Services;
 using SolviLia.Views;
@@ -30,6 +31,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         UpdateThemeIcon();
         ThemeService.Instance.ThemeChanged += UpdateThemeIcon;
+        // The title bar follows the theme once the window has a handle.
+        SourceInitialized += (s, e) => WindowCaptionTheme.Apply(this, ThemeService.Instance.IsDark);
 
         // This runs on Loaded because the RichTextBox template, and so its ScrollViewer, exists
         // only once the visual tree is built.
@@ -200,6 +203,11 @@ public partial class MainWindow : Window
     {
         Dispatcher.Invoke(() =>
             ThemeIconText.Text = ThemeService.Instance.CurrentTheme == "Dark" ? "☀" : "☽");
+        Dispatcher.Invoke(() =>
+        {
+            WindowCaptionTheme.Apply(this, ThemeService.Instance.IsDark);
+            WindowCaptionTheme.ForceCaptionRepaint(this);
+        });
     }
 
     // ── Menu handlers ───────────────────────────────────────────────────────
