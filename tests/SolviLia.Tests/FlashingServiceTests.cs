@@ -6,13 +6,14 @@ public class FlashingServiceTests
 {
     private static readonly string Dir = Path.Combine(AppContext.BaseDirectory, "Firmware", "avrdude");
 
-    // Stands in for avrdude: prints progress like it does and fails when the hex is "bad.hex".
+    // Stands in for avrdude: prints progress like it does, fails when the hex is "bad.hex" and hangs
+    // on "slow.hex".
     private const string Script = """
         #!/bin/sh
         echo "Reading | ################ | 100% 0.01s"
         echo "Writing | ########         | 50% 0.20s" >&2
         echo "Writing | ################ | 100% 0.40s"
-        case "$*" in *bad.hex*) echo "avrdude: verification error" >&2; exit 1;; esac
+        case "$*" in *bad.hex*) echo "avrdude: verification error" >&2; exit 1;; *slow.hex*) sleep 5;; esac
         exit 0
         """;
 
@@ -28,12 +29,12 @@ public class FlashingServiceTests
         return hex;
     }
 
-    private static async Task<(bool ok, List<int> progress, List<string> log)> Flash(string hex)
+    private static async Task<(bool ok, List<int> progress, List<string> log)> Flash(string hex, CancellationToken token = default)
     {
         var progress = new List<int>();
         var log = new List<string>();
         bool ok = await FlashingService.FlashAsync("COM7", "atmega328p", "arduino", 115200, hex,
-            p => { lock (progress) progress.Add(p); }, l => { lock (log) log.Add(l); }, CancellationToken.None);
+            p => { lock (progress) progress.Add(p); }, l => { lock (log) log.Add(l); }, token);
         return (ok, progress, log);
     }
 
@@ -64,5 +65,12 @@ public class FlashingServiceTests
         Assert.False(ok);
         Assert.Empty(progress);
         Assert.Equal(new[] { $"[ERROR] avrdude.exe not found: {FlashingService.AvrdudeExe}" }, log);
+    }
+
+    [Fact]
+    public async Task CancelledFlashThrowsInsteadOfReportingAFailure()
+    {
+        using var cancel = new CancellationTokenSource(500);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Flash(Setup("slow.hex"), cancel.Token));
     }
 }

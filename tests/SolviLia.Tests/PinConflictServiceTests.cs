@@ -49,4 +49,20 @@ public class PinConflictServiceTests
             _pins.ReleaseAll("I2C");
         }
     }
+
+    [Fact]
+    public void EachConnectionClaimsInItsOwnTable()
+    {
+        var uno = BoardDefinitionService.Instance.GetById("uno");
+        var a = new BoardConnection(uno, new SerialService());
+        var b = new BoardConnection(uno, new SerialService());
+
+        Assert.True(a.Conflicts.TryClaim(9, "PWM"));
+        Assert.Null(b.Conflicts.GetOwner(9));
+        Assert.Null(PinConflictService.Instance.GetOwner(9));
+        Assert.True(b.Conflicts.TryClaim(9, "Digital I/O"));
+
+        b.Conflicts.ReleaseAll("PWM");
+        Assert.Equal("PWM", a.Conflicts.GetOwner(9));
+    }
 }

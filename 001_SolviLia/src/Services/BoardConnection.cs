@@ -50,9 +50,9 @@ public class BoardConnection : ObservableObject
     public ObservableCollection<string> LogEntries { get; } = new();
 
     /// <summary>
-    /// The one pin-claim table that every panel claims in.
+    /// Created per connection, not shared between boards.
     /// </summary>
-    public PinConflictService Conflicts => PinConflictService.Instance;
+    public PinConflictService Conflicts { get; } = new();
 
     /// <summary>
     /// Only stores the arguments; view models and panel states are filled in later.

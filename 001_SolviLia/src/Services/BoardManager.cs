@@ -110,9 +110,9 @@ public partial class BoardManager : ObservableObject
             // produce. The captured text is matched against known lock
             // phrasings by IsPortBusy() below.
             string openError = null;
-            // Only "[ERR]" lines are kept, and each one overwrites the last, so the most recent
-            // logged error from Open() is what IsPortBusy() checks.
-            void CaptureOpenError(string m) { if (m.StartsWith("[ERR]", StringComparison.Ordinal)) openError = m; }
+            // Only "[ERR]" lines (after the log's time stamp) are kept, and each one overwrites the
+            // last, so the most recent logged error from Open() is what IsPortBusy() checks.
+            void CaptureOpenError(string m) { if (m.Contains("] [ERR]", StringComparison.Ordinal)) openError = m; }
             serial.LogMessage += CaptureOpenError;
 
             // Transparently retry Open() a few times.

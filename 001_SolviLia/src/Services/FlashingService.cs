@@ -178,9 +178,9 @@ public static class FlashingService
         }
         catch (OperationCanceledException)
         {
-            // A cancelled flash returns false instead of throwing.
+            // A cancelled flash throws, so the caller can tell it from a failed one.
             try { process.Kill(); } catch { }
-            return false;
+            throw;
         }
 
         // Success depends only on the exit code; parsed percentages are for display.

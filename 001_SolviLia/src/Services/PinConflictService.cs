@@ -17,7 +17,7 @@ namespace SolviLia.Services
     {
         private static PinConflictService? _instance;
         /// <summary>
-        /// One shared instance, so every tab sees the same claim table.
+        /// The table of a panel that is not attached to a board. Each BoardConnection has its own.
         /// </summary>
         public static PinConflictService Instance => _instance ??= new PinConflictService();
 
@@ -28,7 +28,7 @@ namespace SolviLia.Services
         private readonly Dictionary<int, string> _claims = new();
         private readonly object _lock = new();
 
-        private PinConflictService() { }
+        public PinConflictService() { }
 
         /// <summary>
         /// Claim a pin for actuation output. Returns false if another tab owns it.

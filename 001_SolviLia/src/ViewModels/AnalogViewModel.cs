@@ -18,7 +18,7 @@ public partial class AnalogViewModel : ObservableObject
     public const string TabName = "Analog";
 
     private readonly BoardManager _boardManager = BoardManager.Instance;
-    private readonly PinConflictService _conflicts = PinConflictService.Instance;
+    private PinConflictService _conflicts = PinConflictService.Instance;
     private bool _suppressConflictCheck;
 
     // ───── Collections ─────
@@ -86,6 +86,7 @@ public partial class AnalogViewModel : ObservableObject
     {
         _scheduler = scheduler;
         _currentConnection = conn;
+        _conflicts = conn.Conflicts;
         RebuildChannelList();
     }
 

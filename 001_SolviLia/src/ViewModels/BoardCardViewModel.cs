@@ -470,6 +470,8 @@ namespace SolviLia.ViewModels
                     // states from here on.
                     _lastKnownConnection = null;
                     Connection = result;
+                    // The handshake may have named another board than the port caption did.
+                    _storedBoardId = result.Board.Id;
                     LastConnected = DateTime.Now;
 
                     var boardDefault = result.Board.VrefDefault;
@@ -860,10 +862,11 @@ namespace SolviLia.ViewModels
             var i2cConfig = conn?.I2c != null
                 ? conn.I2c.CaptureConfig()
                 : _i2cConfig;
-            // Disconnect detaches the UART panel back to its default channel, so only a live one counts.
+            // Disconnect detaches the UART panel back to its default channel, so a gone connection's
+            // settings are the ones captured before that.
             var uartConfig = Connection?.Uart != null
                 ? Connection.Uart.CaptureConfig()
-                : _uartConfig;
+                : conn?.Uart?.DetachedConfig ?? _uartConfig;
             return new BoardConfig
             {
                 Label = Label,

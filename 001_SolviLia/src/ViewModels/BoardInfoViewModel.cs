@@ -128,7 +128,7 @@ namespace SolviLia.ViewModels
 
         private readonly BoardConnection _connection;
         private readonly BoardCardViewModel _cardVm;
-        private readonly PinConflictService _conflicts = PinConflictService.Instance;
+        private readonly PinConflictService _conflicts;
 
         private WebView2? _webView;
         private bool _navComplete;
@@ -159,6 +159,7 @@ namespace SolviLia.ViewModels
         {
             _connection = connection;
             _cardVm = cardVm;
+            _conflicts = connection.Conflicts;
 
             // These banner values are captured once. Only the label and the connection flag follow
             // the card afterwards.

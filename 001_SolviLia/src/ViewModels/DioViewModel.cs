@@ -35,7 +35,7 @@ namespace SolviLia.ViewModels
     public partial class DioViewModel : ObservableObject
     {
         private readonly BoardManager _boardManager = BoardManager.Instance;
-        private readonly PinConflictService _conflicts = PinConflictService.Instance;
+        private PinConflictService _conflicts = PinConflictService.Instance;
         private const string TabName = "Digital I/O";
         private DioGraphHelper? _graphHelper;
         private SerialScheduler? _scheduler;
@@ -119,7 +119,7 @@ namespace SolviLia.ViewModels
         }
 
         /// <summary>
-        /// The conflict service is a shared instance whose event holds this handler. Without
+        /// The connection's conflict service holds this handler in its event. Without
         /// detaching, it keeps this ViewModel alive and keeps calling it.
         /// </summary>
         public void Detach()
@@ -138,6 +138,9 @@ namespace SolviLia.ViewModels
         {
             _scheduler = scheduler;
             _currentConnection = conn;
+            _conflicts.PinClaimChanged -= _pinClaimChangedHandler;
+            _conflicts = conn.Conflicts;
+            _conflicts.PinClaimChanged += _pinClaimChangedHandler;
             RebuildPinList();
         }
 

@@ -18,7 +18,7 @@ public partial class I2cViewModel : ObservableObject
 {
     private const string TabName = "I2C";
     private readonly BoardManager       _boardManager = BoardManager.Instance;
-    private readonly PinConflictService _conflicts    = PinConflictService.Instance;
+    private PinConflictService _conflicts    = PinConflictService.Instance;
 
     private BoardConnection? _currentConnection;
     private SerialScheduler? _scheduler;
@@ -225,6 +225,7 @@ public partial class I2cViewModel : ObservableObject
     {
         _scheduler = scheduler;
         _currentConnection   = conn;
+        _conflicts           = conn.Conflicts;
         // Limits are read before the reset and config restore, so restored devices get the board's
         // limits rather than the 32-byte defaults.
         _maxWriteBytes       = conn.Board.I2cMaxWriteBytes;

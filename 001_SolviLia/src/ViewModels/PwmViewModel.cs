@@ -20,7 +20,7 @@ namespace SolviLia.ViewModels
         private const string TabName = "PWM";
 
         private readonly BoardManager _boardManager    = BoardManager.Instance;
-        private readonly PinConflictService _conflicts = PinConflictService.Instance;
+        private PinConflictService _conflicts = PinConflictService.Instance;
         private PwmGraphHelper? _graphHelper;
         private BoardConnection? _currentConnection; // The specific board instance
         /// <summary>
@@ -60,7 +60,7 @@ namespace SolviLia.ViewModels
                 Application.Current?.Dispatcher.Invoke(() =>
                     RefreshConflictForPin(pin, newOwner));
             // The handler is kept in a field so Detach removes the same delegate. Without Detach,
-            // the singleton service keeps this view model alive. Dispatcher.Invoke moves the pin
+            // the conflict service keeps this view model alive. Dispatcher.Invoke moves the pin
             // update onto the UI thread.
             _conflicts.PinClaimChanged += _pinClaimChangedHandler;
         }
@@ -78,6 +78,9 @@ namespace SolviLia.ViewModels
         public void Initialize(BoardConnection? conn)
         {
             _currentConnection = conn;
+            _conflicts.PinClaimChanged -= _pinClaimChangedHandler;
+            _conflicts = conn?.Conflicts ?? PinConflictService.Instance;
+            _conflicts.PinClaimChanged += _pinClaimChangedHandler;
             RebuildPinList();
         }
 

@@ -20,7 +20,7 @@ public partial class SpiViewModel : ObservableObject
 
     private BoardConnection?           _currentConnection;
     private readonly BoardManager      _boardManager = BoardManager.Instance;
-    private readonly PinConflictService _conflicts   = PinConflictService.Instance;
+    private PinConflictService _conflicts   = PinConflictService.Instance;
 
     private SerialScheduler?           _scheduler;
     private Func<Task>?                _reconnectCallback;
@@ -234,7 +234,7 @@ public partial class SpiViewModel : ObservableObject
         // Re-evaluates the slave export command, which requires at least one log entry.
         SlaveLog.CollectionChanged += (_, _) => ExportSlaveLogCommand.NotifyCanExecuteChanged();
         // Runs the refresh on the UI dispatcher because it rebuilds a bound collection. The
-        // delegate is kept in a field so Detach removes the same instance; otherwise the singleton
+        // delegate is kept in a field so Detach removes the same instance; otherwise the conflict
         // service keeps this view model reachable.
         _pinClaimChangedHandler = (_, _) =>
             System.Windows.Application.Current?.Dispatcher.Invoke(() => RefreshCsPinOptions());
@@ -265,6 +265,9 @@ public partial class SpiViewModel : ObservableObject
         _reconnectCallback     = reconnectCallback;
         _setRestartingCallback = setRestartingCallback;
         _currentConnection     = conn;
+        _conflicts.PinClaimChanged -= _pinClaimChangedHandler;
+        _conflicts             = conn.Conflicts;
+        _conflicts.PinClaimChanged += _pinClaimChangedHandler;
         // Passed to every device created on this board.
         _maxSendBytes          = conn.Board.SpiMaxSendBytes; // per-model buffer size
         InitializeForConnection(spiEepromResponse);

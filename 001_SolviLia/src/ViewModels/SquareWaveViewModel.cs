@@ -14,7 +14,7 @@ namespace SolviLia.ViewModels
     public partial class SquareWaveViewModel : ObservableObject
     {
         private readonly BoardManager      _boardManager = BoardManager.Instance;
-        private readonly PinConflictService _conflicts   = PinConflictService.Instance;
+        private PinConflictService _conflicts   = PinConflictService.Instance;
         private SquareWaveGraphHelper?     _graphHelper;
         private BoardConnection?           _currentConnection;
 
@@ -69,7 +69,7 @@ namespace SolviLia.ViewModels
         /// <summary>Unsubscribes from the claim event.</summary>
         public void Detach()
         {
-            // The service is a singleton. Until this runs, its event keeps this view model
+            // The service outlives this view model. Until this runs, its event keeps this view model
             // reachable and still receiving callbacks.
             _conflicts.PinClaimChanged -= _pinClaimChangedHandler;
         }
@@ -84,6 +84,9 @@ namespace SolviLia.ViewModels
         public void Initialize(BoardConnection conn)
         {
             _currentConnection = conn;
+            _conflicts.PinClaimChanged -= _pinClaimChangedHandler;
+            _conflicts = conn.Conflicts;
+            _conflicts.PinClaimChanged += _pinClaimChangedHandler;
             // The range must be set before RebuildPinList, because restored frequencies are
             // clamped against it.
             FreqMin = conn.Board.SquareWaveFreqMin;

@@ -13,7 +13,7 @@ namespace SolviLia.ViewModels;
 public partial class UartChannelViewModel : ObservableObject
 {
     private readonly UartViewModel _parent;
-    private readonly PinConflictService _conflicts = PinConflictService.Instance;
+    private PinConflictService _conflicts => _parent.Conflicts;
     private readonly string _tabName;
 
     public int ChannelNumber { get; }

@@ -19,6 +19,8 @@ public partial class UartViewModel : ObservableObject
 
     internal PinConflictService Conflicts => _conflicts;
     internal BoardConnection? CurrentConnection { get; private set; }
+    /// <summary>The settings as they were when Detach reset the channels.</summary>
+    internal UartConfig? DetachedConfig { get; private set; }
 
     /// <summary>
     /// The shared pin-claim table, so that unsubscribing and ReleaseAll work before any board is
@@ -89,6 +91,7 @@ public partial class UartViewModel : ObservableObject
 
     public void Detach()
     {
+        DetachedConfig = CaptureConfig();
         // Channels are closed while the board's conflict service is still bound.
         foreach (var ch in Channels) ch.CloseForDisconnect();
         _conflicts.ReleaseAll(ScpiTabName);
