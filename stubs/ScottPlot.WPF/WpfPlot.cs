@@ -36,10 +36,11 @@ public class WpfPlot : UserControl
         int width = (int)ActualWidth, height = (int)ActualHeight;
         if (width < 1 || height < 1) return;
 
+        using var image = Plot.GetImage(width, height);
         var bitmap = new BitmapImage();
         bitmap.BeginInit();
         bitmap.CacheOption = BitmapCacheOption.OnLoad;
-        bitmap.StreamSource = new MemoryStream(Plot.GetImage(width, height).GetImageBytes());
+        bitmap.StreamSource = new MemoryStream(image.GetImageBytes());
         bitmap.EndInit();
         bitmap.Freeze();
         _image.Source = bitmap;

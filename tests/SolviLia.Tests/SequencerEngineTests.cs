@@ -12,9 +12,10 @@ public class SequencerEngineTests
         return steps.ToList();
     }
 
-    internal static Task<RunOutcome> Run(List<TestStep> steps, SequencerVariable[] vars, bool stopOnFirstFailure = false)
+    internal static Task<RunOutcome> Run(List<TestStep> steps, SequencerVariable[] vars, bool stopOnFirstFailure = false,
+        CancellationToken ct = default)
         => new SequencerEngine(new SequencerExpressionService(), new VariableStore(), a => a())
-            .RunAsync(steps, vars, stopOnFirstFailure, resolveBoard: null, operatorPrompt: null, CancellationToken.None);
+            .RunAsync(steps, vars, stopOnFirstFailure, resolveBoard: null, operatorPrompt: null, ct);
 
     [Fact]
     public async Task BoardFreePlan_RunsTheLoopAndJudgesTheChecks()
@@ -68,5 +69,43 @@ public class SequencerEngineTests
         Assert.Equal(["1", "2", "3"], outcome.Trace.Select(t => t.Number));
         Assert.Empty(outcome.ReportLog);
         Assert.Equal((true, false, 1, 1), (outcome.Completed, outcome.Passed, outcome.Contributing, outcome.Failures));
+    }
+
+    [Fact]
+    public async Task ArmedStepping_ParksBeforeStep1_ThenEachStepRunsOneStep()
+    {
+        var engine = new SequencerEngine(new SequencerExpressionService(), new VariableStore(), a => a());
+        var parked = new SemaphoreSlim(0);
+        engine.ConsoleLine += line => { if (line.StartsWith("⏸ Paused at step")) parked.Release(); };
+        var steps = Plan(
+            new TestStep { Action = StepType.Check, AssertExpression = "1 == 1" },
+            new TestStep { Action = StepType.Check, AssertExpression = "2 == 2" });
+
+        engine.BeginStepping();
+        var run = engine.RunAsync(steps, [], false, null, null, CancellationToken.None);
+
+        Assert.True(await parked.WaitAsync(5000));
+        Assert.Equal([StepResultStatus.None, StepResultStatus.None], steps.Select(s => s.Result.Status));
+        engine.RequestStep();
+        Assert.True(await parked.WaitAsync(5000));
+        Assert.Equal([StepResultStatus.Pass, StepResultStatus.None], steps.Select(s => s.Result.Status));
+        engine.RequestContinue();
+        Assert.True((await run).Passed);
+    }
+
+    [Fact]
+    public async Task SkippedLoopWithoutEnd_EndsTheRunInsteadOfGoingBackToStep1()
+    {
+        var steps = Plan(
+            new TestStep { Action = StepType.Check, AssertExpression = "1 == 1" },
+            new TestStep { Action = StepType.LoopStart, LoopCount = "0" },
+            new TestStep { Action = StepType.Log, Message = "never", IncludeInReport = true });
+
+        using var stop = new CancellationTokenSource(5000);
+        var outcome = await Run(steps, [], ct: stop.Token);
+
+        Assert.True(outcome.Completed);
+        Assert.Equal(["1", "2"], outcome.Trace.Select(t => t.Number));
+        Assert.Empty(outcome.ReportLog);
     }
 }

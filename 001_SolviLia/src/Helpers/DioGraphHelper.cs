@@ -537,7 +537,7 @@ namespace SolviLia.Helpers
                     var baseHeight = i * LaneStep;
                     try
                     {
-                        plot.Add.HorizontalSpan(baseHeight, baseHeight + LaneStep)
+                        plot.Add.VerticalSpan(baseHeight, baseHeight + LaneStep)
                             .FillColor = Color.FromHex(bandColor);
                     }
                     catch { }

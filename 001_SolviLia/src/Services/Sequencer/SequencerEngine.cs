@@ -78,10 +78,11 @@ public sealed class SequencerEngine
         RunStateChanged?.Invoke(newState);
     }
 
-    /// <summary>True when the run should pause before executing <paramref name="step"/>: a Step lands on any step, a Continue stops at
-    /// the next enabled antecedent breakpoint. Loop markers carry breakpoints too and may stop here (TEST_SEQUENCER.md §3.5).</summary>
+    /// <summary>True when the run should pause before executing <paramref name="step"/>: an armed run parks before step 1, a Step lands
+    /// on any step, a Continue stops at the next enabled antecedent breakpoint. Loop markers carry breakpoints too and may stop here
+    /// (TEST_SEQUENCER.md §3.5).</summary>
     private bool ShouldPauseBefore(TestStep step) =>
-        _runState == SequencerRunState.Stepping || (_runState == SequencerRunState.Running && step.Enabled && step.Breakpoint);
+        _runState is SequencerRunState.Stepping or SequencerRunState.Paused || (_runState == SequencerRunState.Running && step.Enabled && step.Breakpoint);
 
     /// <summary>Parks the run loop until Step / Continue / Stop. Returns (throws) on Stop so the caller's finally blocks restore the
     /// outputs (TEST_SEQUENCER.md §3.5 — Stop while Paused restores the safe state).</summary>
@@ -969,6 +970,8 @@ public sealed class SequencerEngine
         List<ExecutedStepRecord> trace, CancellationToken ct)
     {
         var enclosing = IterationPathOf(loops);
+        // A skipped loop goes on after its End; an unmatched loop's body reaches the plan's end.
+        var skipTo = endIndex >= 0 ? endIndex + 1 : steps.Count;
         var frame = new LoopFrame
         {
             Start = pc,
@@ -990,7 +993,7 @@ public sealed class SequencerEngine
                 SetResult(start, StepResultStatus.Skip, "0×", 0);
                 RecordSkippedLoop(start, endIndex, enclosing, steps, trace);
                 Console($"↻ {LoopLabel(start)}: condition false — skipped");
-                return endIndex + 1;
+                return skipTo;
             }
         }
         else
@@ -1005,7 +1008,7 @@ public sealed class SequencerEngine
                 SetResult(start, StepResultStatus.Skip, "0×", 0);
                 RecordSkippedLoop(start, endIndex, enclosing, steps, trace);
                 Console($"↻ {LoopLabel(start)}: 0 iterations — skipped");
-                return endIndex + 1;
+                return skipTo;
             }
         }
 

@@ -465,7 +465,8 @@ public partial class SequencerViewModel : ObservableObject
             _engine.RequestStep();
             return;
         }
-        _engine.BeginStepping();
+        // Armed only when the run will start, or a refused plan would leave the next Run paused.
+        if (SequencerEngine.FindUnrunnable(Steps.ToList()) == null) _engine.BeginStepping();
         RunCommand.Execute(null);
     }
 
