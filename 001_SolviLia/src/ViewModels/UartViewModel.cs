@@ -23,10 +23,10 @@ public partial class UartViewModel : ObservableObject
     internal UartConfig? DetachedConfig { get; private set; }
 
     /// <summary>
-    /// The shared pin-claim table, so that unsubscribing and ReleaseAll work before any board is
-    /// bound. Initialize and Detach set it again.
+    /// Starts as a standalone service so that unsubscribing and ReleaseAll work before any board is
+    /// bound. Initialize and Detach replace it.
     /// </summary>
-    private PinConflictService _conflicts = PinConflictService.Instance;
+    private PinConflictService _conflicts = new();
 
     [ObservableProperty] private bool _isSupported;
     [ObservableProperty] private string _unsupportedMessage =
@@ -96,7 +96,8 @@ public partial class UartViewModel : ObservableObject
         foreach (var ch in Channels) ch.CloseForDisconnect();
         _conflicts.ReleaseAll(ScpiTabName);
         _conflicts.PinClaimChanged -= _pinClaimChangedHandler;
-        _conflicts = PinConflictService.Instance;
+        // A fresh service keeps later claims away from the detached board's service.
+        _conflicts = new PinConflictService();
         CurrentConnection = null;
         IsSupported = false;
         EnsureDefaultChannel();

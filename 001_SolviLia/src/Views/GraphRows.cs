@@ -4,8 +4,7 @@ using System.Windows.Controls;
 namespace SolviLia.Views;
 
 /// <summary>
-/// Collapses or restores the splitter and graph rows of a panel view, as SquareWaveView does for
-/// its own rows.
+/// Collapses or restores the splitter and graph rows of a panel view with a graph.
 /// </summary>
 internal static class GraphRows
 {
@@ -13,6 +12,8 @@ internal static class GraphRows
     {
         if (collapsed)
         {
+            // Auto heights with zero minimums let both rows shrink to their content while
+            // collapsed.
             splitterRow.Height = GridLength.Auto;
             splitterRow.MinHeight = 0;
             graphRow.Height = GridLength.Auto;
@@ -22,7 +23,7 @@ internal static class GraphRows
         {
             splitterRow.Height = new GridLength(6);
             graphRow.MinHeight = 160;
-            // Keeps a height the user dragged.
+            // Restores 220 after Auto or a height under 50, but keeps a height the user dragged.
             if (graphRow.Height == GridLength.Auto || graphRow.Height.Value < 50)
                 graphRow.Height = new GridLength(220);
         }

@@ -84,24 +84,5 @@ public partial class SquareWaveView : UserControl
         }
     }
 
-    private void UpdateGraphRowHeight(bool collapsed)
-    {
-        if (collapsed)
-        {
-            // Auto heights with zero minimums let both rows shrink to their content while
-            // collapsed.
-            GraphSplitterRow.Height = GridLength.Auto;
-            GraphSplitterRow.MinHeight = 0;
-            GraphRow.Height = GridLength.Auto;
-            GraphRow.MinHeight = 0;
-        }
-        else
-        {
-            GraphSplitterRow.Height = new GridLength(6);
-            GraphRow.MinHeight = 160;
-            // Restores 220 after Auto or a height under 50, but keeps a height the user dragged.
-            if (GraphRow.Height == GridLength.Auto || GraphRow.Height.Value < 50)
-                GraphRow.Height = new GridLength(220);
-        }
-    }
+    private void UpdateGraphRowHeight(bool collapsed) => GraphRows.Update(GraphSplitterRow, GraphRow, collapsed);
 }
