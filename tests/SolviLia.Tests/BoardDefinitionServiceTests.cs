@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Reflection;
 using SolviLia.Models;
 using SolviLia.Services;
 
@@ -51,5 +53,27 @@ public class BoardDefinitionServiceTests
         Assert.Equal(3, mega.UartChannelCount);
         Assert.Equal(new[] { 18, 16, 14 }, mega.UartTxPins);
         Assert.Equal(5.0, mega.VrefDefault);
+    }
+
+    [Fact]
+    public void DecimalPwmFrequencies_ReadTheSameUnderACommaDecimalLocale()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("solvilia-boards-").FullName, "test.ini");
+        File.WriteAllText(path, "[board]\nid = test\ndisplayName = Test\n[pins]\npwm = 9,10\n" +
+                                "[pwm_frequencies]\ndefault = 490.2\n31372.55 = 9\n");
+        var parseIni = typeof(BoardDefinitionService).GetMethod("ParseIni", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var board = (BoardDefinition)parseIni.Invoke(null, new object[] { path })!;
+            Assert.Equal(31372.55, board.PwmPinFrequency(9));
+            Assert.Equal(490.2, board.PwmPinFrequency(10));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            Directory.Delete(Path.GetDirectoryName(path)!, true);
+        }
     }
 }

@@ -180,13 +180,15 @@ public class BoardDefinitionService
 
                 if (string.Equals(classKey, "default", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (double.TryParse(value, out double def))
+                    if (double.TryParse(value, System.Globalization.NumberStyles.Float,
+                                        System.Globalization.CultureInfo.InvariantCulture, out double def))
                         pwmDefaultFrequencyHz = def;
                     continue;
                 }
 
                 // Keys that are neither "default" nor a number are skipped.
-                if (!double.TryParse(classKey, out double hz)) continue;
+                if (!double.TryParse(classKey, System.Globalization.NumberStyles.Float,
+                                     System.Globalization.CultureInfo.InvariantCulture, out double hz)) continue;
                 foreach (int pin in ParsePinList(value, reverseAliases))
                     pwmFrequenciesHz[pin] = hz;
             }
