@@ -319,6 +319,12 @@ namespace SolviLia.ViewModels
                 result2 = false;
                 cancelled = true;
             }
+            catch (Exception ex)
+            {
+                // Any other error, such as a port or process failure, ends the run as failed.
+                CrashLogger.Handle(ex, false);
+                result2 = false;
+            }
 
             if (cancelled)
             {
@@ -394,6 +400,12 @@ namespace SolviLia.ViewModels
             {
                 success   = false;
                 cancelled = true;
+            }
+            catch (Exception ex)
+            {
+                // Any other error, such as a port or process failure, ends the run as failed.
+                CrashLogger.Handle(ex, false);
+                success = false;
             }
 
             if (cancelled)
