@@ -90,6 +90,9 @@ public partial class BoardManager : ObservableObject
         Action<bool> spiSetRestartingCallback = null,
         UartConfig initialUartConfig = null)
     {
+        // Declared outside the try so the catch can close a port that was opened before the
+        // failure.
+        SerialService serial = null;
         try
         {
             // This is reset on every call, so it reflects only the latest attempt.
@@ -103,7 +106,7 @@ public partial class BoardManager : ObservableObject
                 return existing;
             }
 
-            var serial = new SerialService();
+            serial = new SerialService();
             // Capture the underlying open-port error so we can surface "port
             // busy" (another app holds it) instead of the generic
             // "port not responding" that the no-response path would otherwise
@@ -277,6 +280,9 @@ public partial class BoardManager : ObservableObject
             // recorded.
             try { LogMessage?.Invoke($"[ERR] Connect failed: {ex.Message}"); } catch { }
             LastConnectFailure = ConnectFailureCause.Unknown;
+            // The port is released as Disconnect releases it, so a later connect can open it.
+            serial?.Close();
+            serial?.Dispose();
             return null;
         }
     }
