@@ -229,7 +229,8 @@ namespace SolviLia.ViewModels
             _i2cConfig = config?.I2c ?? new I2cConfig();
             _uartConfig = config?.Uart ?? new UartConfig();
 
-            _storedVref = config?.Vref ?? 5.0;
+            // As in ApplyPanelConfig, a Vref of zero or below falls back to 5.0.
+            _storedVref = config?.Vref > 0 ? config.Vref : 5.0;
 
             // The manager is a process-wide singleton, so Cleanup must remove these handlers, or
             // it keeps the card alive and keeps calling into it.
@@ -257,11 +258,12 @@ namespace SolviLia.ViewModels
                 return;
             }
 
-            // On a real disconnect the current Vref is kept in _storedVref for the next connect,
-            // and the display returns to 5.0. During a restart the Vref state is left as is.
+            // The current Vref is kept in _storedVref for the next connect, also during a restart,
+            // whose reconnect restores it. On a real disconnect the display returns to 5.0; during a
+            // restart the rest of the Vref state is left as is.
+            if (oldValue != null) _storedVref = Vref;
             if (oldValue != null && !IsRestarting)
             {
-                _storedVref = Vref;
                 _vref = 5.0;
                 OnPropertyChanged(nameof(Vref));
                 OnPropertyChanged(nameof(IsVrefModified));
@@ -385,7 +387,8 @@ namespace SolviLia.ViewModels
                 conn.Daq.UpdateVref(Vref);
 
                 // The warning shows only when Vref is below the board default, the board has
-                // warning text, and it was not acknowledged since the last connect or disconnect.
+                // warning text, and it was not acknowledged since the last connect or disconnect
+                // (a restart's reconnect keeps it).
                 if (Vref < conn.Board.VrefDefault - 0.001
                     && !string.IsNullOrEmpty(conn.Board.VrefWarning)
                     && !_vrefWarningAcknowledged)
@@ -485,7 +488,8 @@ namespace SolviLia.ViewModels
                     _vref = vrefToRestore;
                     OnPropertyChanged(nameof(Vref));
                     OnPropertyChanged(nameof(IsVrefModified));
-                    _vrefWarningAcknowledged = false;
+                    // The reconnect of a restart keeps the acknowledgement given before it.
+                    if (!IsRestarting) _vrefWarningAcknowledged = false;
                     ShowVrefWarning = false;
 
                     // Set explicitly because SetVrefAsync is called directly. The value is always
