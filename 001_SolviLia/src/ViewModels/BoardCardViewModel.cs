@@ -583,8 +583,8 @@ namespace SolviLia.ViewModels
             try
             {
                 // Panel and pin-claim state is torn down after the reset command is sent and
-                // before the settle delay. It is rebuilt only after the board has had
-                // RestartSettleMsAvr to come back.
+                // before the settle delay. It is rebuilt only after the board has had the restart
+                // settle time to come back, the longer one for a native-USB board.
                 await Task.Run(() => conn.Serial.SendCommand("*RST", RestartSettleMsAvr));
 
                 foreach (var tab in BoardManager.PinConflictTabs)
@@ -600,7 +600,7 @@ namespace SolviLia.ViewModels
                 conn.I2c.ResetForBoardReset();
                 conn.Uart.ResetForBoardReset();
 
-                await Task.Delay(RestartSettleMsAvr);
+                await Task.Delay(conn.Board.IsNativeUsb ? RestartSettleMsNativeUsb : RestartSettleMsAvr);
 
                 // Order after the settle matters. Debug output is re-enabled, then SPI settings
                 // are read from the board, then UART and I2C pins are reclaimed in the conflict
