@@ -684,8 +684,9 @@ namespace SolviLia.ViewModels
                 }
 
                 // Runs even when no port was found. ConnectAsync then returns at once with
-                // Connection null, and the finally block turns that into RestartFailed.
-                await ConnectAsync();
+                // Connection null, and the finally block turns that into RestartFailed. It runs on
+                // the UI thread, since it sets the cursor and bound state.
+                await (Application.Current?.Dispatcher.Invoke(ConnectAsync) ?? ConnectAsync());
             }
             finally
             {
