@@ -70,8 +70,9 @@ public partial class BoardsPanelViewModel : ObservableObject
         // This limit is also checked here because the command has no CanExecute bound to
         // CanAddBoard.
         if (Boards.Count >= 3) return;
-        // Card numbers are 1-based positions at the time of adding.
-        Boards.Add(new BoardCardViewModel(this, Boards.Count + 1));
+        // A new card takes the lowest 1-based number no remaining card holds.
+        Boards.Add(new BoardCardViewModel(this,
+            Enumerable.Range(1, 3).First(n => Boards.All(b => b.BoardIndex != n))));
         ScheduleSaveSession();
     }
 
