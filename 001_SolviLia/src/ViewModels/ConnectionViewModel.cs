@@ -170,9 +170,8 @@ public partial class ConnectionViewModel : ObservableObject
         if (ActiveConnection != null)
         {
             _boardManager.Disconnect(ActiveConnection);
-            // This runs after Disconnect, so it replaces any text UpdateStatus wrote during the
-            // call.
-            StatusText = "Disconnected";
+            // This runs after Disconnect, so it reflects the boards still connected.
+            UpdateStatus();
         }
     }
 
