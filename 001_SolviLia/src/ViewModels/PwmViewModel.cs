@@ -398,7 +398,15 @@ namespace SolviLia.ViewModels
             pin.IsBusy = true;
             try
             {
-                await Task.Run(() => conn.Serial.SendCommand($"SET:PWM {pin.PinNumber},{pin.DutyCycle}", 1000, true));
+                // A duty change that arrives while a send is in flight is sent by the next pass.
+                int sent;
+                do
+                {
+                    sent = pin.DutyCycle;
+                    string resp = await Task.Run(() => conn.Serial.SendCommand($"SET:PWM {pin.PinNumber},{sent}", 1000, true));
+                    if (resp.StartsWith("[ERR]")) StatusText = $"Error: {resp}";
+                }
+                while (pin.IsRunning && sent != pin.DutyCycle);
             }
             catch { }
             finally { pin.IsBusy = false; }

@@ -473,13 +473,20 @@ namespace SolviLia.ViewModels
         private async Task UpdatePinFrequencyAsync(SquareWavePinState pin)
         {
             var conn = _currentConnection;
-            // A change that arrives while the pin is busy is not sent. The pin keeps running at
-            // the frequency last sent.
+            // A change that arrives while an update is in flight is sent by that update's next
+            // pass.
             if (conn is null || !pin.IsRunning || pin.IsBusy) return;
             pin.IsBusy = true;
             try
             {
-                await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{pin.FrequencyHz}", 1000, true));
+                int sent;
+                do
+                {
+                    sent = pin.FrequencyHz;
+                    string resp = await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{sent}", 1000, true));
+                    if (resp.StartsWith("[ERR]")) StatusText = $"Error: {resp}";
+                }
+                while (pin.IsRunning && sent != pin.FrequencyHz);
             }
             catch { }
             finally { pin.IsBusy = false; }
