@@ -274,13 +274,14 @@ namespace SolviLia.ViewModels
                     if (connStill is not null)
                     {
                         // This set is built after this pin's IsEnabled is already false, so it
-                        // holds only siblings that other enabled pins still need. If pins A and B
-                        // share a timer and B stays enabled, disabling A keeps the shared siblings
-                        // claimed.
+                        // holds only the other enabled pins and the siblings they still need. If
+                        // pins A and B share a timer and B stays enabled, disabling A keeps B and
+                        // A, its sibling, claimed.
                         var siblingKeep = Pins
                             .Where(p => p.IsEnabled)
-                            .SelectMany(p => connStill.Board.GetTimerSiblings(p.PinNumber))
+                            .SelectMany(p => connStill.Board.GetTimerSiblings(p.PinNumber).Append(p.PinNumber))
                             .ToHashSet();
+                        if (siblingKeep.Contains(pin.PinNumber)) _conflicts.TryClaim(pin.PinNumber, TabName);
                         foreach (int sib in connStill.Board.GetTimerSiblings(pin.PinNumber))
                             if (!siblingKeep.Contains(sib))
                                 _conflicts.Release(sib, TabName);
