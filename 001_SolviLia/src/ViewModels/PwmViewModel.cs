@@ -215,7 +215,7 @@ namespace SolviLia.ViewModels
                         // Stop output if running
                         if (pin.IsRunning)
                         {
-                            // Fire and forget. StopPinAsync catches send failures itself and
+                            // Fire and forget. StopPinAsync reports send failures itself and
                             // returns early if the pin has already stopped.
                             _ = StopPinAsync(pin);
                         }
@@ -300,10 +300,10 @@ namespace SolviLia.ViewModels
                             Application.Current?.Dispatcher.Invoke(() => pin.IsBusy = true);
                             // SET:PWM pin,duty
                             string cmd = $"SET:PWM {pin.PinNumber},{pin.DutyCycle}";
-                            conn.Serial.SendCommand(cmd, 1000, true);
+                            string resp = conn.Serial.SendCommand(cmd, 1000, true);
                             Application.Current?.Dispatcher.Invoke(() =>
                             {
-                                pin.IsRunning = true;
+                                pin.IsRunning = !resp.StartsWith("[ERR]");
                                 pin.IsBusy = false;
                             });
                         }
@@ -347,10 +347,11 @@ namespace SolviLia.ViewModels
                             Application.Current?.Dispatcher.Invoke(() => pin.IsBusy = true);
                             // SET:PWM pin,0 → stops PWM
                             string cmd = $"SET:PWM {pin.PinNumber},0";
-                            conn.Serial.SendCommand(cmd, 1000, true);
+                            string resp = conn.Serial.SendCommand(cmd, 1000, true);
                             Application.Current?.Dispatcher.Invoke(() =>
                             {
-                                pin.IsRunning = false;
+                                // A refused stop leaves the pin running.
+                                pin.IsRunning = resp.StartsWith("[ERR]");
                                 pin.IsBusy = false;
                             });
                         }
@@ -361,7 +362,9 @@ namespace SolviLia.ViewModels
                     }
                 });
 
-                StatusText = "PWM stopped";
+                StatusText = IsAnyRunning
+                    ? $"Stop failed: {Pins.Count(p => p.IsRunning)} PWM pin(s) still running"
+                    : "PWM stopped";
                 NotifyAllStates();
             }
             catch (Exception ex)
@@ -378,9 +381,11 @@ namespace SolviLia.ViewModels
             try
             {
                 // Send explicit stop command; IsEnabled is left as it is.
-                await Task.Run(() => conn.Serial.SendCommand($"SET:PWM {pin.PinNumber},0", 1000, true));
-                // Set after the await, on the context the call came from.
-                pin.IsRunning = false;
+                string resp = await Task.Run(() => conn.Serial.SendCommand($"SET:PWM {pin.PinNumber},0", 1000, true));
+                // Set after the await, on the context the call came from. A refused stop leaves
+                // IsRunning unchanged so the user can retry.
+                if (resp.StartsWith("[ERR]")) StatusText = $"Error: {resp}";
+                else pin.IsRunning = false;
             }
             catch
             {

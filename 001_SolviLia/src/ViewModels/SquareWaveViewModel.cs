@@ -361,10 +361,10 @@ namespace SolviLia.ViewModels
                         try
                         {
                             System.Windows.Application.Current?.Dispatcher.Invoke(() => pin.IsBusy = true);
-                            conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{pin.FrequencyHz}", 1000, true);
+                            string resp = conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{pin.FrequencyHz}", 1000, true);
                             System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                             {
-                                pin.IsRunning = true;
+                                pin.IsRunning = !resp.StartsWith("[ERR]");
                                 pin.IsBusy    = false;
                                 // Clear any stale conflict on confirmed start.
                                 pin.HasConflict     = false;
@@ -402,10 +402,11 @@ namespace SolviLia.ViewModels
                         try
                         {
                             System.Windows.Application.Current?.Dispatcher.Invoke(() => pin.IsBusy = true);
-                            conn.Serial.SendCommand($"SET:SQUARE:OFF {pin.PinNumber}", 1000, true);
+                            string resp = conn.Serial.SendCommand($"SET:SQUARE:OFF {pin.PinNumber}", 1000, true);
                             System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                             {
-                                pin.IsRunning = false;
+                                // A refused stop leaves the pin running.
+                                pin.IsRunning = resp.StartsWith("[ERR]");
                                 pin.IsBusy    = false;
                             });
                         }
@@ -416,7 +417,9 @@ namespace SolviLia.ViewModels
                     }
                 });
 
-                StatusText = "All square waves stopped";
+                StatusText = IsAnyRunning
+                    ? $"Stop failed: {Pins.Count(p => p.IsRunning)} pin(s) still running"
+                    : "All square waves stopped";
                 NotifyAllStates();
             }
             catch (Exception ex) { CrashLogger.Handle(ex, false); }
@@ -444,9 +447,9 @@ namespace SolviLia.ViewModels
             try
             {
                 string resp = await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{pin.FrequencyHz}", 1000, true));
-                // Reached only if SendCommand returns. On an exception the pin stays not running,
-                // and the status is still recomputed below.
-                pin.IsRunning       = true;
+                // On an "[ERR]" reply the pin stays not running, and the status is still
+                // recomputed below.
+                pin.IsRunning       = !resp.StartsWith("[ERR]");
                 pin.HasConflict     = false;
                 pin.ConflictMessage = "";
             }
@@ -464,8 +467,10 @@ namespace SolviLia.ViewModels
             pin.IsBusy = true;
             try
             {
-                await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:OFF {pin.PinNumber}", 1000, true));
-                pin.IsRunning = false;
+                string resp = await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:OFF {pin.PinNumber}", 1000, true));
+                // A refused stop leaves the pin running.
+                if (resp.StartsWith("[ERR]")) StatusText = $"Error: {resp}";
+                else pin.IsRunning = false;
             }
             catch { }
             finally { pin.IsBusy = false; }
