@@ -458,6 +458,7 @@ namespace SolviLia.ViewModels
                 }
 
                 StatusText  = "PWM reset — all pins stopped";
+                UpdatePinVisibility();
                 NotifyAllStates();
                 RefreshGraph();
             }

@@ -542,6 +542,7 @@ namespace SolviLia.ViewModels
                 }
 
                 StatusText = "Square wave reset — all pins stopped";
+                UpdatePinVisibility();
                 NotifyAllStates();
                 RefreshGraph();
             }
