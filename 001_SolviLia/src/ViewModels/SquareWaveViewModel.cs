@@ -274,13 +274,14 @@ namespace SolviLia.ViewModels
                     if (connStill is not null)
                     {
                         // This set is built after this pin's IsEnabled is already false, so it
-                        // holds only siblings that other enabled pins still need. If pins A and B
-                        // share a timer and B stays enabled, disabling A keeps the shared siblings
-                        // claimed.
+                        // holds only the other enabled pins and the siblings they still need. If
+                        // pins A and B share a timer and B stays enabled, disabling A keeps B and
+                        // A, its sibling, claimed.
                         var siblingKeep = Pins
                             .Where(p => p.IsEnabled)
-                            .SelectMany(p => connStill.Board.GetTimerSiblings(p.PinNumber))
+                            .SelectMany(p => connStill.Board.GetTimerSiblings(p.PinNumber).Append(p.PinNumber))
                             .ToHashSet();
+                        if (siblingKeep.Contains(pin.PinNumber)) _conflicts.TryClaim(pin.PinNumber, TabName);
                         foreach (int sib in connStill.Board.GetTimerSiblings(pin.PinNumber))
                             if (!siblingKeep.Contains(sib))
                                 _conflicts.Release(sib, TabName);
@@ -360,10 +361,10 @@ namespace SolviLia.ViewModels
                         try
                         {
                             System.Windows.Application.Current?.Dispatcher.Invoke(() => pin.IsBusy = true);
-                            conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{pin.FrequencyHz}", 1000, true);
+                            string resp = conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{pin.FrequencyHz}", 1000, true);
                             System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                             {
-                                pin.IsRunning = true;
+                                pin.IsRunning = !resp.StartsWith("[ERR]");
                                 pin.IsBusy    = false;
                                 // Clear any stale conflict on confirmed start.
                                 pin.HasConflict     = false;
@@ -401,10 +402,11 @@ namespace SolviLia.ViewModels
                         try
                         {
                             System.Windows.Application.Current?.Dispatcher.Invoke(() => pin.IsBusy = true);
-                            conn.Serial.SendCommand($"SET:SQUARE:OFF {pin.PinNumber}", 1000, true);
+                            string resp = conn.Serial.SendCommand($"SET:SQUARE:OFF {pin.PinNumber}", 1000, true);
                             System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                             {
-                                pin.IsRunning = false;
+                                // A refused stop leaves the pin running.
+                                pin.IsRunning = resp.StartsWith("[ERR]");
                                 pin.IsBusy    = false;
                             });
                         }
@@ -415,7 +417,9 @@ namespace SolviLia.ViewModels
                     }
                 });
 
-                StatusText = "All square waves stopped";
+                StatusText = IsAnyRunning
+                    ? $"Stop failed: {Pins.Count(p => p.IsRunning)} pin(s) still running"
+                    : "All square waves stopped";
                 NotifyAllStates();
             }
             catch (Exception ex) { CrashLogger.Handle(ex, false); }
@@ -443,9 +447,9 @@ namespace SolviLia.ViewModels
             try
             {
                 string resp = await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{pin.FrequencyHz}", 1000, true));
-                // Reached only if SendCommand returns. On an exception the pin stays not running,
-                // and the status is still recomputed below.
-                pin.IsRunning       = true;
+                // On an "[ERR]" reply the pin stays not running, and the status is still
+                // recomputed below.
+                pin.IsRunning       = !resp.StartsWith("[ERR]");
                 pin.HasConflict     = false;
                 pin.ConflictMessage = "";
             }
@@ -463,8 +467,10 @@ namespace SolviLia.ViewModels
             pin.IsBusy = true;
             try
             {
-                await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:OFF {pin.PinNumber}", 1000, true));
-                pin.IsRunning = false;
+                string resp = await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:OFF {pin.PinNumber}", 1000, true));
+                // A refused stop leaves the pin running.
+                if (resp.StartsWith("[ERR]")) StatusText = $"Error: {resp}";
+                else pin.IsRunning = false;
             }
             catch { }
             finally { pin.IsBusy = false; }
@@ -473,13 +479,20 @@ namespace SolviLia.ViewModels
         private async Task UpdatePinFrequencyAsync(SquareWavePinState pin)
         {
             var conn = _currentConnection;
-            // A change that arrives while the pin is busy is not sent. The pin keeps running at
-            // the frequency last sent.
+            // A change that arrives while an update is in flight is sent by that update's next
+            // pass.
             if (conn is null || !pin.IsRunning || pin.IsBusy) return;
             pin.IsBusy = true;
             try
             {
-                await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{pin.FrequencyHz}", 1000, true));
+                int sent;
+                do
+                {
+                    sent = pin.FrequencyHz;
+                    string resp = await Task.Run(() => conn.Serial.SendCommand($"SET:SQUARE:ON {pin.PinNumber},{sent}", 1000, true));
+                    if (resp.StartsWith("[ERR]")) StatusText = $"Error: {resp}";
+                }
+                while (pin.IsRunning && sent != pin.FrequencyHz);
             }
             catch { }
             finally { pin.IsBusy = false; }
@@ -529,6 +542,7 @@ namespace SolviLia.ViewModels
                 }
 
                 StatusText = "Square wave reset — all pins stopped";
+                UpdatePinVisibility();
                 NotifyAllStates();
                 RefreshGraph();
             }
