@@ -205,11 +205,12 @@ public static class HexByteInput
     }
 
     /// <summary>
-    /// Returns the index just after the target-th hex digit, or the end of the text when it has
-    /// fewer digits.
+    /// Returns the index just after the target-th hex digit, the start for a target of zero, or
+    /// the end of the text when it has fewer digits.
     /// </summary>
     private static int CaretAfterHexCount(string formatted, int target)
     {
+        if (target == 0) return 0;
         int count = 0;
         for (int i = 0; i < formatted.Length; i++)
         {
