@@ -28,6 +28,8 @@ public partial class DaqViewModel : ObservableObject
     private BoardConnection? _currentConnection;
     private HashSet<string> _preAcquisitionPausedJobs = new();
     private bool _suppressChannelRebuild;
+    // Channels, labels and frequency of the last capture, which the exports describe.
+    private DaqPanelState _captured = new();
 
     private DioViewModel? _dioViewModel;
     private AnalogViewModel? _analogViewModel;
@@ -347,6 +349,7 @@ public partial class DaqViewModel : ObservableObject
             else
                 _graphHelper?.SetYAxisManual();
             _graphHelper?.Start();
+            _captured = CaptureState();
             RebuildGraphChannelItems(ch1Num, ch2Num);
 
             SampleCount = 0;
@@ -574,8 +577,8 @@ public partial class DaqViewModel : ObservableObject
 
         try
         {
-            var ch1Num = ParseChannelNumber(SelectedChannel1);
-            var ch2Num = SelectedChannel2 == "None" ? -1 : ParseChannelNumber(SelectedChannel2);
+            var ch1Num = _captured.Channel1;
+            var ch2Num = _captured.Channel2;
 
             _graphHelper.ExportToCsv(
                 dlg.FileName,
@@ -586,7 +589,7 @@ public partial class DaqViewModel : ObservableObject
                 Vref,
                 ch1Num,
                 ch2Num,
-                SelectedFrequency,
+                _captured.FrequencyHz,
                 _graphHelper.CaptureStartTime,
                 _graphHelper.CaptureEndTime,
                 SelectedCsvSeparator.Separator);
@@ -627,14 +630,14 @@ public partial class DaqViewModel : ObservableObject
                 return;
             }
 
-            var ch1Num = ParseChannelNumber(SelectedChannel1);
-            var ch2Num = SelectedChannel2 == "None" ? -1 : ParseChannelNumber(SelectedChannel2);
+            var ch1Num = _captured.Channel1;
+            var ch2Num = _captured.Channel2;
             var dual = ch2Num >= 0;
             var start = _graphHelper.CaptureStartTime;
             var end = _graphHelper.CaptureEndTime;
-            var ch1Display = string.IsNullOrEmpty(Channel1Label) ? $"A{ch1Num}" : $"A{ch1Num} — {Channel1Label}";
+            var ch1Display = string.IsNullOrEmpty(_captured.Channel1Label) ? $"A{ch1Num}" : $"A{ch1Num} — {_captured.Channel1Label}";
             var ch2Display = dual
-                ? (string.IsNullOrEmpty(Channel2Label) ? $"A{ch2Num}" : $"A{ch2Num} — {Channel2Label}")
+                ? (string.IsNullOrEmpty(_captured.Channel2Label) ? $"A{ch2Num}" : $"A{ch2Num} — {_captured.Channel2Label}")
                 : "None";
 
             Document.Create(container =>
@@ -651,7 +654,7 @@ public partial class DaqViewModel : ObservableObject
                         col.Item().PaddingTop(4).Text($"Board: {conn.Board.DisplayName} — {conn.Serial.PortName} — FW: {conn.FirmwareVersion}");
                         col.Item().PaddingTop(2).Text($"VREF: {Vref:F2} V");
                         col.Item().Text("Mode: " + (dual ? "dual" : "single") + $" channel | Channel 1: {ch1Display}" + (dual ? $" | Channel 2: {ch2Display}" : ""));
-                        col.Item().Text($"Frequency: {SelectedFrequency} Hz");
+                        col.Item().Text($"Frequency: {_captured.FrequencyHz} Hz");
                         col.Item().Text($"Capture Start: {start:yyyy-MM-dd HH:mm:ss.fff}");
                         col.Item().Text($"Capture End:   {end:yyyy-MM-dd HH:mm:ss.fff}");
                         col.Item().Text($"Duration: {(end - start).TotalSeconds:F1}s — Total Samples: {SampleCount}");
