@@ -31,6 +31,8 @@ public partial class AnalogViewModel : ObservableObject
     private AnalogGraphHelper? _graphHelper;
     private SerialScheduler? _scheduler;
     private int _graphChannelCount;
+    // The interval the last recording ran at, which the exports report.
+    private AutoReadInterval? _graphInterval;
     public ObservableCollection<AnalogChannelState> Channels { get; } = new();
 
     // ───── State ─────
@@ -565,7 +567,7 @@ public partial class AnalogViewModel : ObservableObject
                     conn.Board.DisplayName, conn.Board.Id,
                     conn.Serial.PortName, conn.FirmwareVersion,
                     Vref, _graphHelper.CaptureStartTime, _graphHelper.CaptureEndTime,
-                    SelectedAutoReadInterval.Milliseconds, SelectedCsvSeparator.Separator);
+                    _graphInterval!.Milliseconds, SelectedCsvSeparator.Separator);
             }
             else
             {
@@ -578,7 +580,7 @@ public partial class AnalogViewModel : ObservableObject
                         conn.Board.DisplayName, conn.Board.Id,
                         conn.Serial.PortName, conn.FirmwareVersion,
                         Vref, _graphHelper.CaptureStartTime, _graphHelper.CaptureEndTime,
-                        SelectedAutoReadInterval.Milliseconds, SelectedCsvSeparator.Separator);
+                        _graphInterval!.Milliseconds, SelectedCsvSeparator.Separator);
 
                     PostProcessCsvWithFormulas(tempPath, dlg.FileName, SelectedCsvSeparator.Separator);
                 }
@@ -637,7 +639,7 @@ public partial class AnalogViewModel : ObservableObject
             var end = _graphHelper.CaptureEndTime;
             double durationSec = (end - start).TotalSeconds;
             int totalSamples = _graphHelper.TotalPoints;
-            string intervalLabel = SelectedAutoReadInterval.Label;
+            string intervalLabel = _graphInterval!.Label;
             DateTime generatedAt = DateTime.Now;
 
             QuestPDF.Fluent.Document.Create(container =>
@@ -835,6 +837,7 @@ public partial class AnalogViewModel : ObservableObject
         // The channel count is kept for status text, because the selection can change while
         // recording.
         _graphChannelCount = selChannels.Count;
+        _graphInterval = SelectedAutoReadInterval;
         IsGraphRunning = true;
 
         // Set read interval from graph selector, then ensure autoread is running

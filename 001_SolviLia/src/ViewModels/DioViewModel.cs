@@ -40,6 +40,8 @@ namespace SolviLia.ViewModels
         private DioGraphHelper? _graphHelper;
         private SerialScheduler? _scheduler;
         private int _graphChannelCount;
+        // The interval the last recording ran at, which the exports report.
+        private AutoReadInterval? _graphInterval;
         private readonly Action<int, string?> _pinClaimChangedHandler;
         private bool _bulkOperationRunning;
         private bool _suppressConflictCheck;
@@ -494,7 +496,7 @@ namespace SolviLia.ViewModels
                 _graphHelper.ExportToCsv(sfd.FileName, b.DisplayName, b.Id,
                     conn.Serial.PortName, conn.FirmwareVersion,
                     _graphHelper.CaptureStartTime, _graphHelper.CaptureEndTime,
-                    SelectedAutoReadInterval.Milliseconds, SelectedCsvSeparator.Separator);
+                    _graphInterval!.Milliseconds, SelectedCsvSeparator.Separator);
                 StatusText = $"Exported — {Path.GetFileName(sfd.FileName)}";
             }
             catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
@@ -534,7 +536,7 @@ namespace SolviLia.ViewModels
                 var end = _graphHelper.CaptureEndTime;
                 var durationSec = (end - start).TotalSeconds;
                 var totalSamples = _graphHelper.TotalPoints;
-                var intervalLabel = SelectedAutoReadInterval.Label;
+                var intervalLabel = _graphInterval!.Label;
                 // These values are read once, before the document lambdas run.
                 var generatedAt = DateTime.Now;
                 Document.Create(container => container.Page(page =>
@@ -577,6 +579,7 @@ namespace SolviLia.ViewModels
             _graphHelper?.SetBufferSize(50000);
             _graphHelper?.Start();
             _graphChannelCount = selectedPins.Count;
+            _graphInterval = SelectedAutoReadInterval;
             IsGraphRunning = true;
 
             // Auto-enable auto-read when monitoring starts
