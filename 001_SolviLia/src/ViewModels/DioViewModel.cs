@@ -620,6 +620,7 @@ namespace SolviLia.ViewModels
 
             var total = outputPins.Count;
             var idx = 0;
+            var failed = 0;
 
             await Task.Run(() =>
             {
@@ -632,14 +633,18 @@ namespace SolviLia.ViewModels
                         StatusText = $"Configuring DIO pins... ({current}/{total})");
                     try
                     {
-                        // A failure on one pin does not stop the remaining pins.
-                        conn.Serial.SendCommand($"CONF:DIG:OUTPUT#{p.PinNumber}", 1000);
+                        // A failure on one pin does not stop the remaining pins. An [ERR] reply or
+                        // none at all (timeout) counts the pin as failed.
+                        var resp = conn.Serial.SendCommand($"CONF:DIG:OUTPUT#{p.PinNumber}", 1000);
+                        if (resp.StartsWith("[ERR]") || resp.Length == 0) failed++;
                     }
                     catch { }
                 }
             });
 
-            Application.Current?.Dispatcher.Invoke(() => StatusText = "DIO pins configured from saved config");
+            Application.Current?.Dispatcher.Invoke(() => StatusText = failed == 0
+                ? "DIO pins configured from saved config"
+                : $"DIO pin config failed on {failed}/{total} pins");
         }
 
         // ── Per-pin commands ─────────────────────────────────────
