@@ -43,11 +43,13 @@ public static class NumericInput
         // Removing first keeps a switch between two non-None modes from subscribing twice.
         // Removing a handler that isn't attached does nothing.
         tb.PreviewTextInput -= OnPreviewTextInput;
+        tb.PreviewKeyDown -= OnPreviewKeyDown;
         DataObject.RemovePastingHandler(tb, OnPasting);
 
         if ((NumericInputMode)e.NewValue != NumericInputMode.None)
         {
             tb.PreviewTextInput += OnPreviewTextInput;
+            tb.PreviewKeyDown += OnPreviewKeyDown;
             DataObject.AddPastingHandler(tb, OnPasting);
         }
     }
@@ -68,6 +70,16 @@ public static class NumericInput
         // Tests the whole text after the edit, not the typed character alone, so a second "-" or
         // "." anywhere is refused.
         e.Handled = !pattern.IsMatch(Prospective(tb, e.Text));
+    }
+
+    /// <summary>
+    /// Space raises no PreviewTextInput, so it is tested here the same way.
+    /// </summary>
+    private static void OnPreviewKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Space || sender is not TextBox tb) return;
+        if (PatternFor(tb) is not Regex pattern) return;
+        e.Handled = !pattern.IsMatch(Prospective(tb, " "));
     }
 
     private static void OnPasting(object? sender, DataObjectPastingEventArgs e)
