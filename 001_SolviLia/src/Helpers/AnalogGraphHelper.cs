@@ -155,6 +155,9 @@ public class AnalogGraphHelper
     {
         lock (_dataLock)
         {
+            // While recording (a formula switched on or off), a channel that stays keeps its
+            // samples.
+            var previous = IsRunning ? _channels.ToList() : new List<ChannelInfo>();
             _channels.Clear();
             // At most six channels are kept, one per palette colour. CaptureIndex is the position
             // in this list, so colour follows selection order, not channel number.
@@ -172,7 +175,14 @@ public class AnalogGraphHelper
                 string unit = state?.IsFormulaEnabled == true && state.IsFormulaValid
                     ? (state.FormulaUnit ?? "")
                     : "";
-                _channels.Add(new ChannelInfo(ch, label, i, eval, unit));
+                var info = new ChannelInfo(ch, label, i, eval, unit);
+                var prev = previous.FirstOrDefault(c => c.ChannelNumber == ch);
+                if (prev != null)
+                {
+                    info.X.AddRange(prev.X); info.Voltages.AddRange(prev.Voltages);
+                    info.XConverted.AddRange(prev.XConverted); info.Converted.AddRange(prev.Converted);
+                }
+                _channels.Add(info);
             }
         }
         RefreshPlot(force: true);
