@@ -241,6 +241,8 @@ public class AnalogGraphHelper
         // Set only on Stop. CaptureStartTime is set by the first sample, not by Start().
         CaptureEndTime = DateTime.Now;
         _stopwatch.Stop();
+        // Samples whose render was skipped (hidden control or throttle) are drawn now.
+        RefreshPlot(force: true);
     }
 
     public void Clear()
@@ -514,6 +516,8 @@ public class AnalogGraphHelper
 
         System.Windows.Application.Current?.Dispatcher.Invoke(() =>
         {
+            // A Detach that ran after the check above leaves nothing to draw on.
+            if (_wpfPlot == null) return;
             // While the control is hidden, unforced renders are skipped and only flagged. Forced
             // ones always render.
             if (!force && !_wpfPlot.IsVisible)

@@ -179,6 +179,8 @@ namespace SolviLia.Helpers
             // Stopping the stopwatch freezes ElapsedSeconds until the next Start().
             CaptureEndTime = DateTime.Now;
             _stopwatch.Stop();
+            // Samples whose render was skipped (hidden control or throttle) are drawn now.
+            RefreshPlot(force: true);
         }
 
         public void Clear()
@@ -497,6 +499,8 @@ namespace SolviLia.Helpers
             // When there is no Application, nothing is drawn.
             System.Windows.Application.Current?.Dispatcher.Invoke(() =>
             {
+                // A Detach that ran after the check above leaves nothing to draw on.
+                if (_wpfPlot == null) return;
                 // Non-forced refreshes skip hidden controls. force bypasses this, so Attach and
                 // tab switches paint even a control that is not visible yet.
                 if (!force && !_wpfPlot.IsVisible)
