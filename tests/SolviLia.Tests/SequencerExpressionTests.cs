@@ -72,4 +72,16 @@ public class SequencerExpressionTests
 
         Assert.False(Judge(new StepLimit { Mode = LimitMode.Compare, BoolExpected = false }, true));
     }
+
+    [Fact]
+    public void IntVariable_TakesAFloatResultJustBelowAWholeNumber()
+    {
+        _vars.Reset([new SequencerVariable("n", VariableType.Int, "0")], "2024-01-01T00:00:00");
+
+        _vars.SetUser("n", _expr.Evaluate("0.3 / 0.1", _vars));     // 2.9999999999999996
+
+        Assert.True(_vars.TryGet("n", out var n));
+        Assert.Equal(3L, n);
+        Assert.Throws<SequencerRuntimeException>(() => _vars.SetUser("n", 2.5));
+    }
 }

@@ -156,11 +156,12 @@ public sealed class VariableStore : IVariableContext
                 if (value is double || value is float)
                 {
                     var d = Convert.ToDouble(value, CultureInfo.InvariantCulture);
-                    // Tolerance absorbs floating-point noise: 3.0000000001 is stored as 3, while
-                    // 2.5 is rejected.
-                    if (Math.Abs(d - Math.Truncate(d)) > 1e-9)
+                    // Tolerance absorbs floating-point noise on either side: 3.0000000001 and
+                    // 2.9999999999 are stored as 3, while 2.5, NaN and infinity are rejected.
+                    var whole = Math.Round(d);
+                    if (!(Math.Abs(d - whole) <= 1e-9))
                         throw new SequencerRuntimeException($"Variable '{name}' is int but got the non-integer value {SequencerExpressionService.Format(value)}.");
-                    return (long)d;
+                    return (long)whole;
                 }
                 throw Mismatch(name, "int", value);
             case VariableType.Float:
