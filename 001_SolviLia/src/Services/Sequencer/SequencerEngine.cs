@@ -304,7 +304,10 @@ public sealed class SequencerEngine
                         pc++;
                         break;
                     }
-                    pc++;
+                    // A failed loop marker leaves no loop half open: a failed Start goes on as a
+                    // skipped loop, a failed End closes the loop it was ending.
+                    if (step.Action == StepType.LoopEnd) loops.Pop();
+                    pc = step.Action == StepType.LoopStart ? (endOf[pc] >= 0 ? endOf[pc] + 1 : n) : pc + 1;
                 }
                 finally
                 {
