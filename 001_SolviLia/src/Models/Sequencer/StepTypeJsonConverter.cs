@@ -8,9 +8,9 @@ public sealed class StepTypeJsonConverter : JsonConverter<StepType>
 {
     public override StepType Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        // Numbers map only when they match a defined member.
-        if (reader.TokenType == JsonTokenType.Number && reader.TryGetInt32(out var n) && Enum.IsDefined(typeof(StepType), n))
-            return (StepType)n;
+        // Numbers map only when they match a defined member; any other number reads as None.
+        if (reader.TokenType == JsonTokenType.Number)
+            return reader.TryGetInt32(out var n) && Enum.IsDefined(typeof(StepType), n) ? (StepType)n : StepType.None;
         var s = reader.GetString();
         // Null, empty and unrecognised labels read as None instead of failing the load.
         if (string.IsNullOrEmpty(s)) return StepType.None;
