@@ -193,6 +193,9 @@ namespace SolviLia.Views.Sequencer
         }
 
         private System.Collections.Specialized.INotifyCollectionChanged? _watchedCollection;
+        // The variables this control has subscribed to, so a replaced or cleared collection can
+        // still have its items let go.
+        private readonly List<SequencerVariable> _watchedVariables = new();
 
         private void AttachVariables()
         {
@@ -205,7 +208,10 @@ namespace SolviLia.Views.Sequencer
             }
             if (Variables != null)
                 foreach (var sv in Variables.OfType<SequencerVariable>())
+                {
                     sv.PropertyChanged += OnVarPropertyChanged;
+                    _watchedVariables.Add(sv);
+                }
             RebuildFiltered();
         }
 
@@ -214,21 +220,29 @@ namespace SolviLia.Views.Sequencer
             if (_watchedCollection != null)
                 _watchedCollection.CollectionChanged -= OnVarCollectionChanged;
             _watchedCollection = null;
-            if (Variables != null)
-                foreach (var sv in Variables.OfType<SequencerVariable>())
-                    sv.PropertyChanged -= OnVarPropertyChanged;
+            foreach (var sv in _watchedVariables)
+                sv.PropertyChanged -= OnVarPropertyChanged;
+            _watchedVariables.Clear();
         }
 
         private void OnVarCollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             // Per-item subscriptions follow items as they are removed from or added to the
-            // collection.
+            // collection. A reset (Clear) carries no OldItems, so every subscription is redone
+            // from the collection as it now stands.
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset) AttachVariables();
             if (e.OldItems != null)
                 foreach (var sv in e.OldItems.OfType<SequencerVariable>())
+                {
                     sv.PropertyChanged -= OnVarPropertyChanged;
+                    _watchedVariables.Remove(sv);
+                }
             if (e.NewItems != null)
                 foreach (var sv in e.NewItems.OfType<SequencerVariable>())
+                {
                     sv.PropertyChanged += OnVarPropertyChanged;
+                    _watchedVariables.Add(sv);
+                }
             RebuildFiltered();
             RecomputeMode();
         }

@@ -101,6 +101,9 @@ namespace SolviLia.Views.Sequencer
         public ObservableCollection<object> FxItems { get; } = new();
 
         private INotifyCollectionChanged? _watchedCollection;
+        // The variables this control has subscribed to, so a replaced or cleared collection can
+        // still have its items let go.
+        private readonly List<SequencerVariable> _watchedVariables = new();
 
         /// <summary>
         /// Fill the full function list up front so the popup has items before any search. Unloaded
@@ -259,7 +262,10 @@ namespace SolviLia.Views.Sequencer
             }
             if (Variables != null)
                 foreach (SequencerVariable v in Variables.OfType<SequencerVariable>())
+                {
                     v.PropertyChanged += OnVarPropertyChanged;
+                    _watchedVariables.Add(v);
+                }
             Validate();
         }
 
@@ -267,9 +273,9 @@ namespace SolviLia.Views.Sequencer
         {
             if (_watchedCollection != null) _watchedCollection.CollectionChanged -= OnVarCollectionChanged;
             _watchedCollection = null;
-            if (Variables != null)
-                foreach (SequencerVariable v in Variables.OfType<SequencerVariable>())
-                    v.PropertyChanged -= OnVarPropertyChanged;
+            foreach (SequencerVariable v in _watchedVariables)
+                v.PropertyChanged -= OnVarPropertyChanged;
+            _watchedVariables.Clear();
         }
 
         /// <summary>
@@ -277,12 +283,21 @@ namespace SolviLia.Views.Sequencer
         /// </summary>
         private void OnVarCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
         {
+            // A reset (Clear) carries no OldItems, so every subscription is redone from the
+            // collection as it now stands.
+            if (e.Action == NotifyCollectionChangedAction.Reset) AttachVariables();
             if (e.OldItems != null)
                 foreach (SequencerVariable v in e.OldItems.OfType<SequencerVariable>())
+                {
                     v.PropertyChanged -= OnVarPropertyChanged;
+                    _watchedVariables.Remove(v);
+                }
             if (e.NewItems != null)
                 foreach (SequencerVariable v in e.NewItems.OfType<SequencerVariable>())
+                {
                     v.PropertyChanged += OnVarPropertyChanged;
+                    _watchedVariables.Add(v);
+                }
             Validate();
         }
 

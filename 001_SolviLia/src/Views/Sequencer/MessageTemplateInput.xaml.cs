@@ -36,6 +36,9 @@ namespace SolviLia.Views.Sequencer
                 new PropertyMetadata(null, (d, _) => ((MessageTemplateInput)d).AttachVariables()));
 
         private INotifyCollectionChanged? _watchedCollection;
+        // The variables this control has subscribed to, so a replaced or cleared collection can
+        // still have its items let go.
+        private readonly List<SequencerVariable> _watchedVariables = new();
 
         /// <summary>
         /// Read-only keys; only Recompute sets these, and the XAML triggers and error lines read
@@ -141,7 +144,10 @@ namespace SolviLia.Views.Sequencer
             }
             if (Variables != null)
                 foreach (SequencerVariable v in Variables.OfType<SequencerVariable>())
+                {
                     v.PropertyChanged += OnVarPropertyChanged;
+                    _watchedVariables.Add(v);
+                }
 
             Recompute();
         }
@@ -152,20 +158,29 @@ namespace SolviLia.Views.Sequencer
                 _watchedCollection.CollectionChanged -= OnVarCollectionChanged;
             _watchedCollection = null;
 
-            if (Variables != null)
-                foreach (SequencerVariable v in Variables.OfType<SequencerVariable>())
-                    v.PropertyChanged -= OnVarPropertyChanged;
+            foreach (SequencerVariable v in _watchedVariables)
+                v.PropertyChanged -= OnVarPropertyChanged;
+            _watchedVariables.Clear();
         }
 
         // Recompute when variables are added/removed.
         private void OnVarCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
         {
+            // A reset (Clear) carries no OldItems, so every subscription is redone from the
+            // collection as it now stands.
+            if (e.Action == NotifyCollectionChangedAction.Reset) AttachVariables();
             if (e.OldItems != null)
                 foreach (SequencerVariable v in e.OldItems.OfType<SequencerVariable>())
+                {
                     v.PropertyChanged -= OnVarPropertyChanged;
+                    _watchedVariables.Remove(v);
+                }
             if (e.NewItems != null)
                 foreach (SequencerVariable v in e.NewItems.OfType<SequencerVariable>())
+                {
                     v.PropertyChanged += OnVarPropertyChanged;
+                    _watchedVariables.Add(v);
+                }
             Recompute();
         }
 

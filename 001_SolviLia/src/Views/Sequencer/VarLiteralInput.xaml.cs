@@ -84,6 +84,9 @@ public partial class VarLiteralInput : UserControl
         new(@"^[A-Za-z_][A-Za-z0-9_]*$", RegexOptions.Compiled);
 
     private INotifyCollectionChanged? _watchedCollection;
+    // The variables this control has subscribed to, so a replaced or cleared collection can still
+    // have its items let go.
+    private readonly List<SequencerVariable> _watchedVariables = new();
 
     public ObservableCollection<string> FilteredVariableNames => _filteredNames;
     private readonly ObservableCollection<string> _filteredNames = new();
@@ -469,7 +472,10 @@ public partial class VarLiteralInput : UserControl
         }
         if (Variables != null)
             foreach (var v in Variables.OfType<SequencerVariable>())
+            {
                 v.PropertyChanged += OnVarPropertyChanged;
+                _watchedVariables.Add(v);
+            }
         // A variable that appears or changes type can turn the current text from unknown into
         // picked.
         RebuildFiltered();
@@ -481,20 +487,28 @@ public partial class VarLiteralInput : UserControl
         if (_watchedCollection != null)
             _watchedCollection.CollectionChanged -= OnVarCollectionChanged;
         _watchedCollection = null;
-        if (Variables != null)
-            foreach (var v in Variables.OfType<SequencerVariable>())
-                v.PropertyChanged -= OnVarPropertyChanged;
+        foreach (var v in _watchedVariables)
+            v.PropertyChanged -= OnVarPropertyChanged;
+        _watchedVariables.Clear();
     }
 
     private void OnVarCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        // Re-wire per-item property watchers as the collection itself changes.
+        // Re-wire per-item property watchers as the collection itself changes. A reset (Clear)
+        // carries no OldItems, so every watcher is redone from the collection as it now stands.
+        if (e.Action == NotifyCollectionChangedAction.Reset) AttachVariables();
         if (e.OldItems != null)
             foreach (var v in e.OldItems.OfType<SequencerVariable>())
+            {
                 v.PropertyChanged -= OnVarPropertyChanged;
+                _watchedVariables.Remove(v);
+            }
         if (e.NewItems != null)
             foreach (var v in e.NewItems.OfType<SequencerVariable>())
+            {
                 v.PropertyChanged += OnVarPropertyChanged;
+                _watchedVariables.Add(v);
+            }
         RebuildFiltered();
         RecomputeUnknownVariable();
     }
