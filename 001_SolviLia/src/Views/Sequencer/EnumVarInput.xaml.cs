@@ -40,11 +40,12 @@ namespace SolviLia.Views.Sequencer
                 new PropertyMetadata(null, (d, _) => ((EnumVarInput)d).AttachVariables()));
 
         /// <summary>
-        /// The filter type decides which names are offered in the list.
+        /// The filter type decides which names are offered in the list and which names count as
+        /// known.
         /// </summary>
         public static readonly DependencyProperty VariableFilterTypeProperty =
             DependencyProperty.Register(nameof(VariableFilterType), typeof(VariableType), typeof(EnumVarInput),
-                new PropertyMetadata(VariableType.Bool, (d, _) => ((EnumVarInput)d).RebuildFiltered()));
+                new PropertyMetadata(VariableType.Bool, (d, _) => { ((EnumVarInput)d).RebuildFiltered(); ((EnumVarInput)d).RecomputeMode(); }));
 
         private static readonly DependencyPropertyKey IsVariableModeKey =
             DependencyProperty.RegisterReadOnly(nameof(IsVariableMode), typeof(bool), typeof(EnumVarInput),
