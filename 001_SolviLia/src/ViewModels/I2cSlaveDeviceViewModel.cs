@@ -133,15 +133,15 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
         int count = 0;
         if (!string.IsNullOrWhiteSpace(WriteDataText))
         {
-            // Only tokens of exactly two hex digits, with an optional 0x prefix, are counted. For
-            // example "0x3B, 00 7" counts 2, because "7" has one digit.
+            // Every token that TryParseHexBytes accepts is counted, with an optional 0x prefix. For
+            // example "0x3B, 00 7" counts 3, because "7" is sent as 07.
             var tokens = WriteDataText.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
             count = tokens.Count(t =>
             {
                 string hex = t.Trim();
                 if (hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                     hex = hex[2..];
-                return hex.Length == 2 && byte.TryParse(hex,
+                return byte.TryParse(hex,
                     System.Globalization.NumberStyles.HexNumber, null, out _);
             });
         }

@@ -132,9 +132,8 @@ public partial class I2cViewModel : ObservableObject
     public bool IsLoadTxOverLimit => CurrentLoadTxByteCount > _maxWriteBytes;
 
     /// <summary>
-    /// Counts only tokens that are exactly two hex digits after an optional 0x. For example, "0x01
-    /// 2,FF zz" counts 2 (01 and FF). TryParseHexBytes still accepts "2", so this count can be
-    /// lower than the number of bytes actually sent.
+    /// Counts every token that TryParseHexBytes accepts after an optional 0x. For example, "0x01
+    /// 2,FF zz" counts 3 (01, 2 and FF).
     /// </summary>
     private void RecalculateLoadTxByteCount()
     {
@@ -146,7 +145,7 @@ public partial class I2cViewModel : ObservableObject
                 {
                     var h = t.Trim();
                     if (h.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) h = h[2..];
-                    return h.Length == 2 && byte.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out _);
+                    return byte.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out _);
                 });
         CurrentLoadTxByteCount = count;
         OnPropertyChanged(nameof(CurrentLoadTxByteCount));
@@ -676,8 +675,7 @@ public partial class I2cViewModel : ObservableObject
             var conn = _currentConnection;
             if (conn == null) return;
             // The limit check runs before parsing and uses the count from
-            // RecalculateLoadTxByteCount, so malformed or one-digit tokens do not count toward the
-            // limit.
+            // RecalculateLoadTxByteCount, so malformed tokens do not count toward the limit.
             if (IsLoadTxOverLimit)
             {
                 ShowLoadTxError($"Cannot load: {CurrentLoadTxByteCount} bytes exceeds limit of {_maxWriteBytes}.");

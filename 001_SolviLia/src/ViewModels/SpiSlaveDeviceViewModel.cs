@@ -46,17 +46,15 @@ public partial class SpiSlaveDeviceViewModel(SpiViewModel parent, int csPin, str
         int count = 0;
         if (!string.IsNullOrWhiteSpace(WriteDataText))
         {
-            // Only two-digit tokens count, with or without a 0x prefix, so "0x3B, 7" counts as 1.
-            // TryParseHexBytes accepts any token that fits a byte, so what gets sent can differ
-            // from this count.
+            // Every token that fits a byte counts, with or without a 0x prefix, as TryParseHexBytes
+            // accepts it, so "0x3B, 7" counts as 2.
             count = WriteDataText
                 .Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Count(t =>
                 {
                     string h = t.Trim();
                     if (h.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) h = h[2..];
-                    return h.Length == 2 &&
-                           byte.TryParse(h, NumberStyles.HexNumber, null, out _);
+                    return byte.TryParse(h, NumberStyles.HexNumber, null, out _);
                 });
         }
         CurrentSendByteCount = count;

@@ -108,7 +108,7 @@ public partial class UartChannelViewModel : ObservableObject
     public int MaxWriteBytes { get; }
 
     /// <summary>Bytes the current input contributes to one write: ASCII mode counts
-    /// one byte per character (Latin-1), HEX mode counts the two-digit tokens, plus
+    /// one byte per character (Latin-1), HEX mode counts the hex byte tokens, plus
     /// the length of the selected termination.</summary>
     public int CurrentByteCount { get; private set; }
 
@@ -136,13 +136,13 @@ public partial class UartChannelViewModel : ObservableObject
         };
 
         int userBytes;
-        // HEX mode counts only tokens of exactly two characters, so "41 42 0D" counts 3.
+        // HEX mode counts the tokens that HexToBytes accepts, so "41 42 D" counts 3.
         if (TxInputMode == "HEX")
         {
-            // Only two-character tokens count as bytes.
+            // Every token that parses as one hex byte counts, whatever its length.
             userBytes = TxInput
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                .Count(t => t.Length == 2);
+                .Count(t => byte.TryParse(t, NumberStyles.HexNumber, null, out _));
         }
         else
         {
