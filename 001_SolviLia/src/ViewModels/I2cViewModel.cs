@@ -842,8 +842,12 @@ public partial class I2cViewModel : ObservableObject
         }
 
         // Encoding.UTF8 writes a byte-order mark at the start of the file.
-        File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
-        StatusText = $"Master log exported — {allEntries.Count} entries";
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+            StatusText = $"Master log exported — {allEntries.Count} entries";
+        }
+        catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
     }
 
     private bool CanExportSlaveLog() => SlaveLog.Count > 0;
@@ -884,8 +888,12 @@ public partial class I2cViewModel : ObservableObject
             sb.AppendLine($"{timestamp}{sepS}{dir}{sepS}{data}");
         }
 
-        File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
-        StatusText = $"Slave log exported — {SlaveLog.Count} entries";
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+            StatusText = $"Slave log exported — {SlaveLog.Count} entries";
+        }
+        catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
     }
 
     // ---- Helpers ----

@@ -774,8 +774,12 @@ public partial class SpiViewModel : ObservableObject
             string data = entry.DataText.StartsWith("0x ", StringComparison.Ordinal) ? entry.DataText[3..] : entry.DataText;
             csv.AppendLine($"{time}{s}{name}{s}{dev.CsPin}{s}{dir}{s}{data}");
         }
-        File.WriteAllText(dlg.FileName, csv.ToString(), Encoding.UTF8);
-        StatusText = $"Master log exported — {allEntries.Count} entries";
+        try
+        {
+            File.WriteAllText(dlg.FileName, csv.ToString(), Encoding.UTF8);
+            StatusText = $"Master log exported — {allEntries.Count} entries";
+        }
+        catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
     }
 
     private bool CanExportSlaveLog() => SlaveLog.Count > 0;
@@ -813,8 +817,12 @@ public partial class SpiViewModel : ObservableObject
             string data = entry.DataText.StartsWith("0x ", StringComparison.Ordinal) ? entry.DataText[3..] : entry.DataText;
             csv.AppendLine($"{time}{s}{dir}{s}{data}");
         }
-        File.WriteAllText(dlg.FileName, csv.ToString(), Encoding.UTF8);
-        StatusText = $"Slave log exported — {SlaveLog.Count} entries";
+        try
+        {
+            File.WriteAllText(dlg.FileName, csv.ToString(), Encoding.UTF8);
+            StatusText = $"Slave log exported — {SlaveLog.Count} entries";
+        }
+        catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
     }
 
     // ── Flush in-memory state back to BoardConnection ───────────────────────

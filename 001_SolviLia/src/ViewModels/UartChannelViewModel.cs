@@ -493,7 +493,11 @@ public partial class UartChannelViewModel : ObservableObject
         }
 
         // Encoding.UTF8 writes a byte-order mark at the start of the file.
-        File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+        }
+        catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
     }
 
     // ─── RX data handling ──────────────────────────────────────────────────────
