@@ -15,4 +15,21 @@ public class BusPanelTests
         Assert.Equal(3, spi.CurrentSendByteCount);
         Assert.True(spi.IsSendOverLimit);
     }
+
+    [Fact]
+    public void UartHexInputKeepsItsBytesAcrossModesAndDropsThemWhenUnparseable()
+    {
+        var ch = new UartViewModel().Channels[0];
+        ch.TxInputMode = "HEX";
+        ch.TxInput = "48 0D 00";
+        ch.TxInputMode = "ASCII";
+        ch.TxInputMode = "HEX";
+        Assert.Equal("48 0D 00", ch.TxInput);
+
+        // An edit the hex parser rejects leaves no earlier bytes behind the box to be sent.
+        ch.TxInput = "41 42";
+        ch.TxInput = "41 zz";
+        ch.TxInputMode = "ASCII";
+        Assert.Equal("", ch.TxInput);
+    }
 }

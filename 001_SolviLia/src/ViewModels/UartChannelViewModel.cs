@@ -841,12 +841,10 @@ public partial class UartChannelViewModel : ObservableObject
         }
         else
         {
-            // HEX: keep raw bytes only if the text is still valid hex (avoids clobbering
-            // committed bytes while the user is mid-edit).
+            // HEX: the raw bytes follow the text. Text that doesn't parse empties them, so Send
+            // writes nothing rather than bytes the box no longer shows.
             var parsed = HexToBytes(value);
-            // Text that doesn't parse keeps the previous bytes. Clearing the box empties them.
-            if (parsed.Length > 0 || string.IsNullOrWhiteSpace(value))
-                _txInputRawBytes = parsed;
+            _txInputRawBytes = parsed;
         }
     }
 
@@ -857,11 +855,9 @@ public partial class UartChannelViewModel : ObservableObject
     {
         try
         {
-            // Decode the text under the OLD mode, then re-emit it under the NEW mode.
-            byte[] raw = oldValue == "ASCII"
-                ? TxInput.Select(c => (byte)(c & 0xFF)).ToArray()
-                : HexToBytes(TxInput);  // may be empty if the text is not valid hex
-            _txInputRawBytes = raw;
+            // Re-emit the raw bytes under the NEW mode. They are not decoded from the text, whose
+            // ASCII rendering is lossy (CR shows as "\r", non-printables as '.').
+            byte[] raw = _txInputRawBytes;
             TxInput = newValue == "HEX" ? BytesToHex(raw) : BytesToAscii(raw);
         }
         finally
