@@ -1,3 +1,5 @@
+using SolviLia.Models;
+using SolviLia.Services;
 using SolviLia.ViewModels;
 
 namespace SolviLia.Tests;
@@ -31,5 +33,22 @@ public class BusPanelTests
         ch.TxInput = "41 zz";
         ch.TxInputMode = "ASCII";
         Assert.Equal("", ch.TxInput);
+    }
+
+    [Fact]
+    public async Task UartSendThatTheBoardRefusesIsNotLoggedAsSent()
+    {
+        var board = new BoardDefinition("t", "Test", [], [], [], [], [], [], [],
+            uartChannelCount: 1, uartTxPins: [18], uartRxPins: [19]);
+        var uart = new UartViewModel();
+        uart.Initialize(new BoardConnection(board, new SerialService()));
+        var ch = uart.Channels[0];
+        ch.TxInput = "AB";
+
+        // The port is not open, so SendCommand answers "[ERR] Port not open".
+        await ch.SendCommand.ExecuteAsync(null);
+
+        Assert.Equal("", ch.TxLogText);
+        Assert.Contains("Port not open", ch.RxLogText);
     }
 }

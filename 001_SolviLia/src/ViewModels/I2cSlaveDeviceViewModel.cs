@@ -272,7 +272,8 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
                 string rx = await System.Threading.Tasks.Task.Run(() => conn.Serial.SendCommand(cmd, timeoutMs: 500));
                 _parent.AddSystemLog(I2cLogType.Rx, rx);
                 // The sent bytes go into the device log only after a reply arrives. A failure logs
-                // only the error.
+                // only the error; SendCommand returns it as "[ERR] ..." text, thrown to the catch.
+                if (rx.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(rx);
                 AddDeviceLog(I2cLogType.Tx, displayBytes);
             }
             catch (Exception ex)
@@ -311,6 +312,7 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
             {
                 string rx = await System.Threading.Tasks.Task.Run(() => conn.Serial.SendCommand(cmd, timeoutMs: 500));
                 _parent.AddSystemLog(I2cLogType.Rx, rx);
+                if (rx.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(rx);
 
                 var bytes = ParseHexBytesResponse(rx);
                 string displayBytes = FormatBytesHex(bytes);
@@ -373,6 +375,7 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
             {
                 string rx = await System.Threading.Tasks.Task.Run(() => conn.Serial.SendCommand(cmd, timeoutMs: 500));
                 _parent.AddSystemLog(I2cLogType.Rx, rx);
+                if (rx.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(rx);
 
                 var recvBytes = ParseHexBytesResponse(rx);
 

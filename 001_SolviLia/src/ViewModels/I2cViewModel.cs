@@ -660,6 +660,7 @@ public partial class I2cViewModel : ObservableObject
             {
                 var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000));
                 AddSystemLog(I2cLogType.Rx, resp);
+                if (resp.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(resp);
                 StatusText = $"I2C Slave — 0x{addr:X2}";
             }
             catch (Exception ex) { AddSystemLog(I2cLogType.Error, ex.Message); }
@@ -695,6 +696,8 @@ public partial class I2cViewModel : ObservableObject
         {
             var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 500));
             AddSystemLog(I2cLogType.Rx, resp);
+            // A refused load comes back as "[ERR] ..." text and is thrown to the catch below.
+            if (resp.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(resp);
             StatusText = "TX buffer loaded";
             // The status reverts after 2 s only if nothing else has changed it in the meantime.
             _ = Task.Delay(2000).ContinueWith(_ => Application.Current?.Dispatcher.Invoke(() =>

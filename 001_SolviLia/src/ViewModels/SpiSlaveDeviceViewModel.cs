@@ -143,12 +143,15 @@ public partial class SpiSlaveDeviceViewModel(SpiViewModel parent, int csPin, str
             // The blocking serial call runs on the thread pool so the UI stays responsive.
             var r1 = await Task.Run(() => conn.Serial.SendCommand(sendCmd, 1000, true));
             _parent.AddSystemLog(SpiLogType.Rx, r1);
-            // The device log gets the Tx entry only after the send returns without throwing.
+            // The device log gets the Tx entry only after the send succeeds. A failure comes back
+            // as "[ERR] ..." text and is thrown to the catch below.
+            if (r1.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(r1);
             AddDeviceLog(SpiLogType.Tx, displayBytes);
 
             _parent.AddSystemLog(SpiLogType.Tx, "SPI:READ?");
             var r2 = await Task.Run(() => conn.Serial.SendCommand("SPI:READ?", 1000, true));
             _parent.AddSystemLog(SpiLogType.Rx, r2);
+            if (r2.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(r2);
             var rxBytes = FormatBytesHex(ParseHexBytesResponse(r2));
             AddDeviceLog(SpiLogType.Rx, rxBytes);
         }

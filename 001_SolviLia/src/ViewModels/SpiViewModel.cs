@@ -572,6 +572,8 @@ public partial class SpiViewModel : ObservableObject
                 AddSystemLog(SpiLogType.Tx, confCmd);
                 string resp = await Task.Run(() => conn.Serial.SendCommand(confCmd, 2000, true));
                 AddSystemLog(SpiLogType.Rx, resp);
+                // A refused write comes back as "[ERR] ..." text; it goes to the catch below too.
+                if (resp.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(resp);
 
                 StatusText = "Restarting board…";
                 AddSystemLog(SpiLogType.Tx, "*RESTART");

@@ -229,8 +229,10 @@ public partial class UartChannelViewModel : ObservableObject
             {
                 string cmd = $"CONF:UART{ChannelNumber}:BEGIN {SelectedBaud}";
                 // The blocking serial call runs off the UI thread. IsOpen only flips and the poll
-                // job is only registered after it returns without throwing.
-                await Task.Run(() => conn.Serial.SendCommand(cmd, 2000, true));
+                // job is only registered after it succeeds; a refusal comes back as "[ERR] ..."
+                // text and is thrown to the catch below.
+                string reply = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000, true));
+                if (reply.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(reply);
                 IsOpen = true;
                 StatusText = $"Open at {SelectedBaud} baud";
                 // This job name must match the RemoveJob calls in CloseAsync and
@@ -317,16 +319,18 @@ public partial class UartChannelViewModel : ObservableObject
 
             try
             {
-                await Task.Run(() =>
+                string reply = await Task.Run(() =>
                 {
                     // Wire format is uppercase two-digit hex joined by commas, e.g. bytes 41 42 0D
                     // 0A become "41,42,0D,0A".
                     string hexArg = string.Join(",", allBytes.Select(b => $"{b:X2}"));
-                    conn.Serial.SendCommand($"UART{ChannelNumber}:WRITE {hexArg}", 1000, true);
+                    return conn.Serial.SendCommand($"UART{ChannelNumber}:WRITE {hexArg}", 1000, true);
                 });
+                // A failed write comes back as "[ERR] ..." text and is thrown to the catch below.
+                if (reply.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(reply);
 
-                // The log and history below are only updated after a write that didn't throw. The
-                // TX log keeps the newest 500 entries.
+                // The log and history below are only updated after a write that succeeded. The TX
+                // log keeps the newest 500 entries.
                 _txRawLines.Add((allBytes, DateTime.Now));
                 if (_txRawLines.Count > 500) _txRawLines.RemoveAt(0);
 
