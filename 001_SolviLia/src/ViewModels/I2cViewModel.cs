@@ -392,15 +392,21 @@ public partial class I2cViewModel : ObservableObject
             return;
         }
 
+        // The slave address is parsed and re-formatted as 0xNN, as SetSlaveAddressAsync does.
+        int addr = 0;
+        if (SelectedMode == I2cMode.Slave && (!TryParseAddress(SlaveAddressText, out addr) || addr < 1 || addr > 127))
+        {
+            StatusText = "Invalid slave address (1–127)";
+            return;
+        }
+
         // Claim I2C pins
         foreach (var pin in conn.Board.I2cPins)
             _conflicts.TryClaim(pin, TabName);
 
-        // The slave address text goes to the firmware exactly as typed. SetSlaveAddressAsync
-        // instead parses it and sends it re-formatted as 0xNN.
         string cmd = SelectedMode == I2cMode.Master
             ? $"CONF:I2C:MASTER {MasterSpeed}"
-            : $"CONF:I2C:SLAVE {SlaveAddressText}";
+            : $"CONF:I2C:SLAVE 0x{addr:X2}";
 
         try
         {

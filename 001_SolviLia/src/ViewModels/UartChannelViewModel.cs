@@ -493,6 +493,9 @@ public partial class UartChannelViewModel : ObservableObject
             string content = dir == "TX"
                 ? (TxDisplayMode == "HEX" ? BytesToHex(bytes) : BytesToAscii(bytes))
                 : (RxDisplayMode == "HEX" ? BytesToHex(bytes) : BytesToAscii(bytes));
+            // Content holding the separator or a quote is quoted, with inner quotes doubled.
+            if (content.Contains(sep) || content.Contains('"'))
+                content = $"\"{content.Replace("\"", "\"\"")}\"";
             sb.AppendLine(string.Join(sepStr, time.ToString("HH:mm:ss.fff"), dir, content));
         }
 
