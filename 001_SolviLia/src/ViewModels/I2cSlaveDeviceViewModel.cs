@@ -133,15 +133,15 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
         int count = 0;
         if (!string.IsNullOrWhiteSpace(WriteDataText))
         {
-            // Only tokens of exactly two hex digits, with an optional 0x prefix, are counted. For
-            // example "0x3B, 00 7" counts 2, because "7" has one digit.
+            // Every token that TryParseHexBytes accepts is counted, with an optional 0x prefix. For
+            // example "0x3B, 00 7" counts 3, because "7" is sent as 07.
             var tokens = WriteDataText.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
             count = tokens.Count(t =>
             {
                 string hex = t.Trim();
                 if (hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                     hex = hex[2..];
-                return hex.Length == 2 && byte.TryParse(hex,
+                return byte.TryParse(hex,
                     System.Globalization.NumberStyles.HexNumber, null, out _);
             });
         }
@@ -272,7 +272,8 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
                 string rx = await System.Threading.Tasks.Task.Run(() => conn.Serial.SendCommand(cmd, timeoutMs: 500));
                 _parent.AddSystemLog(I2cLogType.Rx, rx);
                 // The sent bytes go into the device log only after a reply arrives. A failure logs
-                // only the error.
+                // only the error; SendCommand returns it as "[ERR] ..." text, thrown to the catch.
+                if (rx.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(rx);
                 AddDeviceLog(I2cLogType.Tx, displayBytes);
             }
             catch (Exception ex)
@@ -311,6 +312,7 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
             {
                 string rx = await System.Threading.Tasks.Task.Run(() => conn.Serial.SendCommand(cmd, timeoutMs: 500));
                 _parent.AddSystemLog(I2cLogType.Rx, rx);
+                if (rx.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(rx);
 
                 var bytes = ParseHexBytesResponse(rx);
                 string displayBytes = FormatBytesHex(bytes);
@@ -373,6 +375,7 @@ public partial class I2cSlaveDeviceViewModel : ObservableObject
             {
                 string rx = await System.Threading.Tasks.Task.Run(() => conn.Serial.SendCommand(cmd, timeoutMs: 500));
                 _parent.AddSystemLog(I2cLogType.Rx, rx);
+                if (rx.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(rx);
 
                 var recvBytes = ParseHexBytesResponse(rx);
 

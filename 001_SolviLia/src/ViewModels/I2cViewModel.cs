@@ -132,9 +132,8 @@ public partial class I2cViewModel : ObservableObject
     public bool IsLoadTxOverLimit => CurrentLoadTxByteCount > _maxWriteBytes;
 
     /// <summary>
-    /// Counts only tokens that are exactly two hex digits after an optional 0x. For example, "0x01
-    /// 2,FF zz" counts 2 (01 and FF). TryParseHexBytes still accepts "2", so this count can be
-    /// lower than the number of bytes actually sent.
+    /// Counts every token that TryParseHexBytes accepts after an optional 0x. For example, "0x01
+    /// 2,FF zz" counts 3 (01, 2 and FF).
     /// </summary>
     private void RecalculateLoadTxByteCount()
     {
@@ -146,7 +145,7 @@ public partial class I2cViewModel : ObservableObject
                 {
                     var h = t.Trim();
                     if (h.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) h = h[2..];
-                    return h.Length == 2 && byte.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out _);
+                    return byte.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out _);
                 });
         CurrentLoadTxByteCount = count;
         OnPropertyChanged(nameof(CurrentLoadTxByteCount));
@@ -393,15 +392,21 @@ public partial class I2cViewModel : ObservableObject
             return;
         }
 
+        // The slave address is parsed and re-formatted as 0xNN, as SetSlaveAddressAsync does.
+        int addr = 0;
+        if (SelectedMode == I2cMode.Slave && (!TryParseAddress(SlaveAddressText, out addr) || addr < 1 || addr > 127))
+        {
+            StatusText = "Invalid slave address (1–127)";
+            return;
+        }
+
         // Claim I2C pins
         foreach (var pin in conn.Board.I2cPins)
             _conflicts.TryClaim(pin, TabName);
 
-        // The slave address text goes to the firmware exactly as typed. SetSlaveAddressAsync
-        // instead parses it and sends it re-formatted as 0xNN.
         string cmd = SelectedMode == I2cMode.Master
             ? $"CONF:I2C:MASTER {MasterSpeed}"
-            : $"CONF:I2C:SLAVE {SlaveAddressText}";
+            : $"CONF:I2C:SLAVE 0x{addr:X2}";
 
         try
         {
@@ -661,6 +666,7 @@ public partial class I2cViewModel : ObservableObject
             {
                 var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000));
                 AddSystemLog(I2cLogType.Rx, resp);
+                if (resp.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(resp);
                 StatusText = $"I2C Slave — 0x{addr:X2}";
             }
             catch (Exception ex) { AddSystemLog(I2cLogType.Error, ex.Message); }
@@ -676,8 +682,7 @@ public partial class I2cViewModel : ObservableObject
             var conn = _currentConnection;
             if (conn == null) return;
             // The limit check runs before parsing and uses the count from
-            // RecalculateLoadTxByteCount, so malformed or one-digit tokens do not count toward the
-            // limit.
+            // RecalculateLoadTxByteCount, so malformed tokens do not count toward the limit.
             if (IsLoadTxOverLimit)
             {
                 ShowLoadTxError($"Cannot load: {CurrentLoadTxByteCount} bytes exceeds limit of {_maxWriteBytes}.");
@@ -697,6 +702,8 @@ public partial class I2cViewModel : ObservableObject
         {
             var resp = await Task.Run(() => conn.Serial.SendCommand(cmd, 500));
             AddSystemLog(I2cLogType.Rx, resp);
+            // A refused load comes back as "[ERR] ..." text and is thrown to the catch below.
+            if (resp.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(resp);
             StatusText = "TX buffer loaded";
             // The status reverts after 2 s only if nothing else has changed it in the meantime.
             _ = Task.Delay(2000).ContinueWith(_ => Application.Current?.Dispatcher.Invoke(() =>
@@ -844,8 +851,12 @@ public partial class I2cViewModel : ObservableObject
         }
 
         // Encoding.UTF8 writes a byte-order mark at the start of the file.
-        File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
-        StatusText = $"Master log exported — {allEntries.Count} entries";
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+            StatusText = $"Master log exported — {allEntries.Count} entries";
+        }
+        catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
     }
 
     private bool CanExportSlaveLog() => SlaveLog.Count > 0;
@@ -886,8 +897,12 @@ public partial class I2cViewModel : ObservableObject
             sb.AppendLine($"{timestamp}{sepS}{dir}{sepS}{data}");
         }
 
-        File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
-        StatusText = $"Slave log exported — {SlaveLog.Count} entries";
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+            StatusText = $"Slave log exported — {SlaveLog.Count} entries";
+        }
+        catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
     }
 
     // ---- Helpers ----

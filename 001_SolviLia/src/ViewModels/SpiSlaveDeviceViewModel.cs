@@ -46,17 +46,15 @@ public partial class SpiSlaveDeviceViewModel(SpiViewModel parent, int csPin, str
         int count = 0;
         if (!string.IsNullOrWhiteSpace(WriteDataText))
         {
-            // Only two-digit tokens count, with or without a 0x prefix, so "0x3B, 7" counts as 1.
-            // TryParseHexBytes accepts any token that fits a byte, so what gets sent can differ
-            // from this count.
+            // Every token that fits a byte counts, with or without a 0x prefix, as TryParseHexBytes
+            // accepts it, so "0x3B, 7" counts as 2.
             count = WriteDataText
                 .Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Count(t =>
                 {
                     string h = t.Trim();
                     if (h.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) h = h[2..];
-                    return h.Length == 2 &&
-                           byte.TryParse(h, NumberStyles.HexNumber, null, out _);
+                    return byte.TryParse(h, NumberStyles.HexNumber, null, out _);
                 });
         }
         CurrentSendByteCount = count;
@@ -145,12 +143,15 @@ public partial class SpiSlaveDeviceViewModel(SpiViewModel parent, int csPin, str
             // The blocking serial call runs on the thread pool so the UI stays responsive.
             var r1 = await Task.Run(() => conn.Serial.SendCommand(sendCmd, 1000, true));
             _parent.AddSystemLog(SpiLogType.Rx, r1);
-            // The device log gets the Tx entry only after the send returns without throwing.
+            // The device log gets the Tx entry only after the send succeeds. A failure comes back
+            // as "[ERR] ..." text and is thrown to the catch below.
+            if (r1.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(r1);
             AddDeviceLog(SpiLogType.Tx, displayBytes);
 
             _parent.AddSystemLog(SpiLogType.Tx, "SPI:READ?");
             var r2 = await Task.Run(() => conn.Serial.SendCommand("SPI:READ?", 1000, true));
             _parent.AddSystemLog(SpiLogType.Rx, r2);
+            if (r2.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(r2);
             var rxBytes = FormatBytesHex(ParseHexBytesResponse(r2));
             AddDeviceLog(SpiLogType.Rx, rxBytes);
         }

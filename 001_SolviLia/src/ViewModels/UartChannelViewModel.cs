@@ -108,7 +108,7 @@ public partial class UartChannelViewModel : ObservableObject
     public int MaxWriteBytes { get; }
 
     /// <summary>Bytes the current input contributes to one write: ASCII mode counts
-    /// one byte per character (Latin-1), HEX mode counts the two-digit tokens, plus
+    /// one byte per character (Latin-1), HEX mode counts the hex byte tokens, plus
     /// the length of the selected termination.</summary>
     public int CurrentByteCount { get; private set; }
 
@@ -136,13 +136,13 @@ public partial class UartChannelViewModel : ObservableObject
         };
 
         int userBytes;
-        // HEX mode counts only tokens of exactly two characters, so "41 42 0D" counts 3.
+        // HEX mode counts the tokens that HexToBytes accepts, so "41 42 D" counts 3.
         if (TxInputMode == "HEX")
         {
-            // Only two-character tokens count as bytes.
+            // Every token that parses as one hex byte counts, whatever its length.
             userBytes = TxInput
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                .Count(t => t.Length == 2);
+                .Count(t => byte.TryParse(t, NumberStyles.HexNumber, null, out _));
         }
         else
         {
@@ -229,8 +229,10 @@ public partial class UartChannelViewModel : ObservableObject
             {
                 string cmd = $"CONF:UART{ChannelNumber}:BEGIN {SelectedBaud}";
                 // The blocking serial call runs off the UI thread. IsOpen only flips and the poll
-                // job is only registered after it returns without throwing.
-                await Task.Run(() => conn.Serial.SendCommand(cmd, 2000, true));
+                // job is only registered after it succeeds; a refusal comes back as "[ERR] ..."
+                // text and is thrown to the catch below.
+                string reply = await Task.Run(() => conn.Serial.SendCommand(cmd, 2000, true));
+                if (reply.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(reply);
                 IsOpen = true;
                 StatusText = $"Open at {SelectedBaud} baud";
                 // This job name must match the RemoveJob calls in CloseAsync and
@@ -317,16 +319,18 @@ public partial class UartChannelViewModel : ObservableObject
 
             try
             {
-                await Task.Run(() =>
+                string reply = await Task.Run(() =>
                 {
                     // Wire format is uppercase two-digit hex joined by commas, e.g. bytes 41 42 0D
                     // 0A become "41,42,0D,0A".
                     string hexArg = string.Join(",", allBytes.Select(b => $"{b:X2}"));
-                    conn.Serial.SendCommand($"UART{ChannelNumber}:WRITE {hexArg}", 1000, true);
+                    return conn.Serial.SendCommand($"UART{ChannelNumber}:WRITE {hexArg}", 1000, true);
                 });
+                // A failed write comes back as "[ERR] ..." text and is thrown to the catch below.
+                if (reply.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(reply);
 
-                // The log and history below are only updated after a write that didn't throw. The
-                // TX log keeps the newest 500 entries.
+                // The log and history below are only updated after a write that succeeded. The TX
+                // log keeps the newest 500 entries.
                 _txRawLines.Add((allBytes, DateTime.Now));
                 if (_txRawLines.Count > 500) _txRawLines.RemoveAt(0);
 
@@ -489,11 +493,18 @@ public partial class UartChannelViewModel : ObservableObject
             string content = dir == "TX"
                 ? (TxDisplayMode == "HEX" ? BytesToHex(bytes) : BytesToAscii(bytes))
                 : (RxDisplayMode == "HEX" ? BytesToHex(bytes) : BytesToAscii(bytes));
+            // Content holding the separator or a quote is quoted, with inner quotes doubled.
+            if (content.Contains(sep) || content.Contains('"'))
+                content = $"\"{content.Replace("\"", "\"\"")}\"";
             sb.AppendLine(string.Join(sepStr, time.ToString("HH:mm:ss.fff"), dir, content));
         }
 
         // Encoding.UTF8 writes a byte-order mark at the start of the file.
-        File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+        }
+        catch (Exception ex) { StatusText = $"Export failed: {ex.Message}"; }
     }
 
     // ─── RX data handling ──────────────────────────────────────────────────────
@@ -837,12 +848,10 @@ public partial class UartChannelViewModel : ObservableObject
         }
         else
         {
-            // HEX: keep raw bytes only if the text is still valid hex (avoids clobbering
-            // committed bytes while the user is mid-edit).
+            // HEX: the raw bytes follow the text. Text that doesn't parse empties them, so Send
+            // writes nothing rather than bytes the box no longer shows.
             var parsed = HexToBytes(value);
-            // Text that doesn't parse keeps the previous bytes. Clearing the box empties them.
-            if (parsed.Length > 0 || string.IsNullOrWhiteSpace(value))
-                _txInputRawBytes = parsed;
+            _txInputRawBytes = parsed;
         }
     }
 
@@ -853,11 +862,9 @@ public partial class UartChannelViewModel : ObservableObject
     {
         try
         {
-            // Decode the text under the OLD mode, then re-emit it under the NEW mode.
-            byte[] raw = oldValue == "ASCII"
-                ? TxInput.Select(c => (byte)(c & 0xFF)).ToArray()
-                : HexToBytes(TxInput);  // may be empty if the text is not valid hex
-            _txInputRawBytes = raw;
+            // Re-emit the raw bytes under the NEW mode. They are not decoded from the text, whose
+            // ASCII rendering is lossy (CR shows as "\r", non-printables as '.').
+            byte[] raw = _txInputRawBytes;
             TxInput = newValue == "HEX" ? BytesToHex(raw) : BytesToAscii(raw);
         }
         finally
