@@ -630,16 +630,18 @@ public partial class I2cViewModel : ObservableObject
         {
             var conn = _currentConnection;
             if (conn == null) return;
+            bool cleared = false;
             try
             {
                 AddSystemLog(I2cLogType.Tx, "I2C:CLEAR");
                 var resp = await Task.Run(() => conn.Serial.SendCommand("I2C:CLEAR", 500));
                 AddSystemLog(I2cLogType.Rx, resp);
+                // An "[ERR]" reply, or none at all (timeout), means the buffer was not cleared.
+                cleared = resp.Length > 0 && !resp.StartsWith("[ERR]");
             }
             catch { }
-            // Shown as 0 even when the clear command threw, since that exception is swallowed
-            // above.
-            AvailableBytesText = "0";
+            // Shown as 0 only when the board accepted the clear.
+            if (cleared) AvailableBytesText = "0";
         }
         catch (Exception ex) { CrashLogger.Handle(ex); }
     }
