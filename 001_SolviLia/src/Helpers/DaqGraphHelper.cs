@@ -162,6 +162,8 @@ public class DaqGraphHelper
         IsRunning = false;
         CaptureEndTime = DateTime.Now;
         _stopwatch.Stop();
+        // Samples whose render was skipped (hidden control or throttle) are drawn now.
+        RefreshPlot(force: true);
     }
 
     public void Clear()
