@@ -13,8 +13,7 @@ namespace SolviLia.Services.Sequencer;
 public enum SequencerRunState { Running, Paused, Stepping }
 
 /// <summary>
-/// Phase-1 executor (Sequencer) — PLAN §16. Walks the step list, resolves expressions, drives the controller and instruments (DMMs
-/// arrive in Phase 3), and produces an outcome. It never touches WPF directly: the single <see cref="LogLine"/> event is marshalled by the
+/// Sequencer executor. Walks the step list, resolves expressions, drives the controller and instruments, and produces an outcome. It never touches WPF directly: the single <see cref="LogLine"/> event is marshalled by the
 /// tab, <see cref="ConsoleLine"/> is already marshalled by the engine, and every per-step <c>Result</c> mutation goes through an injected
 /// UI dispatcher. The shared <see cref="VariableStore"/> is only touched between awaits, so no locking is needed.
 /// </summary>
@@ -36,7 +35,7 @@ public sealed class SequencerEngine
     /// </summary>
     private const int MaxWhileIterations = 100000;
 
-    /// <summary>Phase-6 step-by-step state (TEST_SEQUENCER.md §3.5). Guarded by <see cref="_dbgLock"/> — Continue/Step arrive on the
+    /// <summary>Step-by-step state. Guarded by <see cref="_dbgLock"/> — Continue/Step arrive on the
     /// UI thread while the pause is parked on the run thread.</summary>
     private readonly object _dbgLock = new();
     /// <summary>
@@ -52,7 +51,7 @@ public sealed class SequencerEngine
     public event Action<SequencerRunState>? RunStateChanged;
 
     /// <summary>
-    /// Phase 6: arm stepping for the NEXT <see cref="RunAsync"/> — it then starts Paused, with step 1 executing only after the first
+    /// Arms stepping for the NEXT <see cref="RunAsync"/> — it then starts Paused, with step 1 executing only after the first
     /// <see cref="RequestStep"/>. Call before <c>RunAsync</c> (from the UI thread, while idle).
     /// </summary>
     public void BeginStepping() { lock (_dbgLock) _pendingStartPaused = true; }
@@ -79,13 +78,12 @@ public sealed class SequencerEngine
     }
 
     /// <summary>True when the run should pause before executing <paramref name="step"/>: an armed run parks before step 1, a Step lands
-    /// on any step, a Continue stops at the next enabled antecedent breakpoint. Loop markers carry breakpoints too and may stop here
-    /// (TEST_SEQUENCER.md §3.5).</summary>
+    /// on any step, a Continue stops at the next enabled antecedent breakpoint. Loop markers carry breakpoints too and may stop here.</summary>
     private bool ShouldPauseBefore(TestStep step) =>
         _runState is SequencerRunState.Stepping or SequencerRunState.Paused || (_runState == SequencerRunState.Running && step.Enabled && step.Breakpoint);
 
     /// <summary>Parks the run loop until Step / Continue / Stop. Returns (throws) on Stop so the caller's finally blocks restore the
-    /// outputs (TEST_SEQUENCER.md §3.5 — Stop while Paused restores the safe state).</summary>
+    /// outputs (Stop while Paused restores the safe state).</summary>
     private async Task PauseHereAsync(int stepNumber, CancellationToken ct)
     {
         TaskCompletionSource<bool> tcs;
@@ -106,16 +104,16 @@ public sealed class SequencerEngine
     }
 
     public event Action<string>? LogLine;
-    public event Action<string>? ConsoleLine;          // active console tab (P3.11) — fires per step + loop iteration
-    public event Action<int>? CurrentStepChanged;      // live "→ step N" (P3.12)
+    public event Action<string>? ConsoleLine;          // active console tab — fires per step + loop iteration
+    public event Action<int>? CurrentStepChanged;      // live "→ step N"
     /// <summary>Plain (non-console) progress text for the Status column while a step chews in the background — the DAQ acquire
     /// countdown. Marshalled (the Status bar binds it); cleared when the step resolves.</summary>
     public event Action<string>? StatusProgress;
 
     private void Console(string line) => ConsoleLine?.Invoke(line);
 
-    /// <summary>Everything Phase 1 can *run*. A step outside this set (a later-phase kind, or anything restored from an old export)
-    /// blocks Run instead of failing mid-run (P1.11).</summary>
+    /// <summary>Everything the engine can *run*. A step outside this set (a kind this build cannot run, or anything restored from an old
+    /// export) blocks Run instead of failing mid-run.</summary>
     private static readonly HashSet<StepType> Supported =
     [
         StepType.Wait, StepType.Check, StepType.Log, StepType.Comment, StepType.Assign, StepType.MathOperation, StepType.StringOperation,
@@ -138,7 +136,7 @@ public sealed class SequencerEngine
         _ui = uiInvoke;
     }
 
-    /// <summary>Earliest unsupported enabled step in Phase-1 scope, or <c>null</c> when the list is runnable as-is.</summary>
+    /// <summary>Earliest unsupported enabled step, or <c>null</c> when the list is runnable as-is.</summary>
     public static string? FindUnrunnable(IReadOnlyList<TestStep> steps)
     {
         // Disabled steps and None steps never block a run; the first unsupported enabled step
@@ -152,7 +150,7 @@ public sealed class SequencerEngine
     // ───────────────────────────────── run ─────────────────────────────────
 
     /// <param name="resolveBoard">Label → connection; <c>null</c> when absent (tests / detached steps).</param>
-    /// <param name="operatorPrompt">True = OK button / false = FAIL — synchronous, the run thread parks on it (PLAN D-17). Default "always OK".</param>
+    /// <param name="operatorPrompt">True = OK button / false = FAIL — synchronous, the run thread parks on it. Default "always OK".</param>
     public async Task<RunOutcome> RunAsync(IReadOnlyList<TestStep> steps, IReadOnlyList<SequencerVariable> variables,
         bool stopOnFirstFailure, Func<string, BoardConnection?>? resolveBoard, Func<string, bool>? operatorPrompt, CancellationToken ct)
     {
@@ -163,7 +161,7 @@ public sealed class SequencerEngine
         var startedAt = DateTime.Now;
         var sw = Stopwatch.StartNew();
 
-        // Reset dynamic state; each Loop-Name starter gets ITERATIONS_DONE, (re)set to 0 here for this run (§4.2).
+        // Reset dynamic state; each Loop-Name starter gets ITERATIONS_DONE, (re)set to 0 here for this run.
         var loopNames = steps.Where(s => s.Action == StepType.LoopStart && !string.IsNullOrWhiteSpace(s.LoopName))
                              .Select(s => s.LoopName).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
         _vars.Reset(variables, startedAt.ToString("O"), loopNames);
@@ -245,7 +243,7 @@ public sealed class SequencerEngine
                         continue;
                     }
 
-                    // §6.1.5 — DAQ Acquire runs its own path: asynchronous stream-driven, publishes the capture to the shared runtime.
+                    // DAQ Acquire runs its own path: asynchronous stream-driven, publishes the capture to the shared runtime.
                     if (step.Action == StepType.DaqAcquire)
                     {
                         // Acquire never counts toward pass/fail on success; an exception from it
@@ -321,7 +319,7 @@ public sealed class SequencerEngine
 
         if (stoppedByFailure || cancelled)
         {
-            // Anything not yet run gets a Skip status + a trace row so the report lines up (§3.3).
+            // Anything not yet run gets a Skip status + a trace row so the report lines up.
             var traced = new HashSet<TestStep>(trace.Select(t => t.Step));
             for (var i = pc; i < steps.Count; i++)
             {
@@ -358,9 +356,9 @@ public sealed class SequencerEngine
         };
     }
 
-    // ─────────────────────── single step (P3.14) ───────────────────────
+    // ─────────────────────── single step ───────────────────────
 
-    /// <summary>Read-only direct execution of one step from whatever owns the board (the case, D-20) — board functions and analyses,
+    /// <summary>Read-only direct execution of one step from whatever owns the board — board functions and analyses,
     /// no logic. Resets the shared store the same way a run does (type defaults + builtins; loop counters are never set or reset).
     /// No step numbering is performed; the selected step shows "-". The step's outcome is returned, never propagated.</summary>
     public async Task<StepResultStatus> RunSingleStepAsync(TestStep step, IReadOnlyList<SequencerVariable> variables,
@@ -444,7 +442,7 @@ public sealed class SequencerEngine
             {
                 var message = _expr.ResolvePlaceholders(step.Message, _vars);
                 LogLine?.Invoke(message);
-                return (StepResultStatus.None, "", false);                // a Log step neither passes nor fails (§4.4.7)
+                return (StepResultStatus.None, "", false);                // a Log step neither passes nor fails
             }
             case StepType.Comment:
             {
@@ -493,7 +491,7 @@ public sealed class SequencerEngine
                 // 0 and 100 are both accepted.
                 if (duty is < 0 or > 100) throw new SequencerRuntimeException($"PWM duty {duty} is out of range 0–100.");
                 Expect(conn.Serial.SendCommand($"SET:PWM {pin},{duty}", 1000), $"Set PWM D{pin}");
-                return (StepResultStatus.None, $"{duty}%", false);                       // launch-and-continue (contract §3.4: the generator runs until the next starter)
+                return (StepResultStatus.None, $"{duty}%", false);                       // launch-and-continue (the generator runs until the next starter)
             }
             case StepType.SquareWave:
             {
@@ -616,13 +614,13 @@ public sealed class SequencerEngine
             case StepType.OperatorPrompt:
             {
                 var message = _expr.ResolvePlaceholders(step.Message, _vars);
-                var ok = _operatorPrompt(message);                        // synchronous — the button is the clock (PLAN §4.3 / D-17)
+                var ok = _operatorPrompt(message);                        // synchronous — the button is the clock
                 return (ok ? StepResultStatus.Pass : StepResultStatus.Fail, ok ? "OK" : "operator FAIL", true);
             }
             case StepType.Assign:
             {
-                // §4.4.1 NCalc forbids assignment in expressions — Assign takes a literal or an existing variable name as a second,
-                // typed field (ASSIGN-FIELD-SPEC §2.5). No "=" parsing anywhere.
+                // NCalc forbids assignment in expressions — Assign takes a literal or an existing variable name as a second,
+                // typed field. No "=" parsing anywhere.
                 if (!_vars.TryGetUserType(step.Variable, out var declaredType))
                     throw new SequencerRuntimeException($"Variable '{step.Variable}' is not defined.");
                 object value;
@@ -637,14 +635,14 @@ public sealed class SequencerEngine
                 var value = _expr.Evaluate(step.Expression, _vars);
                 _vars.SetUser(step.Variable, value);
                 var measured = SequencerExpressionService.Format(value);
-                // Same formula application as any other value-producing step (§4.4.1): a Math/String step's optional Limit judges its
+                // Same formula application as any other value-producing step: a Math/String step's optional Limit judges its
                 // computed value; without a limit the step does not contribute.
                 return (step.Limit is not null && step.Limit.Mode != LimitMode.None
                         ? (_expr.EvaluateLimit(step.Limit, value, _vars) ? StepResultStatus.Pass : StepResultStatus.Fail)
                         : StepResultStatus.None,
                     measured, step.Limit is not null && step.Limit.Mode != LimitMode.None);
             }
-            case StepType.DaqAnalyze:       // §6.1.8 — one analysis of the channel values (reduced at call time from the raw capture).
+            case StepType.DaqAnalyze:       // one analysis of the channel values (reduced at call time from the raw capture).
             {
                 // The DAQ context is replaced at the start of each run and single step, so the
                 // Acquire must run earlier within the same run.
@@ -660,9 +658,9 @@ public sealed class SequencerEngine
         }
     }
 
-    // ─────────────────────────── board helpers (P1.12) ───────────────────────────
+    // ─────────────────────────── board helpers ───────────────────────────
 
-    /// <summary>Assign's literal parser (ASSIGN-FIELD-SPEC §2.6.3 — no NCalc assignment). bool accepts True/False, any case; other
+    /// <summary>Assign's literal parser (no NCalc assignment). bool accepts True/False, any case; other
     /// unparseable input is a runtime error naming the variable.</summary>
     private static object ParseAssignLiteral(string raw, VariableType type, string varName)
     {
@@ -691,7 +689,7 @@ public sealed class SequencerEngine
         => _resolveBoard(step.BoardLabel ?? string.Empty)
            ?? throw new SequencerRuntimeException($"Board '{step.BoardLabel}' is not connected.");
 
-    /// <summary>The firmware refuses to switch a claimed pin (PLAN §5.6) — mirror that here only when a *different* tab owns it.</summary>
+    /// <summary>The firmware refuses to switch a claimed pin — mirror that here only when a *different* tab owns it.</summary>
     private static void RequirePinOwnable(BoardConnection conn, int pin, string ownTab, string what)
     {
         // A free pin or one owned by the same tab may be driven; only another owner blocks it.
@@ -707,7 +705,7 @@ public sealed class SequencerEngine
         throw new SequencerRuntimeException($"Invalid {what} '{raw}'.");
     }
 
-    /// <summary>Set Digital value: a bool variable, or HIGH/LOW/1/0 (P-A Commit 7).</summary>
+    /// <summary>Set Digital value: a bool variable, or HIGH/LOW/1/0.</summary>
     private bool ResolveDigitalValue(string raw)
     {
         raw = (raw ?? string.Empty).Trim();
@@ -719,7 +717,7 @@ public sealed class SequencerEngine
         throw new SequencerRuntimeException($"Set Digital value '{raw}' is not HIGH/LOW or a bool variable.");
     }
 
-    /// <summary>Any read step (§6.3): store the value into the user variable + last_read_value.</summary>
+    /// <summary>Any read step: store the value into the user variable + last_read_value.</summary>
     private void StoreReadResult(TestStep step, object value)
     {
         // last_read_value is updated even when no store variable is set.
@@ -735,7 +733,7 @@ public sealed class SequencerEngine
         return (StepResultStatus.None, measured, false);
     }
 
-    /// <summary>A command step's [ERR] response is a step failure (§4.4.2); [OK] is the normal positive response.</summary>
+    /// <summary>A command step's [ERR] response is a step failure; [OK] is the normal positive response.</summary>
     private static void Expect(string response, string what)
     {
         // A null or empty reply passes; only an [ERR] prefix fails.
@@ -767,7 +765,7 @@ public sealed class SequencerEngine
     }
 
     /// <summary>
-    /// Bytes for Send/Write: a string variable wins, else the wire-spec H2 mode — "HEX" parses an uppercase-hex list, "ASCII" encodes
+    /// Bytes for Send/Write: a string variable wins, else the bytes mode — "HEX" parses an uppercase-hex list, "ASCII" encodes
     /// the text as Latin-1 (each char = one byte 0–0xFF).
     /// </summary>
     private byte[] ResolveBytes(string? raw, string mode, int maxBytes, string what)
@@ -826,7 +824,7 @@ public sealed class SequencerEngine
         // An empty reply or a bare [OK] means the receive buffer was empty, returned as "".
         if (t.Length == 0 || t == "[OK]") return string.Empty;                    // empty receive buffer
         if (t.StartsWith("[ERR]", StringComparison.Ordinal)) throw new SequencerRuntimeException($"{what} failed: {t}");
-        var bytes = ParseHexBytes(t, what);                                        // strict — corrupt frame = step failure (C9 rule)
+        var bytes = ParseHexBytes(t, what);                                        // strict — corrupt frame = step failure
         // Output is always 0x plus two digits, so "A 5" becomes "0x0A,0x05".
         return string.Join(",", bytes.Select(b => $"0x{b:X2}"));
     }
@@ -848,12 +846,12 @@ public sealed class SequencerEngine
         if (!string.IsNullOrWhiteSpace(storeVar)) _vars.SetUser(storeVar, rx);
     }
 
-    // ──────────────────────── §6.1.5 DAQ Acquire ────────────────────────
+    // ──────────────────────── DAQ Acquire ────────────────────────
 
     /// <summary>
-    /// The whole acquire lifecycle (DAQ-IMPLEMENTATION-CONTRACT C1/C12): validate, set the firmware timeout, START, consume the stream
-    /// in the background while the step awaits capture-end OR cancellation, then STOP in a finally (C6/C7 — every exit path), and
-    /// publish the capture to the run-scoped runtime (C4).
+    /// The whole acquire lifecycle: validate, set the firmware timeout, START, consume the stream
+    /// in the background while the step awaits capture-end OR cancellation, then STOP in a finally (every exit path), and
+    /// publish the capture to the run-scoped runtime.
     /// </summary>
     private async Task<DaqCapture> RunDaqAcquireAsync(TestStep step, CancellationToken ct)
     {
@@ -870,8 +868,8 @@ public sealed class SequencerEngine
         if (seconds is < 1 or > 300) throw new SequencerRuntimeException($"DAQ duration {seconds} s is out of range 1–300.");
 
         // Read once, so every sample of this capture shares the same reference voltage.
-        var vref = conn.Analog?.Vref ?? conn.Board.VrefDefault;          // captured once; constant for the capture (C10)
-        // Module config: shown label outranks the raw name on the capture's BBCode headers (P2.4, C3/§1).
+        var vref = conn.Analog?.Vref ?? conn.Board.VrefDefault;          // captured once; constant for the capture
+        // Module config: shown label outranks the raw name on the capture's channel headers.
         var label1 = conn.Analog?.Channels.FirstOrDefault(c => c.ChannelNumber == ch1)?.CustomLabel ?? "";
         var label2 = ch2 >= 0 ? conn.Analog?.Channels.FirstOrDefault(c => c.ChannelNumber == ch2)?.CustomLabel ?? "" : "";
 
@@ -889,7 +887,7 @@ public sealed class SequencerEngine
         svc.OnSample += onSample;
         svc.OnStopped += onStopped;
 
-        // Set the firmware-abort ceiling BEFORE starting (C15: Sequencer-owned — the Sequencer must not depend on DaqViewModel
+        // Set the firmware-abort ceiling BEFORE starting (Sequencer-owned — the Sequencer must not depend on DaqViewModel
         // timing); nothing reads it back.
         conn.Serial.SendCommand($"DAQ:TIMEOUT {seconds}", 1000);
         var startCmd = ch2 >= 0 ? $"DAQ:START {ch1},{ch2},{rate}" : $"DAQ:START {ch1},{rate}";
@@ -900,7 +898,7 @@ public sealed class SequencerEngine
         svc.Start(conn.Serial, vref);
         Console($"↧ DAQ acquiring A{ch1}{(ch2 >= 0 ? $",A{ch2}" : "")} @ {rate} Hz for {seconds} s…");
 
-        var sw = Stopwatch.StartNew();                                    // host side — PC clock, line-rate granularity (P2.2)
+        var sw = Stopwatch.StartNew();                                    // host side — PC clock, line-rate granularity
         bool acquireTimedOut = false;
         try
         {
@@ -913,14 +911,14 @@ public sealed class SequencerEngine
                 // 300s".
                 StatusProgress?.Invoke($"Acquiring A{ch1}… {Math.Min(sw.Elapsed.TotalSeconds, seconds).ToString("F1", CultureInfo.InvariantCulture)}s / {seconds}s");
                 if (ReferenceEquals(finished, tcs.Task)) break;
-                if (ct.IsCancellationRequested) { acquireTimedOut = true; break; }   // user Stop — fall to finally (C7)
+                if (ct.IsCancellationRequested) { acquireTimedOut = true; break; }   // user Stop — fall to finally
             }
         }
         finally
         {
             // Each cleanup call has its own try, so a failing port does not skip the rest, and the
             // handlers are always detached so the service can no longer write into the buffers.
-            try { conn.Serial.AppendLog("TX: DAQ:STOP"); } catch { }   // C6: always
+            try { conn.Serial.AppendLog("TX: DAQ:STOP"); } catch { }   // always
             try { conn.Serial.WriteRaw("DAQ:STOP"); } catch { }
             try { svc.Stop(conn.Serial); } catch { }
             try { conn.Serial.FlushBuffers(); } catch { }
@@ -928,14 +926,14 @@ public sealed class SequencerEngine
         }
 
         // Thrown only after cleanup, so the board is stopped before the run is marked as stopped.
-        if (acquireTimedOut) throw new OperationCanceledException(ct);    // a user Stop aborts the RUN, not just the step (§4.3)
+        if (acquireTimedOut) throw new OperationCanceledException(ct);    // a user Stop aborts the RUN, not just the step
 
         DaqCapture capture;
         // Snapshot under the lock, so no late sample lands during the copy.
         lock (sampleLock) capture = new DaqCapture(ch1Buf.ToArray(), ch2Buf?.ToArray(), rate, ch1, ch2, label1, label2, vref);
-        _daq.Last = capture;                                              // run-scoped (C4)
+        _daq.Last = capture;                                              // run-scoped
         // The step property is bound by the UI, so it is set through the dispatcher.
-        _ui(() => step.DaqCapture = capture);                             // owning step's result panel live-links the object (§2.1)
+        _ui(() => step.DaqCapture = capture);                             // owning step's result panel live-links the object
         return capture;
     }
 
@@ -962,9 +960,9 @@ public sealed class SequencerEngine
         public int Start;
         public int End;
         public bool IsWhile;
-        public int Count;                 // for-style: resolved once at the starter (§4.5.1)
+        public int Count;                 // for-style: resolved once at the starter
         public int Iteration;             // 1-based
-        public string IndexName = "";     // "" for unnamed loops (§4.5.2/4.5.3)
+        public string IndexName = "";     // "" for unnamed loops
         public TestStep Marker = null!;
     }
 
@@ -990,7 +988,7 @@ public sealed class SequencerEngine
         if (start.LoopMode == "While")
         {
             frame.IsWhile = true;
-            if (!_expr.EvaluateBool(start.LoopCondition, _vars))                        // §4.5.2 — false on entry → skip
+            if (!_expr.EvaluateBool(start.LoopCondition, _vars))                        // false on entry → skip
             {
                 if (frame.IndexName.Length > 0) _vars.SetBuiltin(frame.IndexName, 0L);
                 SetResult(start, StepResultStatus.Skip, "0×", 0);
@@ -1004,8 +1002,8 @@ public sealed class SequencerEngine
             // Resolved once on entry with Math.Round's default midpoint-to-even rule, then cast to
             // int, so 2.5 gives 2 passes and 3.5 gives 4; later changes to the count expression do
             // not affect this loop.
-            frame.Count = (int)Math.Round(_expr.EvaluateNumber(start.LoopCount, _vars));// resolved ONCE (§4.5.1)
-            if (frame.Count < 1)                                                         // §4.5.4 — Count=0 → skip, never "run once"
+            frame.Count = (int)Math.Round(_expr.EvaluateNumber(start.LoopCount, _vars));// resolved ONCE
+            if (frame.Count < 1)                                                         // Count=0 → skip, never "run once"
             {
                 if (frame.IndexName.Length > 0) _vars.SetBuiltin(frame.IndexName, 0L);
                 SetResult(start, StepResultStatus.Skip, "0×", 0);
@@ -1026,7 +1024,7 @@ public sealed class SequencerEngine
         return pc + 1;
     }
 
-    /// <summary>Skipped loop body (§4.5.4): one trace row for the start (Skip) and one for the end (not executed → no result).</summary>
+    /// <summary>Skipped loop body: one trace row for the start (Skip) and one for the end (not executed → no result).</summary>
     private static void RecordSkippedLoop(TestStep start, int endIndex, string enclosing,
         IReadOnlyList<TestStep> steps, List<ExecutedStepRecord> trace)
     {
@@ -1035,7 +1033,7 @@ public sealed class SequencerEngine
             trace.Add(MakeRecord(steps[endIndex], enclosing, StepResultStatus.None, "", 0));
     }
 
-    /// <summary>Closes the innermost active loop: re-evaluate while-conditions, otherwise advance for-counters (§4.5.5).</summary>
+    /// <summary>Closes the innermost active loop: re-evaluate while-conditions, otherwise advance for-counters.</summary>
     private int ExitLoop(int pc, int startIndex, Stack<LoopFrame> loops, IReadOnlyList<TestStep> steps,
         List<ExecutedStepRecord> trace, CancellationToken ct)
     {
@@ -1080,7 +1078,7 @@ public sealed class SequencerEngine
         return pc + 1;
     }
 
-    /// <summary>Outermost-first "1.2" prefix — "" at top level (§4.5.7 / D-14). Derived from the frame stack: the frames are exactly the open clones.</summary>
+    /// <summary>Outermost-first "1.2" prefix — "" at top level. Derived from the frame stack: the frames are exactly the open clones.</summary>
     private static string IterationPathOf(Stack<LoopFrame> loops)
         => loops.Count == 0 ? string.Empty : string.Join(".", loops.Reverse().Select(f => f.Iteration.ToString(CultureInfo.InvariantCulture)));
 
