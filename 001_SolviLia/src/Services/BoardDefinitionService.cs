@@ -128,11 +128,11 @@ public class BoardDefinitionService
             sections[currentSection][key] = value;
         }
 
-        if (!sections.TryGetValue("board", out var board_)) return null;
+        if (!sections.TryGetValue("board", out var boardSection)) return null;
 
-        board_.TryGetValue("id", out var id);
-        board_.TryGetValue("displayName", out var displayName);
-        board_.TryGetValue("detectionKeywords", out var keywords);
+        boardSection.TryGetValue("id", out var id);
+        boardSection.TryGetValue("displayName", out var displayName);
+        boardSection.TryGetValue("detectionKeywords", out var keywords);
 
         if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(displayName)) return null;
 
@@ -141,7 +141,7 @@ public class BoardDefinitionService
             : keywords.Split(',').Select(k => k.Trim()).Where(k => k.Length > 0).ToArray();
 
         // Native USB detection. Default false.
-        bool isNativeUsb = board_.TryGetValue("native_usb", out var nativeUsbStr) && bool.TryParse(nativeUsbStr, out var nativeUsbVal) && nativeUsbVal;
+        bool isNativeUsb = boardSection.TryGetValue("native_usb", out var nativeUsbStr) && bool.TryParse(nativeUsbStr, out var nativeUsbVal) && nativeUsbVal;
 
         // A board with no [pins] section gets empty pin lists.
         sections.TryGetValue("pins", out var pins);

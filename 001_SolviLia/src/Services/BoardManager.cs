@@ -215,7 +215,7 @@ public partial class BoardManager : ObservableObject
             var dio = new DioViewModel();
             var analog = new AnalogViewModel();
             var pwm = new PwmViewModel();
-            var squ = new SquareWaveViewModel();
+            var squareWave = new SquareWaveViewModel();
             var daq = new DaqViewModel();
             var i2c = new I2cViewModel();
             var spi = new SpiViewModel();
@@ -224,7 +224,7 @@ public partial class BoardManager : ObservableObject
             connection.Dio = dio;
             connection.Analog = analog;
             connection.Pwm = pwm;
-            connection.SquareWave = squ;
+            connection.SquareWave = squareWave;
             connection.Daq = daq;
             connection.I2c = i2c;
             connection.Spi = spi;
@@ -254,7 +254,7 @@ public partial class BoardManager : ObservableObject
                 dio.Initialize(connection, connection.Scheduler);
                 analog.Initialize(connection, connection.Scheduler);
                 pwm.Initialize(connection);
-                squ.Initialize(connection);
+                squareWave.Initialize(connection);
                 daq.Initialize(connection, connection.Scheduler);
 
                 // The connection joins Connections and becomes active only after every panel has

@@ -347,7 +347,7 @@ public static class FlashingService
                 (wipeOk, phase2Disconnected) = await Task.Run(() =>
                 {
                     // MinValue makes the first pass post a status immediately.
-                    var lastStatusSecs = DateTime.MinValue;
+                    var lastStatusAt = DateTime.MinValue;
 
                     while (DateTime.UtcNow < overallDeadline)
                     {
@@ -355,11 +355,11 @@ public static class FlashingService
 
                         // Update status once per second
                         var now = DateTime.UtcNow;
-                        if ((now - lastStatusSecs).TotalSeconds >= 1.0)
+                        if ((now - lastStatusAt).TotalSeconds >= 1.0)
                         {
                             var elapsed = (int)(now - phase2Start).TotalSeconds;
                             onStatusUpdate($"Waiting for wipe confirmation... ({elapsed}s / {wipeTimeoutSeconds}s)");
-                            lastStatusSecs = now;
+                            lastStatusAt = now;
                         }
 
                         try

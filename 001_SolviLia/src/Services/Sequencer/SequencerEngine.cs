@@ -294,8 +294,8 @@ public sealed class SequencerEngine
                     // so a Set Digital [ERR] alone makes the run fail.
                     contributing++;
                     failures++;
-                    SetResult(step, StepResultStatus.Fail, Trim(ex.Message), stepSw.Elapsed.TotalMilliseconds);
-                    trace.Add(MakeRecord(step, IterationPathOf(loops), StepResultStatus.Fail, Trim(ex.Message), stepSw.Elapsed.TotalMilliseconds));
+                    SetResult(step, StepResultStatus.Fail, Truncate(ex.Message), stepSw.Elapsed.TotalMilliseconds);
+                    trace.Add(MakeRecord(step, IterationPathOf(loops), StepResultStatus.Fail, Truncate(ex.Message), stepSw.Elapsed.TotalMilliseconds));
                     if (stopOnFirstFailure)
                     {
                         stoppedByFailure = true;
@@ -423,8 +423,8 @@ public sealed class SequencerEngine
         catch (Exception ex)
         {
             // Other errors are returned as Fail and never thrown.
-            SetResult(step, StepResultStatus.Fail, Trim(ex.Message), sw.Elapsed.TotalMilliseconds);
-            Console($"Run step {step.StepNumber} only: {StepLabel(step)} → ERROR: {Trim(ex.Message)}");
+            SetResult(step, StepResultStatus.Fail, Truncate(ex.Message), sw.Elapsed.TotalMilliseconds);
+            Console($"Run step {step.StepNumber} only: {StepLabel(step)} → ERROR: {Truncate(ex.Message)}");
             return StepResultStatus.Fail;
         }
         finally { SetExecuting(step, false); _expr.DaqContext = null; }
@@ -899,7 +899,7 @@ public sealed class SequencerEngine
         Console($"↧ DAQ acquiring A{ch1}{(ch2 >= 0 ? $",A{ch2}" : "")} @ {rate} Hz for {seconds} s…");
 
         var sw = Stopwatch.StartNew();                                    // host side — PC clock, line-rate granularity
-        bool acquireTimedOut = false;
+        bool stopRequested = false;
         try
         {
             while (true)
@@ -911,7 +911,7 @@ public sealed class SequencerEngine
                 // 300s".
                 StatusProgress?.Invoke($"Acquiring A{ch1}… {Math.Min(sw.Elapsed.TotalSeconds, seconds).ToString("F1", CultureInfo.InvariantCulture)}s / {seconds}s");
                 if (ReferenceEquals(finished, tcs.Task)) break;
-                if (ct.IsCancellationRequested) { acquireTimedOut = true; break; }   // user Stop — fall to finally
+                if (ct.IsCancellationRequested) { stopRequested = true; break; }   // user Stop — fall to finally
             }
         }
         finally
@@ -926,7 +926,7 @@ public sealed class SequencerEngine
         }
 
         // Thrown only after cleanup, so the board is stopped before the run is marked as stopped.
-        if (acquireTimedOut) throw new OperationCanceledException(ct);    // a user Stop aborts the RUN, not just the step
+        if (stopRequested) throw new OperationCanceledException(ct);    // a user Stop aborts the RUN, not just the step
 
         DaqCapture capture;
         // Snapshot under the lock, so no late sample lands during the copy.
@@ -1136,5 +1136,5 @@ public sealed class SequencerEngine
     /// Messages longer than 40 characters are cut to 40 plus "…", so a 50-character message shows
     /// 41 characters.
     /// </summary>
-    private static string Trim(string s) => s.Length > 40 ? s[..40] + "…" : s;
+    private static string Truncate(string s) => s.Length > 40 ? s[..40] + "…" : s;
 }

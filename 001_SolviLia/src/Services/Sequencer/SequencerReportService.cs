@@ -114,7 +114,7 @@ namespace SolviLia.Services.Sequencer
             {
                 "Step #", "Iteration", "Name", "Board", "Action", "Params", "Limit",
                 "Result", "Measured", "Elapsed", "Timestamp"
-            }.Select(Q)));
+            }.Select(QuoteCsvField)));
             foreach (var r in report.Steps)
             {
                 sw.WriteLine(string.Join(Sep, new[]
@@ -123,11 +123,11 @@ namespace SolviLia.Services.Sequencer
                     r.ResultState, r.Measured,
                     r.ElapsedMs > 0 ? r.ElapsedMs.ToString("F0", CultureInfo.InvariantCulture) + " ms" : "",
                     r.Timestamp != default ? r.Timestamp.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture) : ""
-                }.Select(Q)));
+                }.Select(QuoteCsvField)));
             }
         }
 
-        private static string Q(string? field)
+        private static string QuoteCsvField(string? field)
         {
             field ??= string.Empty;
             if (field.IndexOf(Sep) >= 0 || field.Contains('"') || field.Contains('\n') || field.Contains('\r'))

@@ -113,8 +113,7 @@ public sealed class VariableStore : IVariableContext
     {
         // A null Def is what marks an entry as non-user for IsUserVariable, SetUser and
         // PushCurrent.
-        var e = new Entry { Def = null, Type = type, Value = value, ReadOnly = true };
-        _byName[name] = e;
+        _byName[name] = new Entry { Def = null, Type = type, Value = value, ReadOnly = true };
     }
 
     private void PushCurrent(Entry e)
