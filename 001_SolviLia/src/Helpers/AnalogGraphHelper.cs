@@ -369,7 +369,7 @@ public class AnalogGraphHelper
         string firmwareVersion, double vref, DateTime captureStart, DateTime captureEnd,
         int autoReadIntervalMs, char separator = ';')
     {
-        (int Index, string Label, double[] X, double[] Values)[] channels;
+        (int Channel, string Label, double[] X, double[] Values)[] channels;
         lock (_dataLock)
         {
             // Only raw voltages are exported. Converted values are not written, whatever the graph

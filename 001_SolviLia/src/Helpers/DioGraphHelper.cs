@@ -332,10 +332,9 @@ namespace SolviLia.Helpers
             // ── CSV header ──
             var headers = snapshots.Select(c =>
             {
-                string pinLabel = c.label.Contains(" — ")
+                return c.label.Contains(" — ")
                     ? c.label.Split(" — ", 2)[0] + " (" + c.label.Split(" — ", 2)[1] + ")"
                     : c.label.Split(" — ", 2)[0];
-                return pinLabel;
             });
             w.WriteLine($"Time{separator}{string.Join(separator.ToString(), headers)}");
             
@@ -571,14 +570,14 @@ namespace SolviLia.Helpers
                     // NumericManual.AddMajor(pos, "High") forces the tick to show as text
                     // "High" at that height, giving each lane its own Low/High scale.
                     yGen.AddMajor(baseHeight,        "Low");
-                    yGen.AddMajor(baseHeight + 1.0,  "High");
+                    yGen.AddMajor(baseHeight + LaneHeight, "High");
 
                     if (times.Length > 0)
                     {
                         // Step-like trace inside the band.
                         var yData = new double[raw.Length];
                         for (int j = 0; j < raw.Length; j++)
-                            yData[j] = (raw[j] ? 1.0 : 0.0) + baseHeight;
+                            yData[j] = (raw[j] ? LaneHeight : 0.0) + baseHeight;
 
                         var scatter = plot.Add.Scatter(times, yData);
                         scatter.ConnectStyle = ConnectStyle.StepHorizontal;

@@ -67,7 +67,7 @@ public static class RichTextLogBehavior
 
         // Unsubscribe from old
         if (e.OldValue is ObservableCollection<I2cDeviceLogEntry> oldCol)
-            oldCol.CollectionChanged -= MakeHandler(rtb);
+            oldCol.CollectionChanged -= GetStoredHandler(rtb);
 
         // The old entries are cleared before the new collection is loaded, so the box always
         // mirrors exactly one source.
@@ -109,7 +109,7 @@ public static class RichTextLogBehavior
     /// Returns null when Tag holds anything other than a handler; removing a null handler does
     /// nothing.
     /// </summary>
-    private static NotifyCollectionChangedEventHandler? MakeHandler(RichTextBox rtb)
+    private static NotifyCollectionChangedEventHandler? GetStoredHandler(RichTextBox rtb)
         => rtb.Tag as NotifyCollectionChangedEventHandler;
 
     // ── SPI version ───────────────────────────────────────────────────────────
