@@ -381,12 +381,12 @@ public partial class I2cViewModel : ObservableObject
         var conn = _currentConnection;
         if (conn == null || SelectedMode == I2cMode.Disabled) return;
 
-        // I2C-1 conflict check
-        var needed = conn.Board.I2cPins.Where(p => _conflicts.IsConflict(p, TabName)).ToList();
-        if (needed.Count > 0)
+        // Pin conflict check
+        var conflictingPins = conn.Board.I2cPins.Where(p => _conflicts.IsConflict(p, TabName)).ToList();
+        if (conflictingPins.Count > 0)
         {
             var pinNames = string.Join(", ", conn.Board.I2cPins.Select(p => GetPinDisplayName(conn.Board, p)));
-            var conflictNames = needed.Select(p => $"  {GetPinDisplayName(conn.Board, p)} — in use by {_conflicts.GetOwner(p) ?? "another tab"}");
+            var conflictNames = conflictingPins.Select(p => $"  {GetPinDisplayName(conn.Board, p)} — in use by {_conflicts.GetOwner(p) ?? "another tab"}");
             MessageBox.Show($"I2C requires pins {pinNames}.\n\nConflicts:\n{string.Join("\n", conflictNames)}\n\nDeactivate those pins first.",
                 "Pin Conflict — I2C", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;

@@ -141,19 +141,18 @@ public partial class SpiSlaveDeviceViewModel(SpiViewModel parent, int csPin, str
         {
             _parent.AddSystemLog(SpiLogType.Tx, sendCmd);
             // The blocking serial call runs on the thread pool so the UI stays responsive.
-            var r1 = await Task.Run(() => conn.Serial.SendCommand(sendCmd, 1000, true));
-            _parent.AddSystemLog(SpiLogType.Rx, r1);
+            var sendResp = await Task.Run(() => conn.Serial.SendCommand(sendCmd, 1000, true));
+            _parent.AddSystemLog(SpiLogType.Rx, sendResp);
             // The device log gets the Tx entry only after the send succeeds. A failure comes back
             // as "[ERR] ..." text and is thrown to the catch below.
-            if (r1.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(r1);
+            if (sendResp.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(sendResp);
             AddDeviceLog(SpiLogType.Tx, displayBytes);
 
             _parent.AddSystemLog(SpiLogType.Tx, "SPI:READ?");
-            var r2 = await Task.Run(() => conn.Serial.SendCommand("SPI:READ?", 1000, true));
-            _parent.AddSystemLog(SpiLogType.Rx, r2);
-            if (r2.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(r2);
-            var rxBytes = FormatBytesHex(ParseHexBytesResponse(r2));
-            AddDeviceLog(SpiLogType.Rx, rxBytes);
+            var readResp = await Task.Run(() => conn.Serial.SendCommand("SPI:READ?", 1000, true));
+            _parent.AddSystemLog(SpiLogType.Rx, readResp);
+            if (readResp.StartsWith("[ERR]", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(readResp);
+            AddDeviceLog(SpiLogType.Rx, FormatBytesHex(ParseHexBytesResponse(readResp)));
         }
         catch (Exception ex)
         {

@@ -190,7 +190,7 @@ public partial class SpiViewModel : ObservableObject
 
             // The snapshot is parsed again on every read, so the comparison always uses the latest
             // stored response.
-            var (eMode, eSpeed, eMode2, eOrder) = ParseEepromResponse(_currentEepromSnapshot);
+            var (eMode, eSpeed, eSpiMode, eOrder) = ParseEepromResponse(_currentEepromSnapshot);
 
             // A mode change alone counts as pending. When both the form and the board are
             // Disabled, no other fields are compared.
@@ -199,10 +199,10 @@ public partial class SpiViewModel : ObservableObject
 
             if (SelectedMode == SpiMode.Master)
                 return MasterSpeed    != eSpeed
-                    || MasterSpiMode  != eMode2
+                    || MasterSpiMode  != eSpiMode
                     || MasterBitOrder != eOrder;
 
-            return SlaveSpiMode   != eMode2
+            return SlaveSpiMode   != eSpiMode
                 || SlaveBitOrder  != eOrder;
         }
     }
@@ -217,11 +217,11 @@ public partial class SpiViewModel : ObservableObject
             if (string.IsNullOrWhiteSpace(_currentEepromSnapshot) || _currentEepromSnapshot.Contains("OFF", StringComparison.OrdinalIgnoreCase))
                 return "Disabled";
 
-            var (mode, speed, m2, order) = ParseEepromResponse(_currentEepromSnapshot);
+            var (mode, speed, spiMode, order) = ParseEepromResponse(_currentEepromSnapshot);
             return mode switch
             {
-                SpiMode.Master => $"Master · {SpeedLabel(speed)} · Mode {m2} · {BitOrderLabel(order)}",
-                SpiMode.Slave  => $"Slave · Mode {m2} · {BitOrderLabel(order)}",
+                SpiMode.Master => $"Master · {SpeedLabel(speed)} · Mode {spiMode} · {BitOrderLabel(order)}",
+                SpiMode.Slave  => $"Slave · Mode {spiMode} · {BitOrderLabel(order)}",
                 _              => "Disabled",
             };
         }
@@ -442,7 +442,7 @@ public partial class SpiViewModel : ObservableObject
         // read the same text.
         _currentEepromSnapshot = eepromResponse.Trim();
 
-        var (mode, speed, mode2, order) = ParseEepromResponse(_currentEepromSnapshot);
+        var (mode, speed, spiMode, order) = ParseEepromResponse(_currentEepromSnapshot);
 
         _selectedMode = mode;
         OnPropertyChanged(nameof(SelectedMode));
@@ -450,9 +450,9 @@ public partial class SpiViewModel : ObservableObject
         OnPropertyChanged(nameof(IsMasterMode));
         OnPropertyChanged(nameof(IsSlaveMode));
         _masterSpeed      = speed;
-        _slaveSpiMode     = mode2;
+        _slaveSpiMode     = spiMode;
         _slaveBitOrder    = order;
-        _masterSpiMode    = mode2;
+        _masterSpiMode    = spiMode;
         _masterBitOrder   = order;
         OnPropertyChanged(nameof(MasterSpeed));
         OnPropertyChanged(nameof(MasterSpiMode));
@@ -481,8 +481,8 @@ public partial class SpiViewModel : ObservableObject
 
         StatusText = mode switch
         {
-            SpiMode.Master => BuildMasterStatusText(speed, mode2, order),
-            SpiMode.Slave  => BuildSlaveStatusText(mode2, order),
+            SpiMode.Master => BuildMasterStatusText(speed, spiMode, order),
+            SpiMode.Slave  => BuildSlaveStatusText(spiMode, order),
             _              => $"{_currentConnection?.Board.DisplayName ?? "Board"} — SPI disabled",
         };
         // Cleared only after every field matches the snapshot, because HasPendingChanges returns
@@ -976,8 +976,7 @@ public partial class SpiViewModel : ObservableObject
     internal void AddSystemLog(SpiLogType type, string message) =>
         System.Windows.Application.Current?.Dispatcher.Invoke(() =>
         {
-            var entry = new SpiLogEntry(type, message);
-            TransactionLog.Add(entry);
+            TransactionLog.Add(new SpiLogEntry(type, message));
             while (TransactionLog.Count > 300)
                 TransactionLog.RemoveAt(0);
             RebuildTransactionLogText();

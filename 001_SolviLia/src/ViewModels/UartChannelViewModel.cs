@@ -314,8 +314,7 @@ public partial class UartChannelViewModel : ObservableObject
                 return;
             }
 
-            byte[] rawBytes = _txInputRawBytes;
-            var allBytes = AppendTermination(rawBytes);
+            var allBytes = AppendTermination(_txInputRawBytes);
 
             try
             {
@@ -850,8 +849,7 @@ public partial class UartChannelViewModel : ObservableObject
         {
             // HEX: the raw bytes follow the text. Text that doesn't parse empties them, so Send
             // writes nothing rather than bytes the box no longer shows.
-            var parsed = HexToBytes(value);
-            _txInputRawBytes = parsed;
+            _txInputRawBytes = HexToBytes(value);
         }
     }
 
