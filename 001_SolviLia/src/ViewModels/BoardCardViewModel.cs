@@ -615,8 +615,7 @@ namespace SolviLia.ViewModels
 
                 // After a reset, the board default is used rather than the stored Vref, and it is
                 // resent.
-                var vrefDefault = conn.Board.VrefDefault;
-                _vref = vrefDefault;
+                _vref = conn.Board.VrefDefault;
                 OnPropertyChanged(nameof(Vref));
                 OnPropertyChanged(nameof(IsVrefModified));
                 ShowVrefWarning = false;

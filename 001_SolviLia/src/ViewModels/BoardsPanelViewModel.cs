@@ -218,8 +218,8 @@ public partial class BoardsPanelViewModel : ObservableObject
         }
 
         // Add/reuse cards for each board entry (max 3)
-        var entries = Math.Min(config.Boards.Count, 3);
-        for (int i = 0; i < entries; i++)
+        var entryCount = Math.Min(config.Boards.Count, 3);
+        for (int i = 0; i < entryCount; i++)
         {
             var cfg = config.Boards[i];
             // Cards are matched to config entries by position. Existing cards are reused, and
@@ -236,7 +236,7 @@ public partial class BoardsPanelViewModel : ObservableObject
         }
 
         // Remove surplus cards
-        while (Boards.Count > entries)
+        while (Boards.Count > entryCount)
         {
             // Cleanup runs before the card leaves the collection.
             Boards[^1].Cleanup();

@@ -577,9 +577,6 @@ public partial class DaqViewModel : ObservableObject
 
         try
         {
-            var ch1Num = _captured.Channel1;
-            var ch2Num = _captured.Channel2;
-
             _graphHelper.ExportToCsv(
                 dlg.FileName,
                 conn.Board.DisplayName,
@@ -587,8 +584,8 @@ public partial class DaqViewModel : ObservableObject
                 conn.Serial.PortName,
                 conn.FirmwareVersion,
                 Vref,
-                ch1Num,
-                ch2Num,
+                _captured.Channel1,
+                _captured.Channel2,
                 _captured.FrequencyHz,
                 _graphHelper.CaptureStartTime,
                 _graphHelper.CaptureEndTime,

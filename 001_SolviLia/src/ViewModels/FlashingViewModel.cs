@@ -274,11 +274,11 @@ namespace SolviLia.ViewModels
 
             var cancelToken = _cts.Token;
             bool cancelled = false;
-            bool result2;
+            bool success;
 
             try
             {
-                result2 = await FlashingService.RecoverAsync(
+                success = await FlashingService.RecoverAsync(
                     SelectedPort.PortName,
                     SelectedBoard.FlashMcu,
                     SelectedBoard.FlashProgrammer,
@@ -316,21 +316,21 @@ namespace SolviLia.ViewModels
             }
             catch (OperationCanceledException)
             {
-                result2 = false;
+                success = false;
                 cancelled = true;
             }
             catch (Exception ex)
             {
                 // Any other error, such as a port or process failure, ends the run as failed.
                 CrashLogger.Handle(ex, false);
-                result2 = false;
+                success = false;
             }
 
             if (cancelled)
             {
                 _progressTimer.Stop(); StatusText = "Cancelled";
             }
-            else if (result2)
+            else if (success)
             {
                 // The timer is stopped and both values are set to 100 so the bar jumps straight to
                 // full. On cancel or failure the bar is left where it stopped.

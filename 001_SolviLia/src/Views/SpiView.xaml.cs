@@ -55,8 +55,7 @@ public partial class SpiView : UserControl
         if (DataContext is not SpiViewModel vm) return;
         double delta = e.GetPosition(this).X - _dragStart.X;
         // Width never goes below 260; e.g. start 320 and drag -100 gives 260, not 220.
-        double newWidth = Math.Max(260, _dragStartWidth + delta);
-        vm.CardWidth = newWidth;
+        vm.CardWidth = Math.Max(260, _dragStartWidth + delta);
     }
 
     private void CardDragHandle_MouseUp(object sender, MouseButtonEventArgs e)

@@ -78,8 +78,7 @@ namespace SolviLia.Views
                 {
                     if (tb.Tag is string tag && tag == "TxInput" && ReferenceEquals(tb.DataContext, channel))
                     {
-                        var be = tb.GetBindingExpression(TextBox.TextProperty);
-                        be?.UpdateTarget();
+                        tb.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
                         // Each channel card has a single TxInput box, so the search stops at the
                         // first match.
                         break;

@@ -158,13 +158,13 @@ public partial class VarLiteralInput : UserControl
 
     private static void OnParameterTypeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        var vm = (VarLiteralInput)d;
+        var input = (VarLiteralInput)d;
         // Runs first because rewriting the box text updates Value through the binding. The checks
         // below then see the final text.
-        vm.ApplyInputBehavior();
+        input.ApplyInputBehavior();
         // Accepts depends on ParameterType, so the picker list must be rebuilt.
-        vm.RebuildFiltered();
-        vm.Recompute();
+        input.RebuildFiltered();
+        input.Recompute();
     }
 
     private void ApplyInputBehavior()
