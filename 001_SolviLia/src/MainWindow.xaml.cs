@@ -73,7 +73,7 @@ public partial class MainWindow : Window
 
                         if (!vm.AutoScrollEnabled && _logScrollViewer != null)
                         {
-                            // Save offset — document修改后 ScrollViewer 会因内容缩小自动调整，需恢复
+                            // Save offset — the ScrollViewer adjusts itself to the smaller document, so the offset is restored
                             var savedOffset = _logScrollViewer.VerticalOffset;
                             LogRichBox.Document.Blocks.Remove(trimmedBlock);
                             // Deferred to Loaded priority so it runs after the layout pass that
